@@ -1,0 +1,196 @@
+/*
+ * Tests for the services the jobs rest on: configuration (S1), the log file (S2), DuckyScript
+ * hotkeys (S3) and the install ID on links (S6). ConfigManager is static and picks its folder
+ * once per process from LocalApplicationData, which Mono takes from XDG_DATA_HOME, so a module
+ * initializer points that at a fresh temp folder before any test runs. The start with a corrupt
+ * file needs a ConfigManager of its own and runs in a second AppDomain.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using ixteVia.Models;
+using ixteVia.Services;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace ixteVia.Tests
+{
+    internal static class TestHome
+    {
+        public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "ixteVia-tests-" + Guid.NewGuid().ToString("N"));
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Init()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        }
+    }
+
+    public class ConfigFixture
+    {
+        public bool FileExistedAtStart { get; }
+
+        public ConfigFixture()
+        {
+            FileExistedAtStart = File.Exists(ConfigManager.ConfigFilePath);
+            _ = ConfigManager.Config;
+        }
+    }
+
+    public class ConfigTests : IClassFixture<ConfigFixture>
+    {
+        private readonly ConfigFixture _fixture;
+
+        public ConfigTests(ConfigFixture fixture) => _fixture = fixture;
+
+        private static JObject ReadConfigFile() => JObject.Parse(File.ReadAllText(ConfigManager.ConfigFilePath));
+
+        [Fact]
+        public void FirstRun_LoadsDefaultsFromLocalAppData()
+        {
+            Assert.False(_fixture.FileExistedAtStart);
+            Assert.Equal(Path.Combine(TestHome.DataHome, "ixteVia", "config.json"), ConfigManager.ConfigFilePath);
+            var config = ConfigManager.Config;
+            Assert.Equal(AppConstants.UI.POLLING_INTERVAL_SECONDS, config.PollingIntervalSeconds);
+            Assert.Equal("CTRL ALT PAGEUP", config.CustomHotkeyMappings["VolumeUp"]);
+            Assert.Equal("192.0.2.9", config.GetDeviceFriendlyName("192.0.2.9"));
+        }
+
+        [Fact]
+        public async Task Save_WritesFile_AndBacksUpThePreviousOne()
+        {
+            ConfigManager.Config.SetDeviceFriendlyName("127.0.0.2", "Kitchen");
+            await ConfigManager.SaveAsync();
+            Assert.Equal("Kitchen", (string)ReadConfigFile()["DeviceNames"]["127.0.0.2"]);
+
+            var backups = Path.Combine(ConfigManager.ConfigDirectory, "backups");
+            ConfigManager.Config.SetDeviceFriendlyName("127.0.0.2", "Lounge");
+            await ConfigManager.SaveAsync();
+            var newest = Directory.GetFiles(backups, "config_2*.json").OrderBy(f => f).Last();
+            Assert.Equal("Kitchen", (string)JObject.Parse(File.ReadAllText(newest))["DeviceNames"]["127.0.0.2"]);
+            Assert.Equal("Lounge", (string)ReadConfigFile()["DeviceNames"]["127.0.0.2"]);
+        }
+
+        [Fact]
+        public void UpdateConfig_MarksDirty_AndEnsureSavedWrites()
+        {
+            ConfigManager.UpdateConfig(c => c.VolumeStepSize = 7, "step 7");
+            Assert.Contains(ConfigManager.GetRecentChanges(), c => c.EndsWith("step 7"));
+            ConfigManager.EnsureSaved();
+            Assert.Equal(7, (int)ReadConfigFile()["VolumeStepSize"]);
+            Assert.False(ConfigManager.SaveIfDirty());
+        }
+
+        [Fact]
+        public async Task OutsideEdit_IsReloaded_AndCorruptEditIsSetAside()
+        {
+            await ConfigManager.SaveAsync();
+            await Task.Delay(700); // past the window in which a change counts as the program's own save
+            var reloaded = new TaskCompletionSource<AppConfig>();
+            Action<AppConfig> handler = c => reloaded.TrySetResult(c);
+            ConfigManager.ConfigReloaded += handler;
+            try
+            {
+                var json = ReadConfigFile();
+                json["PollingIntervalSeconds"] = 42;
+                File.WriteAllText(ConfigManager.ConfigFilePath, json.ToString());
+                Assert.Same(reloaded.Task, await Task.WhenAny(reloaded.Task, Task.Delay(10000)));
+                Assert.Equal(42, reloaded.Task.Result.PollingIntervalSeconds);
+                Assert.Same(reloaded.Task.Result, ConfigManager.Config);
+            }
+            finally
+            {
+                ConfigManager.ConfigReloaded -= handler;
+            }
+
+            // A broken edit keeps the settings in use and leaves a copy in backups.
+            await Task.Delay(700);
+            var current = ConfigManager.Config;
+            var backups = Path.Combine(ConfigManager.ConfigDirectory, "backups");
+            File.WriteAllText(ConfigManager.ConfigFilePath, "{ \"PollingIntervalSeconds\": ");
+            for (int i = 0; i < 100 && Directory.GetFiles(backups, "config_corrupted_*").Length == 0; i++)
+                await Task.Delay(100);
+            Assert.NotEmpty(Directory.GetFiles(backups, "config_corrupted_*"));
+            Assert.Same(current, ConfigManager.Config);
+            await ConfigManager.SaveAsync();
+        }
+
+        [Fact]
+        public void CorruptFileAtStart_IsSetAside_AndDefaultsUsed()
+        {
+            var dir = Path.Combine(TestHome.DataHome, "corrupt");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "config.json"), "{ not json");
+            var domain = AppDomain.CreateDomain("corrupt", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("dir", dir);
+                domain.DoCallBack(StartInDataDir);
+                Assert.Equal(AppConstants.UI.POLLING_INTERVAL_SECONDS, (int)domain.GetData("interval"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+            Assert.Single(Directory.GetFiles(Path.Combine(dir, "backups"), "config_corrupted_*"));
+        }
+
+        private static void StartInDataDir()
+        {
+            ConfigManager.UpdateAppDataLocation((string)AppDomain.CurrentDomain.GetData("dir")).Wait();
+            AppDomain.CurrentDomain.SetData("interval", ConfigManager.Config.PollingIntervalSeconds);
+            ConfigManager.Dispose();
+        }
+
+        [Fact]
+        public void LogFile_ReceivesEntriesAtConfiguredLevel()
+        {
+            var marker = Guid.NewGuid().ToString("N");
+            LoggingService.SetMinimumLogLevel(LogLevel.Warning);
+            try
+            {
+                LoggingService.Info("TEST", "info " + marker);
+                LoggingService.Warning("TEST", "warning " + marker);
+            }
+            finally
+            {
+                LoggingService.SetMinimumLogLevel(LogLevel.Info);
+            }
+            var log = File.ReadAllText(Path.Combine(ConfigManager.AppDataDirectory, $"app-{DateTime.Now:yyyy-MM-dd}.log"));
+            Assert.Contains("[Warning] [TEST        ] warning " + marker, log);
+            Assert.DoesNotContain("info " + marker, log);
+        }
+
+        [Fact]
+        public void DuckyScript_ParsesAndFormats_AndRejectsBadScripts()
+        {
+            Assert.Equal(((uint, uint)?)(3u, 0x4Du), DuckyScriptParser.ParseHotkey("ctrl alt m"));
+            Assert.Equal("Ctrl+Alt+M", DuckyScriptParser.FormatHotkey(3, 0x4D));
+            Assert.All(AppConfig.GetDefaultHotkeyMappings().Values, s => Assert.True(DuckyScriptParser.IsValidHotkey(s), s));
+            Assert.Null(DuckyScriptParser.ParseHotkey("CTRL+M"));
+            Assert.Null(DuckyScriptParser.ParseHotkey("CTRL ALT"));
+            Assert.Null(DuckyScriptParser.ParseHotkey("A B"));
+        }
+
+        [Fact]
+        public void InstallId_IsMadeOnce_AndAppendedToLinks()
+        {
+            var url = InstallLicenseService.FormatUrlWithTelemetry(AppConstants.AboutBox.FULL_HOMEPAGE_URL);
+            var id = InstallLicenseService.GetLicenseId();
+            Assert.True(Guid.TryParse(id, out _));
+            Assert.Equal($"{AppConstants.AboutBox.FULL_HOMEPAGE_URL}?license={id}&version={AppConstants.APP_VERSION}", url);
+            Assert.Equal(id, InstallLicenseService.GetLicenseId());
+            using (var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\ixteVia"))
+                Assert.Equal(id, key?.GetValue("LicenseId"));
+            Assert.EndsWith($"?a=1&license={id}", InstallLicenseService.FormatUrlWithTelemetry("http://127.0.0.1/?a=1", includeVersion: false));
+        }
+    }
+}
