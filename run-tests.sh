@@ -13,7 +13,7 @@ if ((${#need[@]})); then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
-dotnet build tests/ixteVia.Tests -c Release -nologo -v q -p:OutputType=Library
+dotnet build tests/ixteVia.Tests -c Release -nologo -v q
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export IXTEVIA_MDNS_HOSTS=127.0.0.2,127.0.0.3
 export SPEAKER_RUN_DIR=/tmp/ixtevia-test-speakers

@@ -251,10 +251,11 @@ namespace ixteVia {
                 
                 // Check if we have any non-uimode arguments (command-line commands)
                 bool hasCommands = false;
-                // Any single argument without the uimode: prefix counts as a command. For example,
-                // ["uimode:bad","-status"] gives CMD because the second entry is not a switch.
+                // Any single argument without the uimode: prefix counts as a command, except the
+                // window switches (-minimized, -connect:<ip>). For example, ["uimode:bad","-status"]
+                // gives CMD because the second entry is not a uimode switch.
                 foreach (var arg in args) {
-                    if (!arg.StartsWith("uimode:", StringComparison.OrdinalIgnoreCase)) {
+                    if (!arg.StartsWith("uimode:", StringComparison.OrdinalIgnoreCase) && !CommandLineHandler.IsWindowSwitch(arg)) {
                         hasCommands = true;
                         break;
                     }
@@ -456,7 +457,7 @@ namespace ixteVia {
             details["UserDomainName"] = Environment.UserDomainName;
             details["ProcessId"] = Process.GetCurrentProcess().Id;
             details["WorkingSet"] = Environment.WorkingSet;
-            details["TickCount"] = Environment.TickCount64;
+            details["TickCount"] = Environment.TickCount;
 
             // The main entry carries the exception object and the whole dictionary, and the
             // per-frame entries below repeat the stack in readable form.
@@ -514,7 +515,7 @@ namespace ixteVia {
                 ["UserDomainName"] = Environment.UserDomainName,
                 ["ProcessId"] = Process.GetCurrentProcess().Id,
                 ["WorkingSet"] = Environment.WorkingSet,
-                ["TickCount"] = Environment.TickCount64,
+                ["TickCount"] = Environment.TickCount,
                 ["ThreadId"] = Thread.CurrentThread.ManagedThreadId,
                 ["ThreadName"] = Thread.CurrentThread.Name ?? "<unnamed>",
                 ["IsBackground"] = Thread.CurrentThread.IsBackground,

@@ -1026,12 +1026,11 @@ public class CliCommands
                 Console.WriteLine();
                 Console.WriteLine($"=== Device: {device.ip} ===");
                 
-                // The using declaration disposes each controller at the end of its loop pass, so
-                // no connection from the dump outlives it.
-                using var controller = new DevialetController(device.ip);
-                
                 foreach (DevialetNamespace ns in Enum.GetValues<DevialetNamespace>())
                 {
+                    // One controller per namespace; the using declaration disposes it at the end
+                    // of its loop pass, so no connection from the dump outlives it.
+                    using var controller = new DevialetController(device.ip, ns);
                     bool connected = await controller.TestConnectivityAsync();
                     if (connected)
                     {
@@ -1144,11 +1143,11 @@ public class CliCommands
     private async Task TestEndpoints(string ip)
     {
         Console.WriteLine($"sala>=> Testing endpoints for {ip}...");
-        // Disposed when the method returns, and separate from the CLI's own controller.
-        using var controller = new DevialetController(ip);
-        
         foreach (DevialetNamespace ns in Enum.GetValues<DevialetNamespace>())
         {
+            // One controller per namespace, disposed at the end of each pass and separate from
+            // the CLI's own controller.
+            using var controller = new DevialetController(ip, ns);
             bool connected = await controller.TestConnectivityAsync();
             Console.WriteLine($"  {ns,-10} : {(connected ? "✓ Available" : "✗ Not available")}");
         }

@@ -92,8 +92,10 @@ public class CliMode
         // The prompt shows the device IP once a connection has succeeded.
         Console.Write(_currentDeviceIp != null ? $"sala@{_currentDeviceIp}>" : "sala>");
         Console.Out.Flush();
-        // Null from ReadLine becomes an empty string, which the loop skips.
-        return Console.ReadLine()?.Trim() ?? "";
+        // Null from ReadLine means standard input has closed, which ends the loop.
+        var line = Console.ReadLine();
+        if (line == null) _running = false;
+        return line?.Trim() ?? "";
     }
 
     private async Task ProcessCommand(string input)

@@ -41,7 +41,7 @@ namespace ixteVia.Services
             _statusCallback?.Invoke(message);
 
             // Show toast notification if enabled
-            if (Models.ConfigManager.Config.EnableToastNotifications)
+            if (ConfigManager.Config.EnableToastNotifications)
             {
                 // The toast is built and shown on the calling thread, with no marshalling through
                 // the parent form; 5000 is the largest duration argument of the three Display
@@ -77,7 +77,7 @@ namespace ixteVia.Services
             _statusCallback?.Invoke(message);
 
             // Show toast notification if enabled
-            if (Models.ConfigManager.Config.EnableToastNotifications)
+            if (ConfigManager.Config.EnableToastNotifications)
             {
                 // Same pattern as DisplayError, but with the warning prefix, the 4000 duration
                 // argument and the Wave attract mode.
@@ -109,7 +109,7 @@ namespace ixteVia.Services
             _statusCallback?.Invoke(message);
 
             // Show toast notification if enabled
-            if (Models.ConfigManager.Config.EnableToastNotifications)
+            if (ConfigManager.Config.EnableToastNotifications)
             {
                 // Informational messages get the shortest duration argument, 3000, and the Bounce
                 // attract mode.
@@ -195,7 +195,7 @@ namespace ixteVia.Services
             else
             {
                 // Show toast notification if enabled
-                if (Models.ConfigManager.Config.EnableToastNotifications)
+                if (ConfigManager.Config.EnableToastNotifications)
                 {
                     // Severities other than Error, Warning and Info fall through the switch, and
                     // no toast is shown.

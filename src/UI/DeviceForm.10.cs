@@ -169,7 +169,7 @@ public partial class DeviceForm : Form
                         }
                         
                         // Ping succeeded, now check API
-                        var ctrl = new DeviceController(deviceId);
+                        var ctrl = new DevialetController(deviceId);
                         // The returned info is discarded; the speaker counts as Online only if
                         // this call does not throw.
                         await ctrl.GetDeviceInfoAsync();

@@ -240,7 +240,7 @@ public partial class DeviceForm
         {
             try
             {
-                string url = InstallLicenseService.FormatUrlWithTelemetry("https://remote-app.example/ixteVia", isOpening: true);
+                string url = InstallLicenseService.FormatUrlWithTelemetry("https://remote-app.example/ixteVia", includeVersion: true);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = url,

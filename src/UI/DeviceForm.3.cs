@@ -8,7 +8,6 @@
  * controller, and the poll also skips while a connection is in progress.
  */
 using ixteVia.Services;
-using ixteVia.Utils;
 using ixteVia.Models;
 using System;
 using System.Diagnostics;

@@ -262,7 +262,7 @@ public partial class DeviceForm : Form
     /// "Volume adjustment failed: Check network connection", because the network test runs first.
     /// An unlisted key such as "mute" gives "mute failed. Please try again."
     /// </summary>
-    private static string GetUserFriendlyError(Exception ex, string operation)
+    private string GetUserFriendlyError(Exception ex, string operation)
     {
         // Unknown keys fall through to the default arm, which uses the raw operation text.
         var operationName = operation switch
@@ -373,6 +373,8 @@ public partial class DeviceForm : Form
         {
             return; // Message was handled by global hotkey manager
         }
+        // DWM thumbnail and live-preview requests are answered by the taskbar thumbnail manager
+        if (_taskbarThumbnailManager?.ProcessWindowMessage(ref m) == true) return;
         
         // Handle the minimize system command
         const int WM_SYSCOMMAND = 0x0112;
