@@ -16,10 +16,10 @@ fi
 dotnet build tests/ixteVia.Tests -c Release -nologo -v q
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export IXTEVIA_MDNS_HOSTS=127.0.0.2,127.0.0.3
-export SPEAKER_RUN_DIR=/tmp/ixtevia-test-speakers
+export SPEAKER_RUN_DIR="$(mktemp -d)" TEST_HOME="$(mktemp -d)"
 unshare -n bash -c '
   ip link set lo up
   trap stubs/speaker/stop.sh EXIT
   stubs/speaker/start.sh
-  xvfb-run -a mono "$0" tests/ixteVia.Tests/bin/Release/net48/ixteVia.Tests.dll -noshadow
-' "$runner"
+  HOME="$TEST_HOME" xvfb-run -a mono "$0" tests/ixteVia.Tests/bin/Release/net48/ixteVia.Tests.dll -noshadow "$@"
+' "$runner" "$@"

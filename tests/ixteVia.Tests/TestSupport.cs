@@ -1,0 +1,112 @@
+/*
+ * Shared test support: one Windows Forms UI thread for the window tests (the program runs its
+ * forms on one such thread), a wait for conditions that the program meets asynchronously, and a
+ * plain reader for the stand-in speakers' state, so a test can check a change by a second read.
+ * Tests run one at a time, since the program's configuration and logging are process-wide.
+ */
+using System;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ixteVia.Tests
+{
+    internal static class UiThread
+    {
+        private static readonly Control _marshal;
+
+        static UiThread()
+        {
+            Control created = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                created = new Control();
+                created.CreateControl();
+                _ = created.Handle;
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            _marshal = created;
+        }
+
+        /// <summary>Runs the function on the UI thread, where awaits come back to the same thread.</summary>
+        public static T Run<T>(Func<Task<T>> function, int timeoutMs = 30000)
+        {
+            var done = new TaskCompletionSource<T>();
+            _marshal.BeginInvoke(new Action(async () =>
+            {
+                try { done.SetResult(await function()); }
+                catch (Exception ex) { done.SetException(ex); }
+            }));
+            if (!done.Task.Wait(timeoutMs))
+            {
+                throw new TimeoutException("UI thread work did not finish");
+            }
+            return done.Task.Result;
+        }
+
+        public static void Run(Func<Task> function, int timeoutMs = 30000) =>
+            Run(async () => { await function(); return true; }, timeoutMs);
+
+        public static T Run<T>(Func<T> function) => Run<T>(() => Task.FromResult(function()), 30000);
+
+        public static void Run(Action action) => Run(() => { action(); return true; });
+    }
+
+    internal static class Wait
+    {
+        /// <summary>Waits until the condition holds, checking it on the UI thread.</summary>
+        public static bool Until(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (DateTime.UtcNow < end)
+            {
+                if (UiThread.Run(condition))
+                {
+                    return true;
+                }
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+    }
+
+    internal static class Speaker
+    {
+        public const string LivingRoom = "127.0.0.2";
+        public const string Kitchen = "127.0.0.3";
+        private static readonly HttpClient _client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+
+        /// <summary>The stand-in speaker's answer to a GET under /ipcontrol/v1.</summary>
+        public static JObject Get(string ip, string path) =>
+            JObject.Parse(_client.GetStringAsync($"http://{ip}/ipcontrol/v1/{path}").GetAwaiter().GetResult());
+
+        public static void Post(string ip, string path, string json = "{}") =>
+            _client.PostAsync($"http://{ip}/ipcontrol/v1/{path}", new StringContent(json)).GetAwaiter().GetResult();
+    }
+
+    internal static class Members
+    {
+        private const System.Reflection.BindingFlags Any = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static |
+            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+
+        /// <summary>A field of the object, private ones included (the forms keep their controls in private fields).</summary>
+        public static T Field<T>(this object target, string name) => (T)target.GetType().GetField(name, Any).GetValue(target);
+
+        /// <summary>Calls a method of the object, private ones included, as its event handler would.</summary>
+        public static object Call(this object target, string name, params object[] args) =>
+            target.GetType().GetMethod(name, Any, null, Array.ConvertAll(args, a => a.GetType()), null).Invoke(target, args);
+
+        /// <summary>Calls an async method and waits for it on the UI thread.</summary>
+        public static void Await(this object target, string name, params object[] args) =>
+            UiThread.Run(() => (Task)target.Call(name, args));
+    }
+}
