@@ -1,7 +1,7 @@
 /*
  * Records application messages through a static logger. Each public helper funnels into Log, which
  * filters by the enabled flag and minimum level, appends the entry to a 500-entry in-memory
- * history, queues it, raises OnLog for live viewers, and then appends a formatted line to a
+ * history, raises OnLog for live viewers, and then appends a formatted line to a
  * per-day file. When file writes fail, they are counted and the lines are held in a bounded memory
  * cache; that cache is written out once writes succeed again or on Flush, and disk-full entries
  * are also copied to a temp file. The metrics helpers share process baselines, so each call
@@ -27,8 +27,7 @@ namespace ixteVia.Services
         #region Private Fields
 
         /// <summary>
-        /// Log enqueues every recorded entry here; only Flush dequeues, and it passes each entry to
-        /// WriteToFile again.
+        /// Log writes each entry at once and does not queue it, so Flush finds this empty.
         /// </summary>
         private static readonly ConcurrentQueue<LogEntry> _logQueue = new ConcurrentQueue<LogEntry>();
         /// <summary>
@@ -455,7 +454,7 @@ namespace ixteVia.Services
             if (!_isEnabled) return;
             if (level < _minLevel) return;
 
-            // The same entry object goes to the history, the queue and the OnLog handlers.
+            // The same entry object goes to the history and the OnLog handlers.
             // Handlers run synchronously on the calling thread before the file write, so a
             // WinForms handler must marshal to the UI thread, and a handler that throws stops this
             // entry from reaching the file.
@@ -479,9 +478,6 @@ namespace ixteVia.Services
                     _logHistory.RemoveAt(0);
                 }
             }
-
-            // Add to queue for processing
-            _logQueue.Enqueue(entry);
 
             // Trigger event for real-time viewers (always works)
             OnLog?.Invoke(entry);
