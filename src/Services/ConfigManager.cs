@@ -333,6 +333,9 @@ namespace ixteVia.Services
                     // the services itself afterwards.
                     InitializeServices();
                     WireUpServices();
+                    // Saved at the new folder too: back at the default one, its config.json is the
+                    // pointer Initialize reads, and it still named the old folder.
+                    await SaveAsync();
                     
                     // Restart file watching
                     _fileWatcherService?.StartWatching();
