@@ -493,8 +493,8 @@ namespace ixteVia.UI
                 }
 
                 // Any other non-success status throws HttpRequestException here, which is handled
-                // by the first catch.
-                response.EnsureSuccessStatusCode();
+                // by the first catch; net48 keeps no status on it, so it goes into Data.
+                try { response.EnsureSuccessStatusCode(); } catch (HttpRequestException ex) { ex.Data["StatusCode"] = response.StatusCode; throw; }
 
                 // The whole body is read into memory. An empty body returns without changing or
                 // hiding the current picture.
