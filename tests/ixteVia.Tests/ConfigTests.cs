@@ -151,6 +151,49 @@ namespace ixteVia.Tests
         }
 
         [Fact]
+        public void DataFolder_MovedAwayAndBack_IsKeptAfterRestart()
+        {
+            var home = Path.Combine(TestHome.DataHome, "move");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            try
+            {
+                foreach (var (moveTo, expected) in new[] { (Path.Combine(home, "custom"), Path.Combine(home, "custom")), ("", Path.Combine(home, "ixteVia")) })
+                {
+                    StartInNewDomain(moveTo);
+                    Assert.Equal(expected, StartInNewDomain(null));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestHome.DataHome);
+            }
+        }
+
+        private static string StartInNewDomain(string moveTo)
+        {
+            var domain = AppDomain.CreateDomain("move", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("moveTo", moveTo);
+                domain.DoCallBack(StartAndMove);
+                return (string)domain.GetData("dir");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void StartAndMove()
+        {
+            _ = ConfigManager.Config;
+            if (AppDomain.CurrentDomain.GetData("moveTo") is string moveTo)
+                ConfigManager.UpdateAppDataLocation(moveTo.Length == 0 ? null : moveTo).Wait();
+            AppDomain.CurrentDomain.SetData("dir", ConfigManager.AppDataDirectory);
+            ConfigManager.Dispose();
+        }
+
+        [Fact]
         public void LogFile_ReceivesEntriesAtConfiguredLevel()
         {
             var marker = Guid.NewGuid().ToString("N");
@@ -164,8 +207,9 @@ namespace ixteVia.Tests
             {
                 LoggingService.SetMinimumLogLevel(LogLevel.Info);
             }
+            LoggingService.Flush();
             var log = File.ReadAllText(Path.Combine(ConfigManager.AppDataDirectory, $"app-{DateTime.Now:yyyy-MM-dd}.log"));
-            Assert.Contains("[Warning] [TEST        ] warning " + marker, log);
+            Assert.Single(log.Split('\n'), l => l.Contains("[Warning] [TEST        ] warning " + marker));
             Assert.DoesNotContain("info " + marker, log);
         }
 
