@@ -339,7 +339,10 @@ namespace ixteVia.UI
             using var ping = new Ping();
             try
             {
-                return await ping.SendPingAsync(host, timeoutMs);
+                // An address is pinged as such: Mono resolves an address string by reverse lookup first.
+                return System.Net.IPAddress.TryParse(host, out var address)
+                    ? await ping.SendPingAsync(address, timeoutMs)
+                    : await ping.SendPingAsync(host, timeoutMs);
             }
             catch (PingException)
             {
