@@ -330,13 +330,13 @@ namespace ixteVia.UI {
         /// <summary>
         /// Records a slider move for a delayed send. It stores the slider value in
         /// _pendingVolumeValue, marks an update pending and arms _volumeThrottleTimer to fire once
-        /// in 100 ms. It returns early while _isSettingVolume is set, without a controller, or once
-        /// the timer is null. Because it sets _isSettingVolume itself, later calls return at the
-        /// first check until that flag is cleared. An ObjectDisposedException from a disposed timer
-        /// is swallowed.
+        /// in 100 ms, so each later move replaces the value and only the last one is sent. It returns
+        /// early without a controller or once the timer is null. It sets _isSettingVolume, which
+        /// keeps polls off the slider until the timer's callback has sent the value. An
+        /// ObjectDisposedException from a disposed timer is swallowed.
         /// </summary>
         private void OnVolumeChangeThrottled() {
-            if ((_isSettingVolume || (_ctrl == null))) {
+            if ((_ctrl == null)) {
                 return;
             }
             lock (_volumeThrottleLock) {

@@ -577,6 +577,7 @@ namespace ixteVia.UI
                 {
                     LoggingService.Warning("DEVICE", $"Failed to set volume to {volumeValue}%: {ex.Message}");
                 }
+                _isSettingVolume = false;
             });
         }
 
