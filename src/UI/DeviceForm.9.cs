@@ -565,7 +565,9 @@ public partial class DeviceForm : Form
         }
         else if (ConfigManager.Config.MinimizeToTrayOnStartup)
         {
-            // Only minimize via config setting (not accidental system command)
+            // Only minimize via config setting (not accidental system command), so the startup
+            // delay that guards against those does not apply here.
+            _startupDelayActive = false;
             MinimizeToTray();
             // Still load device list in background for tray menu
             await LoadSavedDevices();
