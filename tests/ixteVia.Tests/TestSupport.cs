@@ -105,8 +105,8 @@ namespace ixteVia.Tests
         public static object Call(this object target, string name, params object[] args) =>
             target.GetType().GetMethod(name, Any, null, Array.ConvertAll(args, a => a.GetType()), null).Invoke(target, args);
 
-        /// <summary>Calls an async method and waits for it on the UI thread.</summary>
+        /// <summary>Calls an async method and waits for it on the UI thread (the timeout picks the overload that awaits).</summary>
         public static void Await(this object target, string name, params object[] args) =>
-            UiThread.Run(() => (Task)target.Call(name, args));
+            UiThread.Run(() => (Task)target.Call(name, args), 30000);
     }
 }
