@@ -4,7 +4,8 @@
  * variable lists addresses (comma-separated), to port 5353 of each listed address instead. They
  * leave from an ephemeral port, so responders answer by unicast to that port. Each call listens
  * for the whole scan time and repeats the query every retryDelayMilliseconds, at most retries
- * times; repeated answers fold into the same host.
+ * times; repeated answers fold into the same host. IXTEVIA_MDNS_SCAN_MS, when set, caps that
+ * scan time in milliseconds (the stand-ins on loopback answer at once).
  */
 using System;
 using System.Collections.Generic;
@@ -99,6 +100,8 @@ namespace Zeroconf
         {
             if (scanTime <= TimeSpan.Zero)
                 scanTime = TimeSpan.FromSeconds(2);
+            if (int.TryParse(Environment.GetEnvironmentVariable("IXTEVIA_MDNS_SCAN_MS"), out var cap) && cap < scanTime.TotalMilliseconds)
+                scanTime = TimeSpan.FromMilliseconds(cap);
             var query = new List<byte> { 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
             foreach (var label in name.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
             {
