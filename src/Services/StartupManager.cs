@@ -68,9 +68,9 @@ namespace ixteVia.Services
         {
             try
             {
-                // Opened writable, under the current user's hive, so no machine-wide key is
-                // touched.
-                using (var key = Registry.CurrentUser.OpenSubKey(REGISTRY_RUN_KEY, true))
+                // Opened writable, and created if missing, under the current user's hive, so no
+                // machine-wide key is touched.
+                using (var key = Registry.CurrentUser.CreateSubKey(REGISTRY_RUN_KEY))
                 {
                     if (key == null)
                     {
