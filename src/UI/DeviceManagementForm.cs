@@ -1805,7 +1805,7 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
         }
         
         /// <summary>
-        /// Builds today's log file name under the local application data folder, as app- followed
+        /// Builds today's log file name in the app data folder the log is written to, as app- followed
         /// by year, month and day joined with hyphens, and opens it with the shell's default
         /// handler for .log files. A missing file shows a message instead. Any failure to start the
         /// handler is logged and reported.
@@ -1814,10 +1814,7 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
         {
             try
             {
-                var appDataDir = System.IO.Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
-                    "ixteVia"
-                );
+                var appDataDir = ConfigManager.AppDataDirectory;
                 
                 var logFile = System.IO.Path.Combine(appDataDir, $"app-{DateTime.Now:yyyy-MM-dd}.log");
                 
@@ -1848,17 +1845,14 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
         }
 
         /// <summary>
-        /// Opens the same local application data folder that holds the log files in Explorer, or
+        /// Opens the same app data folder that holds the log files in Explorer, or
         /// reports that the folder does not exist. Any error is logged and shown.
         /// </summary>
         private void OnOpenSettingsFolder(object? sender, EventArgs e)
         {
             try
             {
-                var appDataDir = System.IO.Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
-                    "ixteVia"
-                );
+                var appDataDir = ConfigManager.AppDataDirectory;
                 
                 if (System.IO.Directory.Exists(appDataDir))
                 {

@@ -153,8 +153,7 @@ namespace ixteVia.UI
                 // The name uses the local date at click time, so after midnight it points at the
                 // new day's file, which may not exist yet and then produces the not-found message.
                 var logPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), 
-                    "ixteVia", 
+                    ConfigManager.AppDataDirectory, 
                     $"app-{DateTime.Now:yyyy-MM-dd}.log");
                 
                 if (File.Exists(logPath))
@@ -191,9 +190,7 @@ namespace ixteVia.UI
         {
             try
             {
-                var settingsFolder = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), 
-                    "ixteVia");
+                var settingsFolder = ConfigManager.AppDataDirectory;
                 
                 // The folder is opened only if it already exists; nothing here creates it.
                 if (Directory.Exists(settingsFolder))
