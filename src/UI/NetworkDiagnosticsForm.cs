@@ -32,9 +32,9 @@ namespace ixteVia.UI
     public class NetworkDiagnosticsForm : Form
     {
         /// <summary>
-        /// Target address exactly as passed in. Ping, TCP and HTTP use it unparsed as a host
-        /// string. Only the subnet and private-range checks parse it with IPAddress.Parse, and both
-        /// return false when parsing throws.
+        /// Target address exactly as passed in. TCP and HTTP use it unparsed as a host string, and
+        /// ping does so unless it parses as an address. The subnet and private-range checks parse
+        /// it with IPAddress.Parse, and both return false when parsing throws.
         /// </summary>
         private readonly string _deviceIp;
         /// <summary>
@@ -575,7 +575,8 @@ namespace ixteVia.UI
             try
             {
                 using var ping = new System.Net.NetworkInformation.Ping();
-                var reply = await ping.SendPingAsync(_deviceIp, 5000);
+                // An address is pinged as such: Mono resolves an address string by reverse lookup first.
+                var reply = await (IPAddress.TryParse(_deviceIp, out var address) ? ping.SendPingAsync(address, 5000) : ping.SendPingAsync(_deviceIp, 5000));
                 
                 results.AppendLine($"Ping to {_deviceIp}:");
                 results.AppendLine($"Status: {reply.Status}");
@@ -846,7 +847,7 @@ namespace ixteVia.UI
                 {
                     // If this throws, the outer catch ends the whole loop. The per-test lines
                     // already written are kept, but no statistics are printed.
-                    var reply = await ping.SendPingAsync(_deviceIp, 2000);
+                    var reply = await (IPAddress.TryParse(_deviceIp, out var address) ? ping.SendPingAsync(address, 2000) : ping.SendPingAsync(_deviceIp, 2000));
                     if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                     {
                         latencies.Add(reply.RoundtripTime);
@@ -1241,7 +1242,7 @@ namespace ixteVia.UI
                 using var ping = new System.Net.NetworkInformation.Ping();
                 
                 // Quick latency test to estimate connection quality
-                var reply = await ping.SendPingAsync(_deviceIp, 1000);
+                var reply = await (IPAddress.TryParse(_deviceIp, out var address) ? ping.SendPingAsync(address, 1000) : ping.SendPingAsync(_deviceIp, 1000));
                 
                 if (reply.Status != System.Net.NetworkInformation.IPStatus.Success)
                     return "✗ Cannot estimate - device not responding";
