@@ -3,7 +3,8 @@
  * through ExternalChangeDetected. Bursts of file-system events are collapsed: each event restarts
  * a CONFIG_RELOAD_DEBOUNCE_MS timer, and the report is raised once the file has been quiet that
  * long. DisableWatcher and RestoreWatcher bracket the program's own writes so they are not
- * reported; DisableWatcher returns the earlier state for RestoreWatcher to put back.
+ * reported; DisableWatcher returns the earlier state for RestoreWatcher to put back. Overlapping
+ * writes nest: the first records the state and the last one's RestoreWatcher puts it back.
  */
 using System;
 using System.IO;
@@ -24,6 +25,8 @@ namespace ixteVia.Services
         private readonly object _lock = new object();
         private FileSystemWatcher _watcher;
         private Timer _debounceTimer;
+        private int _disabledCount;
+        private bool _enabledBeforeDisable;
 
         /// <summary>
         /// Raised once per burst of outside changes
@@ -81,12 +84,13 @@ namespace ixteVia.Services
         {
             lock (_lock)
             {
-                bool wasEnabled = _watcher?.EnableRaisingEvents ?? false;
+                if (_disabledCount++ == 0)
+                    _enabledBeforeDisable = _watcher?.EnableRaisingEvents ?? false;
                 if (_watcher != null)
                 {
                     _watcher.EnableRaisingEvents = false;
                 }
-                return wasEnabled;
+                return _enabledBeforeDisable;
             }
         }
 
@@ -97,7 +101,7 @@ namespace ixteVia.Services
         {
             lock (_lock)
             {
-                if (_watcher != null)
+                if (--_disabledCount == 0 && _watcher != null)
                 {
                     _watcher.EnableRaisingEvents = wasEnabled;
                 }
