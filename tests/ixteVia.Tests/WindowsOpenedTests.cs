@@ -247,6 +247,24 @@ namespace ixteVia.Tests
             }
         }
 
+        /// <summary>The polling Apply and the hotkeys box save at once; outside edits must still be seen.</summary>
+        [Fact]
+        public async Task OverlappingSaves_StillReloadOnOutsideEdit()
+        {
+            _ = ConfigManager.Config;
+            await Task.WhenAll(ConfigManager.SaveAsync(), ConfigManager.SaveAsync());
+            await Task.Delay(700); // past the window in which a change counts as the program's own save
+            var reloaded = new TaskCompletionSource<AppConfig>();
+            Action<AppConfig> handler = c => reloaded.TrySetResult(c);
+            ConfigManager.ConfigReloaded += handler;
+            try
+            {
+                System.IO.File.WriteAllText(ConfigManager.ConfigFilePath, System.IO.File.ReadAllText(ConfigManager.ConfigFilePath));
+                Assert.Same(reloaded.Task, await Task.WhenAny(reloaded.Task, Task.Delay(10000)));
+            }
+            finally { ConfigManager.ConfigReloaded -= handler; }
+        }
+
         [Fact]
         public void DeviceManager_TrayIconFromPicker()
         {
