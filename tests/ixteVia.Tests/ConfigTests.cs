@@ -34,34 +34,44 @@ namespace ixteVia.Tests
         }
     }
 
-    public class ConfigFixture
+    public class ConfigTests
     {
-        public bool FileExistedAtStart { get; }
-
-        public ConfigFixture()
-        {
-            FileExistedAtStart = File.Exists(ConfigManager.ConfigFilePath);
-            _ = ConfigManager.Config;
-        }
-    }
-
-    public class ConfigTests : IClassFixture<ConfigFixture>
-    {
-        private readonly ConfigFixture _fixture;
-
-        public ConfigTests(ConfigFixture fixture) => _fixture = fixture;
 
         private static JObject ReadConfigFile() => JObject.Parse(File.ReadAllText(ConfigManager.ConfigFilePath));
 
         [Fact]
         public void FirstRun_LoadsDefaultsFromLocalAppData()
         {
-            Assert.False(_fixture.FileExistedAtStart);
-            Assert.Equal(Path.Combine(TestHome.DataHome, "ixteVia", "config.json"), ConfigManager.ConfigFilePath);
+            // A first run of its own, in a fresh home, whatever the tests before it saved.
+            var home = Path.Combine(TestHome.DataHome, "first");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            var domain = AppDomain.CreateDomain("first", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(FirstStart);
+                Assert.False((bool)domain.GetData("existed"));
+                Assert.Equal(Path.Combine(home, "ixteVia", "config.json"), (string)domain.GetData("path"));
+                Assert.Equal(AppConstants.UI.POLLING_INTERVAL_SECONDS, (int)domain.GetData("interval"));
+                Assert.Equal("CTRL ALT PAGEUP", (string)domain.GetData("volumeUp"));
+                Assert.Equal("192.0.2.9", (string)domain.GetData("name"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestHome.DataHome);
+            }
+        }
+
+        private static void FirstStart()
+        {
+            var domain = AppDomain.CurrentDomain;
+            domain.SetData("existed", File.Exists(ConfigManager.ConfigFilePath));
             var config = ConfigManager.Config;
-            Assert.Equal(AppConstants.UI.POLLING_INTERVAL_SECONDS, config.PollingIntervalSeconds);
-            Assert.Equal("CTRL ALT PAGEUP", config.CustomHotkeyMappings["VolumeUp"]);
-            Assert.Equal("192.0.2.9", config.GetDeviceFriendlyName("192.0.2.9"));
+            domain.SetData("path", ConfigManager.ConfigFilePath);
+            domain.SetData("interval", config.PollingIntervalSeconds);
+            domain.SetData("volumeUp", config.CustomHotkeyMappings["VolumeUp"]);
+            domain.SetData("name", config.GetDeviceFriendlyName("192.0.2.9"));
+            ConfigManager.Dispose();
         }
 
         [Fact]
