@@ -141,6 +141,7 @@ namespace ixteVia.UI
                 Alignment = ToolStripItemAlignment.Right
             };
             _themeButton.Click += OnThemeIconClicked;
+            _themeButton.MouseDown += OnThemeIconMouseDown;
             _bottomToolStrip.Items.Add(_themeButton);
 
             _discoverButton = new ToolStripButton
