@@ -24,6 +24,8 @@ namespace ixteVia.Services
         private readonly object _lock = new object();
         private FileSystemWatcher _watcher;
         private Timer _debounceTimer;
+        private int _writesInProgress;
+        private bool _enabledBeforeWrites;
 
         /// <summary>
         /// Raised once per burst of outside changes
@@ -75,28 +77,36 @@ namespace ixteVia.Services
         }
 
         /// <summary>
-        /// Turns reporting off and returns whether it was on
+        /// Turns reporting off and returns whether it was on. Overlapping writes (saves that are
+        /// not awaited) share the state seen by the first, so the last to finish puts it back.
         /// </summary>
         public bool DisableWatcher()
         {
             lock (_lock)
             {
-                bool wasEnabled = _watcher?.EnableRaisingEvents ?? false;
+                if (_writesInProgress++ == 0)
+                {
+                    _enabledBeforeWrites = _watcher?.EnableRaisingEvents ?? false;
+                }
                 if (_watcher != null)
                 {
                     _watcher.EnableRaisingEvents = false;
                 }
-                return wasEnabled;
+                return _enabledBeforeWrites;
             }
         }
 
         /// <summary>
-        /// Puts back the state DisableWatcher returned
+        /// Puts back the state DisableWatcher returned once no other write is in progress
         /// </summary>
         public void RestoreWatcher(bool wasEnabled)
         {
             lock (_lock)
             {
+                if (_writesInProgress > 0 && --_writesInProgress > 0)
+                {
+                    return;
+                }
                 if (_watcher != null)
                 {
                     _watcher.EnableRaisingEvents = wasEnabled;
