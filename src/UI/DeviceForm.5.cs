@@ -490,6 +490,9 @@ public partial class DeviceForm : Form
         apiExplorerItem.ShortcutKeyDisplayString = "Ctrl+Shift+E";
         contextMenu.Items.Add(apiExplorerItem);
 
+        // Screenshot of this window, reported by a toast
+        contextMenu.Items.Add(new ToolStripMenuItem("Screenshot", CreateMenuIcon("📸", 16), (s, e) => CaptureScreenshot()));
+
         // Network diagnostics
         var networkDiagItem = new ToolStripMenuItem("Network Diagnostics", CreateMenuIcon("📡", 16), (s, e) =>
         {

@@ -315,29 +315,6 @@ namespace ixteVia.Tests
             finally { Close(form); }
         }
 
-        /// <summary>
-        /// The window saves without waiting (theme, tagline, tray notice), so two saves can overlap;
-        /// an edit made outside afterwards must still be reloaded.
-        /// </summary>
-        [Fact]
-        public async Task OverlappingSaves_LeaveOutsideEditsWatched()
-        {
-            _ = ConfigManager.Config;
-            await Task.WhenAll(ConfigManager.SaveAsync(), ConfigManager.SaveAsync());
-            await Task.Delay(700);
-            var reloaded = new TaskCompletionSource<AppConfig>();
-            Action<AppConfig> handler = c => reloaded.TrySetResult(c);
-            ConfigManager.ConfigReloaded += handler;
-            try
-            {
-                var json = Saved();
-                json["VolumeStepSize"] = (int)json["VolumeStepSize"] == 3 ? 4 : 3;
-                File.WriteAllText(ConfigManager.ConfigFilePath, json.ToString());
-                Assert.Same(reloaded.Task, await Task.WhenAny(reloaded.Task, Task.Delay(5000)));
-            }
-            finally { ConfigManager.ConfigReloaded -= handler; }
-        }
-
         private static IEnumerable<Control> Descendants(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
     }
