@@ -39,25 +39,12 @@ namespace ixteVia.Tests
             return form;
         }
 
-        /// <summary>
-        /// Closes the window as at exit. A window's start-up auto-connect runs seconds after it is
-        /// shown and reads the favourites list it was given, so this one's is marked done and a
-        /// fresh empty list is left for windows other tests closed early.
-        /// </summary>
-        private static void Close(DeviceForm form) => UiThread.Run(() =>
+        /// <summary>Closes the window, and leaves a fresh empty favourites list for windows other tests closed early.</summary>
+        private static void Close(DeviceForm form)
         {
-            typeof(DeviceForm).GetField("_hasAutoConnectedOnStartup", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
-            if (!form.IsDisposed) form.Close();
+            Dialog.CloseMain(form);
             ConfigManager.Config.FavoriteDevices = new List<string>();
-        });
-
-        /// <summary>Answers the first dialog whose title starts with the text, as a click on the button would.</summary>
-        private static Task<bool> Answer(string title, DialogResult answer) => Task.Run(() => Wait.Until(() =>
-        {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.StartsWith(title));
-            if (box != null) box.DialogResult = answer;
-            return box != null;
-        }, 15000));
+        }
 
         /// <summary>The text of the toasts on screen; read on the UI thread.</summary>
         private static string Toast() =>
@@ -80,10 +67,10 @@ namespace ixteVia.Tests
             var form = Open(Speaker.Kitchen);
             try
             {
-                var confirm = Answer("Enable Bluetooth Pairing?", DialogResult.Yes);
-                var done = Answer("Bluetooth Pairing Mode - Kitchen", DialogResult.OK);
+                var confirm = Dialog.Answer("Enable Bluetooth Pairing?", DialogResult.Yes);
+                var done = Dialog.Answer("Bluetooth Pairing Mode - Kitchen", DialogResult.OK);
                 form.Await("OnBluetoothPairing");
-                Assert.True(confirm.Result && done.Result);
+                Task.WaitAll(confirm, done);
                 Assert.True((bool)Speaker.Get(Speaker.Kitchen, "systems/current/bluetooth")["advertising"]);
             }
             finally { Close(form); }
@@ -95,16 +82,16 @@ namespace ixteVia.Tests
             var form = Open();
             try
             {
-                var ask = Answer("Shutdown Device", DialogResult.Yes);
-                var told = Answer("Device Shutdown", DialogResult.OK);
+                var ask = Dialog.Answer("Shutdown Device", DialogResult.Yes);
+                var told = Dialog.Answer("Device Shutdown", DialogResult.OK);
                 form.Await("ShutdownDevice", Speaker.Kitchen);
-                Assert.True(ask.Result && told.Result);
+                Task.WaitAll(ask, told);
                 Assert.Equal("standby", (string)Speaker.Get(Speaker.Kitchen, "devices/current")["powerState"]);
 
-                ask = Answer("Restart Device", DialogResult.Yes);
-                told = Answer("Device Restart", DialogResult.OK);
+                ask = Dialog.Answer("Restart Device", DialogResult.Yes);
+                told = Dialog.Answer("Device Restart", DialogResult.OK);
                 form.Await("RestartDevice", Speaker.Kitchen);
-                Assert.True(ask.Result && told.Result);
+                Task.WaitAll(ask, told);
                 Assert.Equal("on", (string)Speaker.Get(Speaker.Kitchen, "devices/current")["powerState"]);
             }
             finally { Close(form); }
@@ -286,9 +273,9 @@ namespace ixteVia.Tests
             var form = Open();
             try
             {
-                var told = Answer("Screenshot Captured", DialogResult.OK);
+                var told = Dialog.Answer("Screenshot Captured", DialogResult.OK);
                 UiThread.Run(() => form.Call("CaptureScreenshot"));
-                Assert.True(told.Result);
+                told.Wait();
                 Assert.Equal(before + 1, Directory.GetFiles(pictures, "ixteVia*.png").Length);
                 Assert.Contains("Screenshot saved", UiThread.Run(Toast));
             }

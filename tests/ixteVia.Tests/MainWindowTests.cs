@@ -6,7 +6,6 @@
  */
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ixteVia.Models;
@@ -49,13 +48,7 @@ namespace ixteVia.Tests
 
         public void Dispose()
         {
-            // A closed window's list load still ends in its startup auto-connect; marked as done,
-            // it cannot reach for a favourite a later test saves.
-            if (_form != null) UiThread.Run(() =>
-            {
-                _form.GetType().GetField("_hasAutoConnectedOnStartup", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(_form, true);
-                _form.Close();
-            });
+            if (_form != null) Dialog.CloseMain(_form);
             SavedSpeakers();
             ConfigManager.Config.PollingIntervalSeconds = _pollingSeconds;
         }
@@ -89,27 +82,13 @@ namespace ixteVia.Tests
 
         private static JObject Now(string ip) => Speaker.Get(ip, "devices/current/sources/current");
 
-        /// <summary>Acts on the dialog whose title starts with the text once it opens (on the UI thread).</summary>
-        private static Task OnDialog(string title, Action<Form> act) => Task.Run(() => Assert.True(Wait.Until(() =>
-        {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.StartsWith(title));
-            if (dialog != null) act(dialog);
-            return dialog != null;
-        }, 15000)));
-
-        /// <summary>Closes the dialog with the result, after typing the text into its first text box.</summary>
-        private static Task Answer(string title, DialogResult result, string text = null) => OnDialog(title, dialog =>
-        {
-            if (text != null) dialog.Controls.OfType<TextBox>().First().Text = text;
-            dialog.DialogResult = result;
-        });
-
         [Fact]
         public void G1_Start_ListsSavedSpeakersAndConnectsToFavourite()
         {
             // Windows closed by earlier tests still end their list load in an auto-connect for a
             // few seconds; a favourite saved before then would reach them.
             System.Threading.Thread.Sleep(4000);
+            ConfigManager.Config.DeviceInfoCache.Clear(); // what such windows cached would mark the system leader
             ConfigManager.Config.FavoriteDevices.Add(Speaker.Kitchen);
             Open();
             Assert.True(Wait.Until(() => Row(Speaker.LivingRoom) != null && Row(Speaker.Kitchen) != null));
@@ -129,7 +108,7 @@ namespace ixteVia.Tests
         public void G2_Discover_FromEmptyList_SavesAndListsFoundSpeakers()
         {
             ConfigManager.Config.DeviceNames.Clear();
-            var declined = Answer("No Saved Devices", DialogResult.No);
+            var declined = Dialog.Answer("No Saved Devices", DialogResult.No);
             Open();
             declined.Wait();
             Assert.True(Wait.Until(() => Row("placeholder") != null));
@@ -159,18 +138,18 @@ namespace ixteVia.Tests
             });
             Assert.Equal(new[] { $"{Speaker.Kitchen} 1", $"{Speaker.LivingRoom} empty filled", "0 empty" }, stars);
 
-            var renamed = Answer("Rename Device", DialogResult.OK, "Galley");
+            var renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Galley");
             UiThread.Run(() => _form.Call("OnDeviceListKeyDown", _form, new KeyEventArgs(Keys.F2)));
             renamed.Wait();
             Assert.True(Wait.Until(() => Row(Speaker.Kitchen).SubItems[1].Text == "Galley"));
             Assert.Equal("Galley", ConfigManager.Config.DeviceNames[Speaker.Kitchen]);
 
-            renamed = Answer("Rename Device", DialogResult.OK, "Kitchen");
+            renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Kitchen");
             UiThread.Run(() => _form.Call("RenameDevice", Speaker.Kitchen));
             renamed.Wait();
             Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text == "Kitchen"));
 
-            var confirmed = Answer("Hide Device", DialogResult.Yes);
+            var confirmed = Dialog.Answer("Hide Device", DialogResult.Yes);
             _form.Await("HideDevice", Speaker.Kitchen);
             confirmed.Wait();
             Assert.Contains(Speaker.Kitchen, ConfigManager.Config.HiddenDevices);
@@ -183,12 +162,12 @@ namespace ixteVia.Tests
             ConfigManager.Config.DeviceNames.Remove(Speaker.Kitchen);
             Open();
             Assert.True(Wait.Until(() => Row(Speaker.LivingRoom) != null));
-            var typed = Answer("Manual Device Entry", DialogResult.OK, " 127.0.0.3 ");
+            var typed = Dialog.Answer("Manual Device Entry", DialogResult.OK, " 127.0.0.3 ");
             _form.Await("AddManualDevice");
             typed.Wait();
             Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text == "Manual Device (127.0.0.3)"));
 
-            var confirmed = Answer("Remove Device", DialogResult.Yes);
+            var confirmed = Dialog.Answer("Remove Device", DialogResult.Yes);
             _form.Await("RemoveDevice", Speaker.Kitchen);
             confirmed.Wait();
             Assert.False(ConfigManager.Config.DeviceNames.ContainsKey(Speaker.Kitchen));
@@ -307,10 +286,10 @@ namespace ixteVia.Tests
         {
             OpenConnected(Speaker.Kitchen);
             var optical = UiThread.Run(() => Get<ListView>("_sourcesList").Items.Cast<ListViewItem>().Select(i => i.Tag as Source).First(s => s?.Type == "optical"));
-            var renamed = Answer("Rename Source", DialogResult.OK, "Television");
+            var renamed = Dialog.Answer("Rename Source", DialogResult.OK, "Television");
             string icon = null;
-            var picked = OnDialog("Choose Icon", d => { var icons = d.Controls.OfType<ListBox>().First(); icons.SelectedIndex = 1; icon = (string)icons.SelectedItem; d.Call("Accept"); });
-            var edited = OnDialog("Sources Management", d => d.BeginInvoke(new Action(() =>
+            var picked = Dialog.On("Choose Icon", d => { var icons = d.Controls.OfType<ListBox>().First(); icons.SelectedIndex = 1; icon = (string)icons.SelectedItem; d.Call("Accept"); });
+            var edited = Dialog.On("Sources Management", d => d.BeginInvoke(new Action(() =>
             {
                 d.Call("RenameSelected");
                 d.Call("ToggleHiddenSelected");

@@ -5,6 +5,7 @@
  * Tests run one at a time, since the program's configuration and logging are process-wide.
  */
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -108,5 +109,33 @@ namespace ixteVia.Tests
         /// <summary>Calls an async method and waits for it on the UI thread (the timeout picks the overload that awaits).</summary>
         public static void Await(this object target, string name, params object[] args) =>
             UiThread.Run(() => (Task)target.Call(name, args), 30000);
+    }
+
+    internal static class Dialog
+    {
+        /// <summary>Acts on the dialog whose title starts with the text once it opens (on the UI thread).</summary>
+        public static Task On(string title, Action<Form> act) => Task.Run(() => Xunit.Assert.True(Wait.Until(() =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.StartsWith(title));
+            if (dialog != null) act(dialog);
+            return dialog != null;
+        }, 15000)));
+
+        /// <summary>Closes the dialog with the result, as its button would, after typing the text into its first text box.</summary>
+        public static Task Answer(string title, DialogResult result, string text = null) => On(title, dialog =>
+        {
+            if (text != null) dialog.Controls.OfType<TextBox>().First().Text = text;
+            dialog.DialogResult = result;
+        });
+
+        /// <summary>
+        /// Closes the main window. A closed window's list load still ends in its start-up
+        /// auto-connect; marked as done, it cannot reach for a favourite a later test saves.
+        /// </summary>
+        public static void CloseMain(ixteVia.UI.DeviceForm form) => UiThread.Run(() =>
+        {
+            typeof(ixteVia.UI.DeviceForm).GetField("_hasAutoConnectedOnStartup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, true);
+            if (!form.IsDisposed) form.Close();
+        });
     }
 }
