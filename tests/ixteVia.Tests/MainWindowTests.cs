@@ -138,6 +138,9 @@ namespace ixteVia.Tests
             });
             Assert.Equal(new[] { $"{Speaker.Kitchen} 1", $"{Speaker.LivingRoom} empty filled", "0 empty" }, stars);
 
+            // Each star change reloaded the list; the reloads end before the row is picked for F2.
+            System.Threading.Thread.Sleep(1500);
+            Select(Speaker.Kitchen);
             var renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Galley");
             UiThread.Run(() => _form.Call("OnDeviceListKeyDown", _form, new KeyEventArgs(Keys.F2)));
             renamed.Wait();
