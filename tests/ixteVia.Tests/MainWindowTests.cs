@@ -93,7 +93,7 @@ namespace ixteVia.Tests
             Open();
             Assert.True(Wait.Until(() => Row(Speaker.LivingRoom) != null && Row(Speaker.Kitchen) != null));
             var living = UiThread.Run(() => Row(Speaker.LivingRoom));
-            Assert.Equal("Living Room", living.SubItems[1].Text);
+            Assert.EndsWith("Living Room", living.SubItems[1].Text); // after the 🧠 mark once a window has cached it as system leader
             Assert.Equal(AppConstants.DeviceStatus.GetStatusIcon("online"), living.SubItems[2].Text);
             Assert.Contains($"IP Address: {Speaker.LivingRoom}\nStatus: {AppConstants.DeviceStatus.ONLINE}", living.ToolTipText);
             Assert.Equal("filled", UiThread.Run(() => Row(Speaker.Kitchen).ImageKey));
@@ -124,6 +124,18 @@ namespace ixteVia.Tests
         {
             Open();
             Select(Speaker.Kitchen);
+            var renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Galley");
+            UiThread.Run(() => _form.Call("OnDeviceListKeyDown", _form, new KeyEventArgs(Keys.F2)));
+            renamed.Wait();
+            Assert.True(Wait.Until(() => Row(Speaker.Kitchen).SubItems[1].Text == "Galley"));
+            Assert.Equal("Galley", ConfigManager.Config.DeviceNames[Speaker.Kitchen]);
+
+            renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Kitchen");
+            UiThread.Run(() => _form.Call("RenameDevice", Speaker.Kitchen));
+            renamed.Wait();
+            Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text == "Kitchen"));
+
+            Select(Speaker.Kitchen);
             // In one UI-thread step, so that the list's auto-connect never sees a favourite.
             var stars = UiThread.Run(() =>
             {
@@ -137,20 +149,6 @@ namespace ixteVia.Tests
                 return new[] { afterSpace, afterClick, $"{ConfigManager.Config.FavoriteDevices.Count} {living.ImageKey}" };
             });
             Assert.Equal(new[] { $"{Speaker.Kitchen} 1", $"{Speaker.LivingRoom} empty filled", "0 empty" }, stars);
-
-            // Each star change reloaded the list; the reloads end before the row is picked for F2.
-            System.Threading.Thread.Sleep(1500);
-            Select(Speaker.Kitchen);
-            var renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Galley");
-            UiThread.Run(() => _form.Call("OnDeviceListKeyDown", _form, new KeyEventArgs(Keys.F2)));
-            renamed.Wait();
-            Assert.True(Wait.Until(() => Row(Speaker.Kitchen).SubItems[1].Text == "Galley"));
-            Assert.Equal("Galley", ConfigManager.Config.DeviceNames[Speaker.Kitchen]);
-
-            renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Kitchen");
-            UiThread.Run(() => _form.Call("RenameDevice", Speaker.Kitchen));
-            renamed.Wait();
-            Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text == "Kitchen"));
 
             var confirmed = Dialog.Answer("Hide Device", DialogResult.Yes);
             _form.Await("HideDevice", Speaker.Kitchen);
