@@ -31,6 +31,7 @@ public class CliCommands
     /// <summary>
     /// Filled only by ListSources. PlaySource treats a number as an index into it, so after
     /// 'sources' shows "[2] Radio", 'source 2' picks that same entry without fetching again.
+    /// Dropped by connect and disconnect, so it always belongs to the speaker now connected.
     /// </summary>
     private List<Source>? _lastFetchedSources;
     /// <summary>
@@ -89,9 +90,10 @@ public class CliCommands
                     Console.WriteLine("sala>=> Usage: connect <IP address, index, or device name>");
                     break;
                 }
+                _lastFetchedSources = null;
                 // A saved name such as "Living Room" arrives as two args, and joining them with
                 // single spaces rebuilds it for the name lookup below.
-                string target = string.Join(" ", args); // Join in case name has spaces
+                string target = string.Join(" ", args).Trim('"'); // Join in case name has spaces
                 
                 // Check if target is an index number
                 if (int.TryParse(target, out int index))
@@ -185,6 +187,7 @@ public class CliCommands
 
             case "disconnect":
             case "dc":
+                _lastFetchedSources = null;
                 _cli.Disconnect();
                 break;
 
@@ -980,12 +983,12 @@ public class CliCommands
     }
 
     /// <summary>
-    /// Only prints a notice; no log entries are read in this mode.
+    /// Prints the entries LoggingService keeps in memory, the ones the log window shows, one line each.
     /// </summary>
     private void ShowLogs()
     {
-        Console.WriteLine("sala>=> Log viewing not available in CLI mode");
-        Console.WriteLine("sala>=> Logs are written to the logging system only");
+        foreach (var entry in LoggingService.GetAll())
+            Console.WriteLine(entry);
     }
 
     /// <summary>

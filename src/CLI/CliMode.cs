@@ -131,9 +131,8 @@ public class CliMode
             // The old controller is disposed before the new attempt. A failed attempt therefore
             // leaves IsConnected false even if a device was connected before.
             _controller?.Dispose();
-            // Passes null for the namespace, while the CurrentNamespace setter passes the chosen
-            // value.
-            _controller = new DevialetController(ip, null);
+            // Built with the chosen namespace, as the CurrentNamespace setter does.
+            _controller = new DevialetController(ip, _currentNamespace);
             
             if (await _controller.TestConnectivityAsync())
             {

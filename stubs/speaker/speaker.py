@@ -1,8 +1,9 @@
 #!/usr/bin/env python3
 # Stand-in for a network speaker: serves the speaker's HTTP+JSON API (/ipcontrol/v1) on port 80
 # and answers DNS-SD queries for _http._tcp.local on UDP 5353, both at the address it is given.
+# GET /requests lists the latest requests it received (for tests).
 # Usage: python3 speaker.py 127.0.0.2 "Living Room"
-import json, re, socket, struct, sys, threading, time, uuid, zlib
+import collections, json, re, socket, struct, sys, threading, time, uuid, zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 ADDR, NAME = sys.argv[1], sys.argv[2]
@@ -18,6 +19,7 @@ KINDS = {'spotifyconnect': (['play', 'pause', 'next', 'previous'], TRACKS), 'air
 S = {'volume': 35, 'muted': False, 'night': False, 'playing': True, 'power': 'on', 'advertising_until': 0,
      'sources': [{'sourceId': ID(t), 'type': t, 'track': 0} for t in KINDS], 'current': 0}
 LOCK = threading.Lock()
+REQUESTS = collections.deque(maxlen=100)  # 'METHOD /path' of the latest API requests, served at GET /requests
 
 
 class Err(Exception):
@@ -158,6 +160,9 @@ class Handler(BaseHTTPRequestHandler):
         raw = self.rfile.read(int(self.headers.get('Content-Length') or 0))
         if self.command == 'GET' and path.startswith('/art/'):
             return self.send(200, bmp(path), 'image/bmp')
+        if self.command == 'GET' and path == '/requests':
+            return self.send(200, json.dumps(list(REQUESTS)).encode())
+        REQUESTS.append(f'{self.command} {path}')
         if self.command == 'GET' and path == '/':
             return self.send(200, f'<html><body><h1>{NAME}</h1></body></html>'.encode(), 'text/html')
         try:

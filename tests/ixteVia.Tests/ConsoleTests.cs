@@ -124,7 +124,7 @@ namespace ixteVia.Tests
         public async Task Cli_ScanThenConnectByIndexIpAndName_AndDisconnect()
         {
             var cli = new CliMode();
-            var text = await Session(cli, $"scan;connect 2;connect 1;disconnect;connect {Speaker.LivingRoom};connect Kitchen");
+            var text = await Session(cli, $"scan;connect 2;connect 1;disconnect;connect {Speaker.LivingRoom};connect \"Kitchen\"");
             Assert.Contains("Found 2 device(s):", text);
             Assert.Contains("Invalid index. Choose between 0 and 1", text);
             var listed = Regex.Match(text, @"\[1\] .*? (127\.0\.0\.\d)").Groups[1].Value;
@@ -212,6 +212,20 @@ namespace ixteVia.Tests
         }
 
         [Fact]
+        public async Task Cli_ChosenNamespace_IsTheOneAConnectUses()
+        {
+            await Session($"ns g;connect {Speaker.Kitchen};play");
+            Assert.StartsWith("POST /ipcontrol/v1/groups/current/", Speaker.Requests(Speaker.Kitchen).Last(r => r.StartsWith("POST")));
+        }
+
+        [Fact]
+        public async Task Cli_SourceListBelongsToTheSpeakerNowConnected()
+        {
+            await Session($"connect {Speaker.LivingRoom};source spotify;connect {Speaker.Kitchen};sources;connect {Speaker.LivingRoom};source optical");
+            Assert.Equal("optical", (string)Speaker.Get(Speaker.LivingRoom, "devices/current/sources/current")["source"]["type"]);
+        }
+
+        [Fact]
         public async Task Cli_DumpAllAndCurrent_AndTestEndpoints()
         {
             var text = await Session($"disconnect;dump;connect {Speaker.Kitchen};dump;test {Speaker.LivingRoom};test 127.0.0.9");
@@ -226,9 +240,10 @@ namespace ixteVia.Tests
         [Fact]
         public async Task Cli_ClearCfgLogs_AndExitEndsTheSession()
         {
+            LoggingService.Info("CLI", "L15 entry");
             var text = await Session("clear;logs;cfg;exit;bogus");
             Assert.DoesNotContain("Error:", text);
-            Assert.Contains("Log viewing not available in CLI mode", text);
+            Assert.Matches(@"\d\d:\d\d:\d\d \[Info\] L15 entry", text);
             Assert.Matches("Opened: |Failed to open config: ", text);
             Assert.DoesNotContain("bogus", text);
         }

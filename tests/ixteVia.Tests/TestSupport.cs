@@ -90,6 +90,10 @@ namespace ixteVia.Tests
         public static JObject Get(string ip, string path) =>
             JObject.Parse(_client.GetStringAsync($"http://{ip}/ipcontrol/v1/{path}").GetAwaiter().GetResult());
 
+        /// <summary>The latest requests the stand-in speaker received, oldest first, as "METHOD /path".</summary>
+        public static string[] Requests(string ip) =>
+            JArray.Parse(_client.GetStringAsync($"http://{ip}/requests").GetAwaiter().GetResult()).ToObject<string[]>();
+
         public static void Post(string ip, string path, string json = "{}") =>
             _client.PostAsync($"http://{ip}/ipcontrol/v1/{path}", new StringContent(json)).GetAwaiter().GetResult();
     }
