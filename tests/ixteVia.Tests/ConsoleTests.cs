@@ -221,8 +221,8 @@ namespace ixteVia.Tests
         [Fact]
         public async Task Cli_SourceListBelongsToTheSpeakerNowConnected()
         {
-            await Session($"connect {Speaker.LivingRoom};source spotify;connect {Speaker.Kitchen};sources;connect {Speaker.LivingRoom};source optical");
-            Assert.Equal("optical", (string)Speaker.Get(Speaker.LivingRoom, "devices/current/sources/current")["source"]["type"]);
+            await Session($"connect {Speaker.Kitchen};source spotify;connect {Speaker.LivingRoom};sources;connect {Speaker.Kitchen};source optical");
+            Assert.Equal("optical", (string)Speaker.Get(Speaker.Kitchen, "devices/current/sources/current")["source"]["type"]);
         }
 
         [Fact]
