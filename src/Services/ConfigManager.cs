@@ -213,13 +213,10 @@ namespace ixteVia.Services
         public static async Task<bool> UpdateAppDataLocation(string newLocation)
         {
             // Any exception, including one from a partly finished move, is logged and returns
-            // false. The path fields keep their new values, and files already moved stay at the
-            // new location.
+            // false. A custom folder that cannot be made changes nothing; after that, the path
+            // fields keep their new values, and files already moved stay at the new location.
             try
             {
-                // Stop file watching temporarily
-                _fileWatcherService?.StopWatching();
-
                 // Kept so files can be moved out of the old folder below. On the call from the
                 // static constructor it is null, and Directory.Exists(null) returns false, so
                 // nothing is moved.
@@ -237,9 +234,13 @@ namespace ixteVia.Services
                 else
                 {
                     // A custom location is used as given, and config.json and the backups folder
-                    // are placed directly inside it.
+                    // are placed directly inside it. Both are made before any path changes.
+                    Directory.CreateDirectory(Path.Combine(newLocation, "backups"));
                     _configDirectory = newLocation;
                 }
+
+                // Stop file watching temporarily
+                _fileWatcherService?.StopWatching();
 
                 // Update file paths
                 _configFilePath = Path.Combine(_configDirectory, "config.json");
@@ -319,9 +320,10 @@ namespace ixteVia.Services
                     {
                         // The default location is stored as null rather than as the resolved path,
                         // so the settings keep following LocalApplicationData. Initialize looks
-                        // for this value in the config.json at the default location.
+                        // for this value in the config.json at the default location, written
+                        // here whichever folder the move starts from.
                         _config.AppDataLocation = string.IsNullOrWhiteSpace(newLocation) ? null : newLocation;
-                        await SaveAsync();
+                        await new ConfigPersistenceService(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ixteVia", "config.json")).SaveAsync(_config);
                     }
                 }
 
@@ -333,8 +335,7 @@ namespace ixteVia.Services
                     // the services itself afterwards.
                     InitializeServices();
                     WireUpServices();
-                    // Saved at the new folder too: back at the default one, its config.json is the
-                    // pointer Initialize reads, and it still named the old folder.
+                    // Saved at the new folder too, so its config.json names the folder in use.
                     await SaveAsync();
                     
                     // Restart file watching
@@ -396,6 +397,8 @@ namespace ixteVia.Services
                             {
                                 // Use the custom location
                                 UpdateAppDataLocation(tempConfig.AppDataLocation).Wait();
+                                // The log, started in the default folder, follows.
+                                LoggingService.UpdateLogPath();
                             }
                         }
                         catch

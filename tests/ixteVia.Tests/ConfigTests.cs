@@ -100,8 +100,13 @@ namespace ixteVia.Tests
         }
 
         [Fact]
-        public async Task OutsideEdit_IsReloaded_AndCorruptEditIsSetAside()
+        public async Task RefusedFolder_KeepsFolderInUse_ThenOutsideEditIsReloaded_AndCorruptEditIsSetAside()
         {
+            // A folder that cannot be made leaves the paths, the saves and the watcher as they were.
+            ConfigManager.Initialize();
+            var path = ConfigManager.ConfigFilePath;
+            Assert.False(await ConfigManager.UpdateAppDataLocation("/proc/ixtevia-nope"));
+            Assert.Equal(path, ConfigManager.ConfigFilePath);
             await ConfigManager.SaveAsync();
             await Task.Delay(700); // past the window in which a change counts as the program's own save
             var reloaded = new TaskCompletionSource<AppConfig>();
@@ -161,16 +166,17 @@ namespace ixteVia.Tests
         }
 
         [Fact]
-        public void DataFolder_MovedAwayAndBack_IsKeptAfterRestart()
+        public void DataFolder_MovedAwayOnAndBack_IsKeptAfterRestart_WithTodaysLog()
         {
             var home = Path.Combine(TestHome.DataHome, "move");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
             try
             {
-                foreach (var (moveTo, expected) in new[] { (Path.Combine(home, "custom"), Path.Combine(home, "custom")), ("", Path.Combine(home, "ixteVia")) })
+                foreach (var (moveTo, expected) in new[] { (Path.Combine(home, "custom"), Path.Combine(home, "custom")),
+                    (Path.Combine(home, "custom2"), Path.Combine(home, "custom2")), ("", Path.Combine(home, "ixteVia")) })
                 {
                     StartInNewDomain(moveTo);
-                    Assert.Equal(expected, StartInNewDomain(null));
+                    Assert.Equal((expected, true), StartInNewDomain(null));
                 }
             }
             finally
@@ -179,14 +185,14 @@ namespace ixteVia.Tests
             }
         }
 
-        private static string StartInNewDomain(string moveTo)
+        private static (string, bool) StartInNewDomain(string moveTo)
         {
             var domain = AppDomain.CreateDomain("move", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 domain.SetData("moveTo", moveTo);
                 domain.DoCallBack(StartAndMove);
-                return (string)domain.GetData("dir");
+                return ((string)domain.GetData("dir"), (bool)domain.GetData("logged"));
             }
             finally
             {
@@ -196,10 +202,14 @@ namespace ixteVia.Tests
 
         private static void StartAndMove()
         {
-            _ = ConfigManager.Config;
+            ConfigManager.Initialize(); // as Program starts
             if (AppDomain.CurrentDomain.GetData("moveTo") is string moveTo)
                 ConfigManager.UpdateAppDataLocation(moveTo.Length == 0 ? null : moveTo).Wait();
             AppDomain.CurrentDomain.SetData("dir", ConfigManager.AppDataDirectory);
+            var marker = Guid.NewGuid().ToString("N");
+            LoggingService.Warning("TEST", marker);
+            var log = Path.Combine(ConfigManager.AppDataDirectory, $"app-{DateTime.Now:yyyy-MM-dd}.log");
+            AppDomain.CurrentDomain.SetData("logged", File.Exists(log) && File.ReadAllText(log).Contains(marker));
             ConfigManager.Dispose();
         }
 
