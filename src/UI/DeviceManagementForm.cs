@@ -1133,7 +1133,7 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
             // Add header if multiple items selected
             if (_devicesList.SelectedItems.Count > 1)
             {
-                clipboardText.AppendLine("Visibility\tDevice Name\tStatus\tIP Address\tModel\tRole\tVolume\tSource");
+                clipboardText.AppendLine("Status\tIP Address\tModel\tPower\tFirmware\tSerial\tRole\tLeader");
             }
             
             // Copy selected items
