@@ -425,9 +425,9 @@ namespace ixteVia.UI
                     e.Handled = true;
                     break;
                 case Keys.Delete:
-                    // Hides rather than deletes: the address goes into HiddenDevices, and its
-                    // saved name stays in DeviceNames.
-                    RemoveSelectedDevice();
+                    // Hides rather than deletes, as the menu's Hide does: once confirmed, the
+                    // address goes into HiddenDevices, and its saved name stays in DeviceNames.
+                    await HideDevice(deviceIp);
                     e.Handled = true;
                     break;
                 case Keys.F5:
@@ -437,9 +437,9 @@ namespace ixteVia.UI
                     e.Handled = true;
                     break;
                 case Keys.Space:
-                    // Favourite state lives in ConfigManager.Config.FavoriteDevices, and the row
-                    // icon changes immediately.
-                    ToggleFavoriteForSelectedDevice();
+                    // One favourite at a time, as the star click and the menu; the row icons
+                    // change immediately.
+                    ToggleDeviceFavorite(selectedItem);
                     e.Handled = true;
                     break;
             }

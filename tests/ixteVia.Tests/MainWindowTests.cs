@@ -122,6 +122,8 @@ namespace ixteVia.Tests
         [Fact]
         public void G3_ListActions_FavouriteRenameHide()
         {
+            // An awaited save (F2, Delete) comes only after the earlier saves have ended: a save that
+            // overlaps another fails, and then the row keeps its name and the list is not reloaded.
             Open();
             Select(Speaker.Kitchen);
             var renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Galley");
@@ -130,31 +132,39 @@ namespace ixteVia.Tests
             Assert.True(Wait.Until(() => Row(Speaker.Kitchen).SubItems[1].Text == "Galley"));
             Assert.Equal("Galley", ConfigManager.Config.DeviceNames[Speaker.Kitchen]);
 
+            // Delete hides as the menu does: after a Yes, and never the last speaker shown.
+            var confirmed = Dialog.Answer("Hide Device", DialogResult.Yes);
+            UiThread.Run(() => _form.Call("OnDeviceListKeyDown", _form, new KeyEventArgs(Keys.Delete)));
+            confirmed.Wait();
+            Assert.Contains(Speaker.Kitchen, ConfigManager.Config.HiddenDevices);
+            Assert.True(Wait.Until(() => Row(Speaker.Kitchen) == null && Row(Speaker.LivingRoom) != null));
+            Select(Speaker.LivingRoom);
+            var refused = Dialog.Answer("Cannot Hide Last Device", DialogResult.OK);
+            UiThread.Run(() => _form.Call("OnDeviceListKeyDown", _form, new KeyEventArgs(Keys.Delete)));
+            refused.Wait();
+            Assert.DoesNotContain(Speaker.LivingRoom, ConfigManager.Config.HiddenDevices);
+
+            // The menu's rename reloads the list, here with Kitchen shown again.
+            ConfigManager.Config.HiddenDevices.Clear();
             renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Kitchen");
             UiThread.Run(() => _form.Call("RenameDevice", Speaker.Kitchen));
             renamed.Wait();
             Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text == "Kitchen"));
 
-            Select(Speaker.Kitchen);
+            Select(Speaker.LivingRoom);
             // In one UI-thread step, so that the list's auto-connect never sees a favourite.
             var stars = UiThread.Run(() =>
             {
                 var kitchen = Row(Speaker.Kitchen);
                 var living = Row(Speaker.LivingRoom);
+                _form.Call("OnDeviceListMouseClick", _form, new MouseEventArgs(MouseButtons.Left, 1, 10, kitchen.Bounds.Y + 2, 0));
+                var afterClick = $"{string.Join(",", ConfigManager.Config.FavoriteDevices)} {kitchen.ImageKey}";
                 _form.Call("OnDeviceListKeyDown", _form, new KeyEventArgs(Keys.Space));
-                var afterSpace = $"{string.Join(",", ConfigManager.Config.FavoriteDevices)} {kitchen.ImageIndex}";
-                _form.Call("OnDeviceListMouseClick", _form, new MouseEventArgs(MouseButtons.Left, 1, 10, living.Bounds.Y + 2, 0));
-                var afterClick = $"{string.Join(",", ConfigManager.Config.FavoriteDevices)} {kitchen.ImageKey} {living.ImageKey}";
+                var afterSpace = $"{string.Join(",", ConfigManager.Config.FavoriteDevices)} {kitchen.ImageKey} {living.ImageKey}";
                 _form.Call("ToggleDeviceFavorite", living);
-                return new[] { afterSpace, afterClick, $"{ConfigManager.Config.FavoriteDevices.Count} {living.ImageKey}" };
+                return new[] { afterClick, afterSpace, $"{ConfigManager.Config.FavoriteDevices.Count} {living.ImageKey}" };
             });
-            Assert.Equal(new[] { $"{Speaker.Kitchen} 1", $"{Speaker.LivingRoom} empty filled", "0 empty" }, stars);
-
-            var confirmed = Dialog.Answer("Hide Device", DialogResult.Yes);
-            _form.Await("HideDevice", Speaker.Kitchen);
-            confirmed.Wait();
-            Assert.Contains(Speaker.Kitchen, ConfigManager.Config.HiddenDevices);
-            Assert.True(Wait.Until(() => Row(Speaker.Kitchen) == null && Row(Speaker.LivingRoom) != null));
+            Assert.Equal(new[] { $"{Speaker.Kitchen} filled", $"{Speaker.LivingRoom} empty filled", "0 empty" }, stars);
         }
 
         [Fact]
