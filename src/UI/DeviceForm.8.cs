@@ -772,8 +772,9 @@ namespace ixteVia.UI
             }
 
             WindowState = FormWindowState.Minimized;
-            Hide();
+            // Set before Hide: under Mono the change rebuilds the window and shows it again.
             ShowInTaskbar = false;
+            Hide();
             _trayIcon.Visible = true;
 
             if (ConfigManager.Config.ShowTrayNotificationOnFirstMinimize)

@@ -155,8 +155,9 @@ namespace ixteVia.Tests
                 var menu = form.Field<ContextMenuStrip>("_trayMenu");
                 var tray = form.Field<NotifyIcon>("_trayIcon");
                 Assert.True(Wait.Until(() => !form.Field<bool>("_startupDelayActive") && form.Field<TrackBar>("_volumeSlider").Value == 40));
-                UiThread.Run(() => form.Call("MinimizeToTray"));
-                Assert.True(UiThread.Run(() => !form.Visible && tray.Visible));
+                UiThread.Run(() => form.Call("OnSourcesManagerIconClick", form.Field<Label>("_sourcesManagerIcon"), EventArgs.Empty));
+                UiThread.Run(() => OpenMenuItem("Minimize to Tray").PerformClick());
+                Assert.True(UiThread.Run(() => !Dialog.OnScreen(form) && tray.Visible));
 
                 UiThread.Run(() => menu.Items["volumeUpItem"].PerformClick());
                 Assert.True(Wait.Until(() => Volume(Speaker.LivingRoom) == 45));

@@ -344,8 +344,13 @@ namespace ixteVia.Tests
             ConfigManager.Config.MinimizeToTrayOnStartup = true;
             Assert.False(CommandLineHandler.ProcessCommandLineArgs(new[] { "/minimized" }).GetAwaiter().GetResult());
             Open(f => { f.WindowState = FormWindowState.Minimized; f.ShowInTaskbar = false; });
-            Assert.True(Wait.Until(() => Get<NotifyIcon>("_trayIcon").Visible && !_form.Visible));
+            Assert.True(Wait.Until(() => Get<NotifyIcon>("_trayIcon").Visible && !Dialog.OnScreen(_form)));
             Assert.True(Wait.Until(() => Row(Speaker.Kitchen) != null));
+
+            // Without the switch, the setting alone sends the window to the tray once it is shown.
+            Dialog.CloseMain(_form);
+            Open();
+            Assert.True(Wait.Until(() => Get<NotifyIcon>("_trayIcon").Visible && !Dialog.OnScreen(_form)));
         }
 
         [Fact]

@@ -132,6 +132,10 @@ namespace ixteVia.Tests
             dialog.DialogResult = result;
         });
 
+        /// <summary>Whether the window system shows the window: Mono's Form.Visible reads false for a rebuilt window on screen.</summary>
+        public static bool OnScreen(Form form) => (bool)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI")
+            .GetMethod("IsVisible", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { form.Handle });
+
         /// <summary>
         /// Closes the main window. A closed window's list load still ends in its start-up
         /// auto-connect; marked as done, it cannot reach for a favourite a later test saves.
