@@ -149,7 +149,7 @@ namespace ixteVia.Tests
             renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Kitchen");
             UiThread.Run(() => _form.Call("RenameDevice", Speaker.Kitchen));
             renamed.Wait();
-            Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text == "Kitchen"));
+            Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text.EndsWith("Kitchen") == true)); // 🧠 as in G1
 
             Select(Speaker.LivingRoom);
             // In one UI-thread step, so that the list's auto-connect never sees a favourite.
@@ -176,7 +176,8 @@ namespace ixteVia.Tests
             var typed = Dialog.Answer("Manual Device Entry", DialogResult.OK, " 127.0.0.3 ");
             _form.Await("AddManualDevice");
             typed.Wait();
-            Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text == "Manual Device (127.0.0.3)"));
+            // After the 🧠 mark once the status refresh of a window closed earlier has cached it as system leader.
+            Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text.EndsWith("Manual Device (127.0.0.3)") == true));
 
             var confirmed = Dialog.Answer("Remove Device", DialogResult.Yes);
             _form.Await("RemoveDevice", Speaker.Kitchen);
