@@ -32,6 +32,11 @@ namespace ixteVia {
         /// </summary>
         private static Mutex _mutex;
         /// <summary>
+        /// The cleanup that ApplicationExit started, so that the finally block of RunGUIMode waits
+        /// for it instead of running a second one while the first is cut off at process end.
+        /// </summary>
+        private static System.Threading.Tasks.Task _cleanupTask;
+        /// <summary>
         /// The Global\ prefix puts the name in the machine-wide kernel namespace, so a copy started
         /// in another logon session also finds it and defers to the first copy.
         /// </summary>
@@ -287,8 +292,8 @@ namespace ixteVia {
 
                 // Create and run CLI
                 var cli = new CliMode();
-                // Returns when the interactive session ends, and only then does cleanup run on
-                // this path.
+                // Returns when the interactive session ends; cleanup runs after it, or after a
+                // throw in the catch below.
                 await cli.RunAsync();
 
                 // Cleanup
@@ -297,6 +302,7 @@ namespace ixteVia {
             } catch (Exception ex) {
                 Console.WriteLine($"Fatal error: {ex.Message}");
                 LoggingService.Critical("APP", "Fatal error in CLI mode", ex);
+                CleanupServices();
             }
         }
 
@@ -613,7 +619,10 @@ namespace ixteVia {
         private static async void OnApplicationExit(object sender, EventArgs e) {
             try {
                 LoggingService.Info("APP", "Application exit initiated");
-                await CleanupServicesAsync().ConfigureAwait(false);
+                // Without the UI context the cleanup resumes on the thread pool, so the finally block
+                // of RunGUIMode can wait for it after the message loop has ended.
+                SynchronizationContext.SetSynchronizationContext(null);
+                await (_cleanupTask = CleanupServicesAsync()).ConfigureAwait(false);
             } catch (Exception ex) {
                 LoggingService.Error("APP", "Error during application cleanup", ex);
             }
@@ -626,8 +635,7 @@ namespace ixteVia {
             // Looks for other processes with the same executable name and restores and foregrounds
             // the first one with a main window. When a process has no main window handle, it
             // refreshes the process and falls back to exact-title FindWindow lookups. If the
-            // refresh reveals a handle, that process is passed over and the loop moves to the next
-            // one. Any exception is swallowed because the second copy is about to exit anyway.
+            // refresh reveals a handle, that window is raised. Any exception is swallowed because the second copy is about to exit anyway.
             try {
                 // Find all processes with the same name
                 Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Application.ExecutablePath));
@@ -650,7 +658,11 @@ namespace ixteVia {
                     // This handles cases where the app is minimized to tray
                     process.Refresh();
 
-                    if (process.MainWindowHandle == IntPtr.Zero) {
+                    if (process.MainWindowHandle != IntPtr.Zero) {
+                        ShowWindow(process.MainWindowHandle, SW_RESTORE);
+                        SetForegroundWindow(process.MainWindowHandle);
+                        return;
+                    } else {
                         // Try to find window by title
                         string[] possibleTitles = {
                             "ixteVia",
@@ -754,10 +766,11 @@ namespace ixteVia {
         /// </summary>
         private static void CleanupServices() {
             // Blocks on the async cleanup and swallows anything it throws. It is used from the
-            // RunCLIMode success path and from the finally block of RunGUIMode.
+            // RunCLIMode paths and from the finally block of RunGUIMode, which waits for the cleanup
+            // ApplicationExit started when there is one.
             try {
                 // Call async version synchronously
-                CleanupServicesAsync().GetAwaiter().GetResult();
+                (_cleanupTask ?? CleanupServicesAsync()).GetAwaiter().GetResult();
             } catch (Exception) {
                 // Ignore cleanup errors during shutdown
             }

@@ -139,6 +139,38 @@ namespace ixteVia.Tests
         }
 
         [Fact]
+        public void WindowExit_CleansUpOnce_ToTheEnd()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(TestHome.DataHome, "exit"));
+            var domain = AppDomain.CreateDomain("exit", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(ExitAsTheWindowDoes);
+                Assert.Equal(1, (int)domain.GetData("cleanups"));
+                Assert.True((bool)domain.GetData("completed"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestHome.DataHome);
+            }
+        }
+
+        private static void ExitAsTheWindowDoes()
+        {
+            // ApplicationExit's handler, then the finally block of RunGUIMode, with the window's mutex.
+            ConfigManager.UpdateConfig(c => c.VolumeStepSize = 9);
+            var program = typeof(ConfigManager).Assembly.GetType("ixteVia.Program");
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            program.GetField("_mutex", flags).SetValue(null, new System.Threading.Mutex(true));
+            program.GetMethod("OnApplicationExit", flags).Invoke(null, new object[] { null, EventArgs.Empty });
+            program.GetMethod("CleanupServices", flags).Invoke(null, null);
+            var log = LoggingService.GetAll();
+            AppDomain.CurrentDomain.SetData("cleanups", log.Count(e => e.Contains("Starting service cleanup")));
+            AppDomain.CurrentDomain.SetData("completed", log.Any(e => e.Contains("Application shutdown completed")));
+        }
+
+        [Fact]
         public void CorruptFileAtStart_IsSetAside_AndDefaultsUsed()
         {
             var dir = Path.Combine(TestHome.DataHome, "corrupt");
