@@ -804,13 +804,13 @@ public class CliCommands
 
     /// <summary>
     /// Shows cached discovery results with their indices, or else the saved address-to-name map. It
-    /// prints nothing beyond a notice when no names are saved, even if a scan has run.
+    /// prints nothing beyond a notice when no names are saved and no scan has found a device.
     /// </summary>
     private void ShowDeviceMap()
     {
         var devices = ConfigManager.Config.DeviceNames;
         
-        if (devices.Count == 0)
+        if (devices.Count == 0 && (_lastDiscoveredDevices == null || _lastDiscoveredDevices.Count == 0))
         {
             Console.WriteLine("sala>=> No device names configured");
             return;
@@ -1035,6 +1035,14 @@ public class CliCommands
                     // of its loop pass, so no connection from the dump outlives it.
                     using var controller = new DevialetController(device.ip, ns);
                     bool connected = await controller.TestConnectivityAsync();
+                    // The namespace's own target must answer too; an API error still means it did.
+                    try
+                    {
+                        connected = connected && await controller.GetStatusAsync() != null;
+                    }
+                    catch (DevialetApiException)
+                    {
+                    }
                     if (connected)
                     {
                         Console.WriteLine($"Namespace {ns}: ✓");
@@ -1152,6 +1160,15 @@ public class CliCommands
             // the CLI's own controller.
             using var controller = new DevialetController(ip, ns);
             bool connected = await controller.TestConnectivityAsync();
+            // Device info answers alike in every namespace, so the namespace's own target must
+            // answer too; an API error still means it did.
+            try
+            {
+                connected = connected && await controller.GetStatusAsync() != null;
+            }
+            catch (DevialetApiException)
+            {
+            }
             Console.WriteLine($"  {ns,-10} : {(connected ? "✓ Available" : "✗ Not available")}");
         }
     }

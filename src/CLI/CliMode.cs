@@ -128,9 +128,11 @@ public class CliMode
         {
             Console.WriteLine($"sala>=> Connecting to {ip}...");
             
-            // The old controller is disposed before the new attempt. A failed attempt therefore
-            // leaves IsConnected false even if a device was connected before.
+            // The old controller and its IP are dropped before the new attempt. A failed attempt
+            // therefore leaves IsConnected false, and the bare prompt, even if a device was
+            // connected before.
             _controller?.Dispose();
+            _currentDeviceIp = null;
             // Built with the chosen namespace, as the CurrentNamespace setter does.
             _controller = new DevialetController(ip, _currentNamespace);
             

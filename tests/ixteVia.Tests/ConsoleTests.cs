@@ -235,6 +235,9 @@ namespace ixteVia.Tests
             Assert.Contains($"Sources ({Speaker.Get(Speaker.Kitchen, "devices/current/sources")["sources"].Count()}):", text);
             Assert.Matches(@"Groups\s+: ✓ Available", text);
             Assert.Matches(@"Groups\s+: ✗ Not available", text);
+            var tested = Speaker.Requests(Speaker.LivingRoom).Reverse().Take(8).ToArray();
+            foreach (var ns in new[] { "devices", "systems", "groups" })
+                Assert.Contains($"GET /ipcontrol/v1/{ns}/current/sources/current", tested);
         }
 
         [Fact]
