@@ -64,6 +64,12 @@ namespace ixteVia.Services
         /// </summary>
         private bool _disposed;
 
+        /// <summary>
+        /// Counts the calls to LoadSavedDevices, so a load that a newer one overtook while it
+        /// awaited its status checks adds no rows.
+        /// </summary>
+        private int _loadGeneration;
+
         public DeviceListManager(
             ListView deviceList,
             ImageList starIcons,
@@ -116,6 +122,7 @@ namespace ixteVia.Services
             // favourite, hide and rename changes, and from the refresh menu item.
             LoggingService.Info("DEVICE_LIST", "LoadSavedDevices starting");
             _setStatus("Loading saved devices…");
+            var generation = ++_loadGeneration;
 
             // Existing rows are dropped before any awaiting, so the list stays empty until the
             // status checks finish and new rows are added.
@@ -206,6 +213,9 @@ namespace ixteVia.Services
 
                     // Wait for all status checks to complete
                     await Task.WhenAll(statusTasks);
+                    // A load started meanwhile has cleared the list again and builds it itself;
+                    // adding these rows too would list every device twice.
+                    if (generation != _loadGeneration) return;
 
                     // The connected IP is read after all checks finish, so the "Connected" label
                     // matches the connection state at the moment the rows are built.
@@ -233,8 +243,8 @@ namespace ixteVia.Services
                 }
 
                 // Spacing and column sizing run in both the empty and the populated branch, but
-                // not after the early return for discovery, because that path rebuilds the list
-                // itself.
+                // not after the early returns for discovery or an overtaken load, because the
+                // list is rebuilt by another load then.
                 ExecuteOnUIThread(() =>
                 {
                     ApplyDeviceListSpacing();
