@@ -1084,15 +1084,20 @@ namespace ixteVia.Services
                         var deviceResponse = JsonConvert.DeserializeObject<DeviceApiResponse>(responseContent);
                         if (deviceResponse != null)
                         {
-                            // The entry is replaced with a new object holding only ID, model,
-                            // serial, firmware and time. It is changed in memory only and written
-                            // whenever configuration is next saved.
+                            // The entry is replaced with a new object holding every field the
+                            // response gives, so the power rating and system leader mark stay. It
+                            // is changed in memory only and written whenever configuration is
+                            // next saved.
                             ConfigManager.Config.DeviceInfoCache[ip] = new DeviceInfoCache
                             {
                                 DeviceId = deviceResponse.DeviceId,
+                                SystemId = deviceResponse.SystemId,
+                                GroupId = deviceResponse.GroupId,
                                 Model = deviceResponse.Model,
                                 Serial = deviceResponse.Serial,
                                 FirmwareVersion = deviceResponse.Release?.Version,
+                                PowerRating = deviceResponse.PowerRating,
+                                IsSystemLeader = deviceResponse.IsSystemLeader,
                                 LastUpdated = DateTime.UtcNow
                             };
                         }
