@@ -38,8 +38,9 @@ namespace ixteVia.Services
         private List<Source>? _currentSources;
         /// <summary>
         /// True while a volume change is being sent; OnVolumeChangeThrottled returns early while it
-        /// is set, and UpdateFromDeviceState holds back its VolumeChanged event so the displayed
-        /// level is not pulled back to the device's older value.
+        /// is set and no slider value is queued, and UpdateFromDeviceState holds back its
+        /// VolumeChanged event so the displayed level is not pulled back to the device's older
+        /// value.
         /// </summary>
         private bool _isSettingVolume = false;
         private System.Windows.Forms.Control? _uiControl;
@@ -360,9 +361,10 @@ namespace ixteVia.Services
         /// </summary>
         public void OnVolumeChangeThrottled(int newVolume)
         {
-            // Returns at once while any volume change is in flight or before a controller is set;
-            // the value passed in is then dropped rather than queued.
-            if (_isSettingVolume || _controller == null)
+            // Returns at once while a volume change other than a queued slider value is in flight,
+            // or before a controller is set; the value passed in is then dropped rather than
+            // queued. A value queued here still waiting for the timer is replaced by this one.
+            if ((_isSettingVolume && !_volumeUpdatePending) || _controller == null)
             {
                 return;
             }
