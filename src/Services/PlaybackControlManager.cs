@@ -443,6 +443,9 @@ namespace ixteVia.Services
                 // Stop if already processed or timer/controller disposed
                 if (!_volumeUpdatePending || _controller == null || _volumeThrottleTimer == null)
                 {
+                    // A queued value that cannot be sent is dropped and ends the change it
+                    // started, so later slider moves and volume refreshes are not held back.
+                    if (_volumeUpdatePending) _isSettingVolume = _volumeUpdatePending = false;
                     return;
                 }
                 // Cleared before the awaited send so a second firing finds nothing pending and
