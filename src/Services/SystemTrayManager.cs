@@ -357,7 +357,8 @@ namespace ixteVia.Services
                 else
                 {
                     // Convert other formats to icon
-                    _trayIcon.Icon = new Icon(iconPath);
+                    using var bitmap = new Bitmap(iconPath);
+                    _trayIcon.Icon = Icon.FromHandle(bitmap.GetHicon());
                 }
             }
         }
