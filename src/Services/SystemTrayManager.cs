@@ -352,7 +352,10 @@ namespace ixteVia.Services
             {
                 if (iconPath.EndsWith(".ico", StringComparison.OrdinalIgnoreCase))
                 {
-                    _trayIcon.Icon = ExtractBestIconForSystemTray(new Icon(iconPath));
+                    var loadedIcon = new Icon(iconPath);
+                    _trayIcon.Icon = ExtractBestIconForSystemTray(loadedIcon);
+                    // The loaded icon is released when a copy of one of its sizes is shown instead.
+                    if (_trayIcon.Icon != loadedIcon) loadedIcon.Dispose();
                 }
                 else
                 {
