@@ -37,8 +37,9 @@ namespace ixteVia.Services
 
         public override void DisplayError(string message)
         {
-            // Update status bar if available
-            _statusCallback?.Invoke(message);
+            // Update status bar here only without a parent form; with one, the block at the end
+            // updates it once, on the form's UI thread.
+            if (_parentForm == null || _parentForm.IsDisposed) _statusCallback?.Invoke(message);
 
             // Show toast notification if enabled
             if (ConfigManager.Config.EnableToastNotifications)
@@ -73,8 +74,8 @@ namespace ixteVia.Services
 
         public override void DisplayWarning(string message)
         {
-            // Update status bar
-            _statusCallback?.Invoke(message);
+            // Update status bar (here only without a parent form, as in DisplayError)
+            if (_parentForm == null || _parentForm.IsDisposed) _statusCallback?.Invoke(message);
 
             // Show toast notification if enabled
             if (ConfigManager.Config.EnableToastNotifications)
@@ -105,8 +106,8 @@ namespace ixteVia.Services
 
         public override void DisplayInfo(string message)
         {
-            // Update status bar
-            _statusCallback?.Invoke(message);
+            // Update status bar (here only without a parent form, as in DisplayError)
+            if (_parentForm == null || _parentForm.IsDisposed) _statusCallback?.Invoke(message);
 
             // Show toast notification if enabled
             if (ConfigManager.Config.EnableToastNotifications)
