@@ -44,12 +44,11 @@ namespace ixteVia.Services
             // Show toast notification if enabled
             if (ConfigManager.Config.EnableToastNotifications)
             {
-                // The toast is built and shown on the calling thread, with no marshalling through
-                // the parent form; 5000 is the largest duration argument of the three Display
-                // methods, so errors get the longest toast.
-                var toast = new UI.ToastForm($"❌ {message}", 5000, 
-                    UI.ToastForm.AttractMode.Police, UI.ToastPriority.Normal);
-                toast.Show();
+                // The toast is built and shown on the parent form's UI thread (see ShowToast); 5000
+                // is the largest duration argument of the three Display methods, so errors get the
+                // longest toast.
+                ShowToast(() => new UI.ToastForm($"❌ {message}", 5000, 
+                    UI.ToastForm.AttractMode.Police, UI.ToastPriority.Normal));
             }
 
             // Update status on the UI thread of the parent form
@@ -82,9 +81,8 @@ namespace ixteVia.Services
             {
                 // Same pattern as DisplayError, but with the warning prefix, the 4000 duration
                 // argument and the Wave attract mode.
-                var toast = new UI.ToastForm($"⚠️ {message}", 4000, 
-                    UI.ToastForm.AttractMode.Wave, UI.ToastPriority.Normal);
-                toast.Show();
+                ShowToast(() => new UI.ToastForm($"⚠️ {message}", 4000, 
+                    UI.ToastForm.AttractMode.Wave, UI.ToastPriority.Normal));
             }
 
             // Update status on the UI thread of the parent form
@@ -114,9 +112,8 @@ namespace ixteVia.Services
             {
                 // Informational messages get the shortest duration argument, 3000, and the Bounce
                 // attract mode.
-                var toast = new UI.ToastForm($"ℹ️ {message}", 3000, 
-                    UI.ToastForm.AttractMode.Bounce, UI.ToastPriority.Normal);
-                toast.Show();
+                ShowToast(() => new UI.ToastForm($"ℹ️ {message}", 3000, 
+                    UI.ToastForm.AttractMode.Bounce, UI.ToastPriority.Normal));
             }
 
             // Update status on the UI thread of the parent form
@@ -133,6 +130,23 @@ namespace ixteVia.Services
                 {
                     _statusCallback?.Invoke(message);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Builds and shows a toast. From another thread it is queued to the parent form's UI
+        /// thread, since a thread with no message loop cannot run the toast; without a live parent
+        /// form it is shown on the calling thread.
+        /// </summary>
+        private void ShowToast(Func<UI.ToastForm> createToast)
+        {
+            if (_parentForm != null && !_parentForm.IsDisposed && _parentForm.InvokeRequired)
+            {
+                _parentForm.BeginInvoke(new Action(() => createToast().Show()));
+            }
+            else
+            {
+                createToast().Show();
             }
         }
 
@@ -203,19 +217,16 @@ namespace ixteVia.Services
                     switch (severity)
                     {
                         case ErrorSeverity.Error:
-                            var errorToast = new UI.ToastForm($"❌ {userMessage}", 5000, 
-                                UI.ToastForm.AttractMode.Police, UI.ToastPriority.Normal);
-                            errorToast.Show();
+                            ShowToast(() => new UI.ToastForm($"❌ {userMessage}", 5000, 
+                                UI.ToastForm.AttractMode.Police, UI.ToastPriority.Normal));
                             break;
                         case ErrorSeverity.Warning:
-                            var warningToast = new UI.ToastForm($"⚠️ {userMessage}", 4000, 
-                                UI.ToastForm.AttractMode.Wave, UI.ToastPriority.Normal);
-                            warningToast.Show();
+                            ShowToast(() => new UI.ToastForm($"⚠️ {userMessage}", 4000, 
+                                UI.ToastForm.AttractMode.Wave, UI.ToastPriority.Normal));
                             break;
                         case ErrorSeverity.Info:
-                            var infoToast = new UI.ToastForm($"ℹ️ {userMessage}", 3000, 
-                                UI.ToastForm.AttractMode.Bounce, UI.ToastPriority.Normal);
-                            infoToast.Show();
+                            ShowToast(() => new UI.ToastForm($"ℹ️ {userMessage}", 3000, 
+                                UI.ToastForm.AttractMode.Bounce, UI.ToastPriority.Normal));
                             break;
                     }
                 }
