@@ -1037,9 +1037,9 @@ namespace ixteVia.Services
                 if (item.Tag is string ip && statusDict.TryGetValue(ip, out string? newStatus))
                 {
                     // The count check guards against rows built with fewer cells before indexing.
-                    if (item.SubItems.Count > 2)
+                    if (item.SubItems.Count > 3)
                     {
-                        item.SubItems[2].Text = newStatus;
+                        item.SubItems[3].Text = newStatus;
                         // Unlike row building, polling uses a plain grey for every non-"Online"
                         // status and leaves cell colours untouched.
                         item.ForeColor = newStatus == "Online" ? SystemColors.ControlText : Color.Gray;
