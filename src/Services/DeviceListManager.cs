@@ -970,19 +970,19 @@ namespace ixteVia.Services
                 item.Font = new Font(item.Font, FontStyle.Bold); // Make it bold for additional emphasis
 
                 // Also highlight status column
-                item.SubItems[2].ForeColor = Color.FromArgb(0, 120, 212);
+                item.SubItems[3].ForeColor = Color.FromArgb(0, 120, 212);
             }
             else if (status == "Online")
             {
                 // Only an exact "Online" gets the normal text colour. Every other status,
                 // including "Timeout" and "API Not Found", is greyed with red.
                 item.ForeColor = SystemColors.ControlText;
-                item.SubItems[2].ForeColor = Color.FromArgb(16, 124, 16); // Green for online
+                item.SubItems[3].ForeColor = Color.FromArgb(16, 124, 16); // Green for online
             }
             else
             {
                 item.ForeColor = SystemColors.GrayText;
-                item.SubItems[2].ForeColor = Color.FromArgb(209, 52, 56); // Red for offline
+                item.SubItems[3].ForeColor = Color.FromArgb(209, 52, 56); // Red for offline
             }
 
             // The row is fully built before being queued, so only the Add itself needs the UI
