@@ -635,8 +635,10 @@ namespace ixteVia.Services
         public void ShowEmptyListContextMenu(Point location)
         {
             // A fresh menu is built on every right-click, so items that depend on configuration,
-            // such as the hide-confirmation toggle, always reflect the current settings.
+            // such as the hide-confirmation toggle, always reflect the current settings. Each is
+            // released once it has closed and the clicked item's handler has run.
             var contextMenu = new ContextMenuStrip();
+            contextMenu.Closed += (_, __) => contextMenu.BeginInvoke(new Action(contextMenu.Dispose));
 
             // Add discovery options
             var discoverItem = new ToolStripMenuItem("Discover Devices    [F5]", null, async (_, __) => await DiscoverDevices());
@@ -683,6 +685,7 @@ namespace ixteVia.Services
         public void ShowDeviceContextMenu(ListViewItem item, Point location)
         {
             var contextMenu = new ContextMenuStrip();
+            contextMenu.Closed += (_, __) => contextMenu.BeginInvoke(new Action(contextMenu.Dispose));
 
             var ip = item.Tag as string;
             // The placeholder row is tagged "placeholder", so it and any untagged row get no
