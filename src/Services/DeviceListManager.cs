@@ -70,6 +70,12 @@ namespace ixteVia.Services
         /// </summary>
         private int _loadGeneration;
 
+        /// <summary>
+        /// Bold font of the connected row, made once on the first rebuild that shows a connection
+        /// and released in Dispose.
+        /// </summary>
+        private Font? _connectedFont;
+
         public DeviceListManager(
             ListView deviceList,
             ImageList starIcons,
@@ -968,9 +974,9 @@ namespace ixteVia.Services
             {
                 // Connected device gets highlighted in prominent blue
                 item.ForeColor = Color.FromArgb(0, 120, 212); // Bright blue for connected device
-                // A new bold Font is made from the item's current font, because Font objects
-                // cannot be modified in place.
-                item.Font = new Font(item.Font, FontStyle.Bold); // Make it bold for additional emphasis
+                // A bold Font is made once from the item's current font, because Font objects
+                // cannot be modified in place, and every later rebuild reuses it.
+                item.Font = _connectedFont ??= new Font(item.Font, FontStyle.Bold); // Make it bold for additional emphasis
 
                 // Also highlight status column
                 item.SubItems[3].ForeColor = Color.FromArgb(0, 120, 212);
@@ -1211,6 +1217,7 @@ namespace ixteVia.Services
                 // The tooltip is disposed only if it was ever assigned.
                 _deviceListToolTip?.Dispose();
                 _deviceListToolTip = null;
+                _connectedFont?.Dispose();
 
                 _disposed = true;
             }
