@@ -370,9 +370,15 @@ namespace ixteVia.Services
                 
                 try
                 {
-                    // The rectangle is the client area in client coordinates, so its origin is
-                    // 0,0.
-                    _targetForm.DrawToBitmap(bitmap, bounds);
+                    // A form draws its whole window, frame included, so it is drawn at window
+                    // size and the client area is copied out from its offset in the window.
+                    using (var window = new Bitmap(_targetForm.Width, _targetForm.Height))
+                    using (var g = Graphics.FromImage(bitmap))
+                    {
+                        _targetForm.DrawToBitmap(window, new Rectangle(System.Drawing.Point.Empty, _targetForm.Size));
+                        var offset = _targetForm.PointToScreen(System.Drawing.Point.Empty);
+                        g.DrawImage(window, bounds, new Rectangle(offset.X - _targetForm.Left, offset.Y - _targetForm.Top, bounds.Width, bounds.Height), GraphicsUnit.Pixel);
+                    }
                 }
                 catch
                 {
