@@ -64,6 +64,18 @@ namespace ixteVia.Services
         /// </summary>
         private bool _disposed;
 
+        /// <summary>
+        /// Counts the calls to LoadSavedDevices, so a load that a newer one overtook while it
+        /// awaited its status checks adds no rows.
+        /// </summary>
+        private int _loadGeneration;
+
+        /// <summary>
+        /// Bold font of the connected row, made once on the first rebuild that shows a connection
+        /// and released in Dispose.
+        /// </summary>
+        private Font? _connectedFont;
+
         public DeviceListManager(
             ListView deviceList,
             ImageList starIcons,
@@ -116,6 +128,7 @@ namespace ixteVia.Services
             // favourite, hide and rename changes, and from the refresh menu item.
             LoggingService.Info("DEVICE_LIST", "LoadSavedDevices starting");
             _setStatus("Loading saved devices…");
+            var generation = ++_loadGeneration;
 
             // Existing rows are dropped before any awaiting, so the list stays empty until the
             // status checks finish and new rows are added.
@@ -206,6 +219,9 @@ namespace ixteVia.Services
 
                     // Wait for all status checks to complete
                     await Task.WhenAll(statusTasks);
+                    // A load started meanwhile has cleared the list again and builds it itself;
+                    // adding these rows too would list every device twice.
+                    if (generation != _loadGeneration) return;
 
                     // The connected IP is read after all checks finish, so the "Connected" label
                     // matches the connection state at the moment the rows are built.
@@ -233,8 +249,8 @@ namespace ixteVia.Services
                 }
 
                 // Spacing and column sizing run in both the empty and the populated branch, but
-                // not after the early return for discovery, because that path rebuilds the list
-                // itself.
+                // not after the early returns for discovery or an overtaken load, because the
+                // list is rebuilt by another load then.
                 ExecuteOnUIThread(() =>
                 {
                     ApplyDeviceListSpacing();
@@ -625,8 +641,10 @@ namespace ixteVia.Services
         public void ShowEmptyListContextMenu(Point location)
         {
             // A fresh menu is built on every right-click, so items that depend on configuration,
-            // such as the hide-confirmation toggle, always reflect the current settings.
+            // such as the hide-confirmation toggle, always reflect the current settings. Each is
+            // released once it has closed and the clicked item's handler has run.
             var contextMenu = new ContextMenuStrip();
+            contextMenu.Closed += (_, __) => contextMenu.BeginInvoke(new Action(contextMenu.Dispose));
 
             // Add discovery options
             var discoverItem = new ToolStripMenuItem("Discover Devices    [F5]", null, async (_, __) => await DiscoverDevices());
@@ -673,6 +691,7 @@ namespace ixteVia.Services
         public void ShowDeviceContextMenu(ListViewItem item, Point location)
         {
             var contextMenu = new ContextMenuStrip();
+            contextMenu.Closed += (_, __) => contextMenu.BeginInvoke(new Action(contextMenu.Dispose));
 
             var ip = item.Tag as string;
             // The placeholder row is tagged "placeholder", so it and any untagged row get no
@@ -955,24 +974,24 @@ namespace ixteVia.Services
             {
                 // Connected device gets highlighted in prominent blue
                 item.ForeColor = Color.FromArgb(0, 120, 212); // Bright blue for connected device
-                // A new bold Font is made from the item's current font, because Font objects
-                // cannot be modified in place.
-                item.Font = new Font(item.Font, FontStyle.Bold); // Make it bold for additional emphasis
+                // A bold Font is made once from the item's current font, because Font objects
+                // cannot be modified in place, and every later rebuild reuses it.
+                item.Font = _connectedFont ??= new Font(item.Font, FontStyle.Bold); // Make it bold for additional emphasis
 
                 // Also highlight status column
-                item.SubItems[2].ForeColor = Color.FromArgb(0, 120, 212);
+                item.SubItems[3].ForeColor = Color.FromArgb(0, 120, 212);
             }
             else if (status == "Online")
             {
                 // Only an exact "Online" gets the normal text colour. Every other status,
                 // including "Timeout" and "API Not Found", is greyed with red.
                 item.ForeColor = SystemColors.ControlText;
-                item.SubItems[2].ForeColor = Color.FromArgb(16, 124, 16); // Green for online
+                item.SubItems[3].ForeColor = Color.FromArgb(16, 124, 16); // Green for online
             }
             else
             {
                 item.ForeColor = SystemColors.GrayText;
-                item.SubItems[2].ForeColor = Color.FromArgb(209, 52, 56); // Red for offline
+                item.SubItems[3].ForeColor = Color.FromArgb(209, 52, 56); // Red for offline
             }
 
             // The row is fully built before being queued, so only the Add itself needs the UI
@@ -1027,9 +1046,9 @@ namespace ixteVia.Services
                 if (item.Tag is string ip && statusDict.TryGetValue(ip, out string? newStatus))
                 {
                     // The count check guards against rows built with fewer cells before indexing.
-                    if (item.SubItems.Count > 2)
+                    if (item.SubItems.Count > 3)
                     {
-                        item.SubItems[2].Text = newStatus;
+                        item.SubItems[3].Text = newStatus;
                         // Unlike row building, polling uses a plain grey for every non-"Online"
                         // status and leaves cell colours untouched.
                         item.ForeColor = newStatus == "Online" ? SystemColors.ControlText : Color.Gray;
@@ -1074,15 +1093,20 @@ namespace ixteVia.Services
                         var deviceResponse = JsonConvert.DeserializeObject<DeviceApiResponse>(responseContent);
                         if (deviceResponse != null)
                         {
-                            // The entry is replaced with a new object holding only ID, model,
-                            // serial, firmware and time. It is changed in memory only and written
-                            // whenever configuration is next saved.
+                            // The entry is replaced with a new object holding every field the
+                            // response gives, so the power rating and system leader mark stay. It
+                            // is changed in memory only and written whenever configuration is
+                            // next saved.
                             ConfigManager.Config.DeviceInfoCache[ip] = new DeviceInfoCache
                             {
                                 DeviceId = deviceResponse.DeviceId,
+                                SystemId = deviceResponse.SystemId,
+                                GroupId = deviceResponse.GroupId,
                                 Model = deviceResponse.Model,
                                 Serial = deviceResponse.Serial,
                                 FirmwareVersion = deviceResponse.Release?.Version,
+                                PowerRating = deviceResponse.PowerRating,
+                                IsSystemLeader = deviceResponse.IsSystemLeader,
                                 LastUpdated = DateTime.UtcNow
                             };
                         }
@@ -1193,6 +1217,7 @@ namespace ixteVia.Services
                 // The tooltip is disposed only if it was ever assigned.
                 _deviceListToolTip?.Dispose();
                 _deviceListToolTip = null;
+                _connectedFont?.Dispose();
 
                 _disposed = true;
             }
