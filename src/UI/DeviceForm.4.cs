@@ -243,7 +243,9 @@ namespace ixteVia.UI
                         // setting ConnectToDevice falls back to when it gets null.
                         var preferredNamespace = ConfigManager.Config.PreferredNamespace;
                         await ConnectToDevice(deviceIp, preferredNamespace);
-                        UpdateAutoConnectStatus(true, deviceName);
+                        // ConnectToDevice handles its own errors, so success is read from the
+                        // address it connected to.
+                        UpdateAutoConnectStatus(_currentIp == deviceIp, deviceName);
                     }
                     catch (Exception autoConnectEx)
                     {
@@ -301,9 +303,10 @@ namespace ixteVia.UI
                 LoggingService.Info("CMD", $"Auto-connecting to device from command line: {ipAddress}");
 
                 // Uses the same connection path as choosing a unit from the list, with the
-                // configured namespace.
+                // configured namespace. ConnectToDevice reports its own failures and sets
+                // _currentIp only on success.
                 await ConnectToDevice(ipAddress, ConfigManager.Config.PreferredNamespace);
-                SetStatus($"Connected to {ipAddress}");
+                if (_currentIp == ipAddress) SetStatus($"Connected to {ipAddress}");
             }
             catch (Exception ex)
             {
@@ -709,10 +712,13 @@ namespace ixteVia.UI
             catch (Exception ex)
             {
                 // Any other failure, including during source or state loading, drops the
-                // controller and clears _currentIp so no row is forced to Connected.
+                // controller and clears _currentIp so no row is forced to Connected. The window
+                // goes back to the device list and its status timer, also from a playback view
+                // already shown.
                 _ctrl?.Dispose();
                 _ctrl = null;
                 _currentIp = null;
+                ReturnToDiscovery();
                 var errorMessage = $"Connection failed: {ex.Message}";
                 SetStatus(errorMessage);
                 // Logs the namespace as the caller passed it, or "Default" when none was passed.

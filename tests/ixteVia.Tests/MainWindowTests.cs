@@ -337,6 +337,14 @@ namespace ixteVia.Tests
             Open();
             Assert.True(Wait.Until(() => Get<Label>("_connectedDeviceName").Text.StartsWith("Kitchen") && Get<ListView>("_sourcesList").Items.Count > 0));
             Assert.Equal(Speaker.Kitchen, Get<string>("_currentIp"));
+
+            // An address with no speaker: once its failure is shown, the status bar does not say Connected.
+            Dialog.CloseMain(_form);
+            Assert.False(CommandLineHandler.ProcessCommandLineArgs(new[] { "-connect:127.0.0.9" }).GetAwaiter().GetResult());
+            var failed = Dialog.Answer("Connection Failed", DialogResult.OK);
+            Open();
+            failed.Wait();
+            Assert.False(Wait.Until(() => Get<ixteVia.UI.Controls.ScrollingStatusBar>("_statusBar").StatusText.StartsWith("Connected"), 1500));
         }
 
         [Fact]
