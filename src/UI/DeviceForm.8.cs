@@ -410,7 +410,7 @@ namespace ixteVia.UI
                     ["AbsoluteUri"] = uri.AbsoluteUri
                 });
 
-                var request = new HttpRequestMessage(HttpMethod.Get, uri);
+                using var request = new HttpRequestMessage(HttpMethod.Get, uri);
                 // The same UPnP/DLNA User-Agent is sent on the retry below, so both requests
                 // identify the client the same way.
                 request.Headers.Add("User-Agent", "UPnP/1.0 DLNADOC/1.50");
@@ -437,13 +437,15 @@ namespace ixteVia.UI
                     response.Dispose();
 
                     // Create a new request with the encoded URL
-                    var encodedRequest = new HttpRequestMessage(HttpMethod.Get, encodedUrl);
+                    using var encodedRequest = new HttpRequestMessage(HttpMethod.Get, encodedUrl);
                     encodedRequest.Headers.Add("User-Agent", "UPnP/1.0 DLNADOC/1.50");
 
                     // The retry's response replaces response, so the logging and the 403 check
                     // below see the second answer.
                     response = await client.SendAsync(encodedRequest);
                 }
+                // The answer in use from here on is disposed when the method ends, on every path.
+                using var finalResponse = response;
 
                 // Logs every response and content header as key=value pairs joined by "; ", with
                 // multiple values comma-separated.
@@ -512,8 +514,9 @@ namespace ixteVia.UI
                 });
 
                 // Image.FromStream throws ArgumentException for data that is not a supported image
-                // format; that falls to the general catch and shows the source icon.
-                using var imageStream = new MemoryStream(imageData);
+                // format; that falls to the general catch and shows the source icon. The stream is
+                // left open: the image reads from it for as long as it is shown.
+                var imageStream = new MemoryStream(imageData);
                 var image = Image.FromStream(imageStream);
 
                 LoggingService.Debug("ALBUM_ART", "Image loaded", new Dictionary<string, object>
