@@ -161,7 +161,9 @@ public partial class DeviceForm
 
         // Each click reads the reveal control's current counts, so the balloon includes
         // discoveries made since the last click. The F0 format drops decimals, so a
-        // DiscoveryPercentage of 25.4 shows as 25%.
+        // DiscoveryPercentage of 25.4 shows as 25%. The balloon's ToolTip is made on the first
+        // click and shown again by the later ones.
+        ToolTip? tooltip = null;
         _aboutIconPictureBox.Click += (s, e) =>
         {
             int discoveredCount = taglineRevealer.DiscoveredCount;
@@ -174,7 +176,7 @@ public partial class DeviceForm
                              $"🎯 Keep exploring to find more!";
 
             // Show tooltip above the icon (upward tooltip)
-            var tooltip = new ToolTip
+            tooltip ??= new ToolTip
             {
                 ToolTipTitle = "📯 ixteVia Info",
                 IsBalloon = true,

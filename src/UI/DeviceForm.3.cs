@@ -742,7 +742,7 @@ namespace ixteVia.UI
                     // When the cancellation source times out, the request is cancelled and the
                     // exception it throws falls through to the outer catch, which returns
                     // "Offline".
-                    var response = await client.GetAsync($"http://{ip}/ipcontrol/v1/devices/current", cts.Token);
+                    using var response = await client.GetAsync($"http://{ip}/ipcontrol/v1/devices/current", cts.Token);
                     LoggingService.Verbose("POLLING", $"Device {ip} status check response", new Dictionary<string, object>
                     {
                         {"StatusCode", (int)response.StatusCode},

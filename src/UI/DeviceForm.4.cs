@@ -820,6 +820,8 @@ namespace ixteVia.UI
         private void ShowEmptyListContextMenu(Point location)
         {
             var menu = CreateContextMenu();
+            // Released once closed; BeginInvoke lets a clicked item's handler start first.
+            menu.Closed += (_, __) => BeginInvoke(new Action(menu.Dispose));
 
             // Discover Devices
             var discoverItem = new ToolStripMenuItem("Discover Devices    [F5]", CreateMenuIcon("🔍", 16), async (_, __) =>

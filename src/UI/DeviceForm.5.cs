@@ -262,7 +262,7 @@ public partial class DeviceForm : Form
             return;
         }
 
-        var form = new Form { Text = "Hide Device", Size = new Size(400, 180), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
+        using var form = new Form { Text = "Hide Device", Size = new Size(400, 180), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
 
         var label = new Label { Text = $"Hide device '{deviceName}' from the device list?\n\nYou can restore it later via the context menu.", Location = new Point(12, 20), Size = new Size(360, 50), AutoSize = false };
         var dontShowAgainCheckbox = new CheckBox { Text = "Don't show this confirmation next time", Location = new Point(12, 75), Size = new Size(250, 20), Checked = false };
@@ -467,6 +467,8 @@ public partial class DeviceForm : Form
     private void OnSourcesManagerIconClick(object? sender, EventArgs e)
     {
         var contextMenu = new ContextMenuStrip();
+        // Released once closed; BeginInvoke lets a clicked item's handler start first.
+        contextMenu.Closed += (_, _) => BeginInvoke(new Action(contextMenu.Dispose));
         contextMenu.AutoSize = true;
         contextMenu.BackColor = ThemeManager.CurrentColors.PanelColor;
         contextMenu.ForeColor = ThemeManager.CurrentColors.ForegroundColor;

@@ -587,8 +587,9 @@ namespace ixteVia.UI
                                         item.ForeColor = Color.FromArgb(0, 90, 158); // Dark blue text
                                     }
                                     
-                                    // The bold font is derived from the row's own current font.
-                                    item.Font = new Font(item.Font, FontStyle.Bold);
+                                    // The bold font is derived from the row's own current font,
+                                    // once: a row already bold keeps its font.
+                                    if (!item.Font.Bold) item.Font = new Font(item.Font, FontStyle.Bold);
 
                                     // Make play indicator color stand out
                                     if (item.SubItems.Count > 2)

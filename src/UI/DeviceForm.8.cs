@@ -192,6 +192,8 @@ namespace ixteVia.UI
             if (e.Button == MouseButtons.Right)
             {
                 var contextMenu = CreateContextMenu();
+                // Released once closed; BeginInvoke lets a clicked item's handler start first.
+                contextMenu.Closed += (_, __) => BeginInvoke(new Action(contextMenu.Dispose));
                 contextMenu.Items.Add("Light Theme", null, (_, __) => ThemeManager.SetTheme(AppTheme.Light));
                 contextMenu.Items.Add("Dark Theme", null, (_, __) => ThemeManager.SetTheme(AppTheme.Dark));
                 contextMenu.Show(Cursor.Position);

@@ -1121,6 +1121,7 @@ namespace ixteVia.UI
         private void SetupStarIcons()
         {
             // star images for the favorite column
+            _starIcons?.Dispose();
             _starIcons = new ImageList
             {
                 ImageSize = new Size(20, 20),
@@ -1135,9 +1136,9 @@ namespace ixteVia.UI
             var filledStar = CreateStarBitmap(true);
 
             // Each call creates a new 20x20, 32-bit ImageList holding an outline star under
-            // "empty" and a filled star under "filled", and replaces _starIcons. Any list still
-            // showing the old ImageList must be given the new one, as OnThemeChanged does for the
-            // device list.
+            // "empty" and a filled star under "filled", and replaces _starIcons, whose old
+            // ImageList is disposed above. Any list still showing the old ImageList must be given
+            // the new one, as OnThemeChanged does for the device list.
             _starIcons.Images.Add("empty", emptyStar);
             _starIcons.Images.Add("filled", filledStar);
         }
