@@ -741,8 +741,8 @@ namespace ixteVia.UI {
                 if (this.InvokeRequired) {
                     this.BeginInvoke(new System.Action(() => {
                         this.UpdateUIFromState(new CurrentSourceState(), 0, new List<Source>());
-                        _nightModeBtn.BackColor = System.Drawing.SystemColors.Control;
-                        _nightModeBtn.ForeColor = System.Drawing.SystemColors.ControlText;
+                        _nightModeBtn.BackColor = ThemeManager.CurrentColors.PanelColor;
+                        _nightModeBtn.ForeColor = ThemeManager.CurrentColors.ForegroundColor;
                     }));
                 }
                 else {
