@@ -275,8 +275,9 @@ namespace ixteVia.UI
         {
             // The prompt is prefilled with a partial address so the user only types the rest.
             var ipAddress = InputBox.Show("Manual Device Entry", "Enter the IP address of your Devialet device:", "192.168.1.");
-            // Null, empty or whitespace-only input adds nothing.
-            if (!string.IsNullOrWhiteSpace(ipAddress))
+            // Null, empty or whitespace-only input adds nothing, and neither does text that is
+            // not an IP address, such as the prefilled partial one.
+            if (!string.IsNullOrWhiteSpace(ipAddress) && System.Net.IPAddress.TryParse(ipAddress.Trim(), out _))
             {
                 var cleanIp = ipAddress.Trim();
                 var deviceName = $"Manual Device ({cleanIp})";
@@ -404,40 +405,41 @@ namespace ixteVia.UI
         /// <summary>
         /// Key map: Enter connects, F2 renames, Delete hides, F5 reloads the saved list and Space
         /// toggles favourite; other keys pass through untouched. Only the first selected row is
-        /// used. As an async void handler, it returns to the caller at its first await.
+        /// used; F5 needs none, so it also reloads a list with no row or only the placeholder.
+        /// As an async void handler, it returns to the caller at its first await, so each key is
+        /// marked handled before it.
         /// </summary>
         private async void OnDeviceListKeyDown(object? sender, KeyEventArgs e)
         {
-            if (_deviceList.SelectedItems.Count == 0) return;
-            var selectedItem = _deviceList.SelectedItems[0];
-            var deviceIp = selectedItem.Tag as string;
+            var selectedItem = _deviceList.SelectedItems.Count > 0 ? _deviceList.SelectedItems[0] : null;
+            var deviceIp = selectedItem?.Tag as string;
 
-            // Skip if this is the placeholder item
-            if (deviceIp == "placeholder") return;
+            // Skip if nothing or the placeholder item is selected
+            if ((selectedItem == null || deviceIp == "placeholder") && e.KeyCode != Keys.F5) return;
 
             switch (e.KeyCode)
             {
                 case Keys.Enter:
                     // Connects only when the Tag is a non-empty string. ConnectToDevice also
                     // returns at once if a connection is already in progress.
-                    if (!string.IsNullOrEmpty(deviceIp)) await ConnectToDevice(deviceIp);
                     e.Handled = true;
+                    if (!string.IsNullOrEmpty(deviceIp)) await ConnectToDevice(deviceIp);
                     break;
                 case Keys.F2:
-                    await RenameSelectedDevice();
                     e.Handled = true;
+                    await RenameSelectedDevice();
                     break;
                 case Keys.Delete:
                     // Hides rather than deletes, as the menu's Hide does: once confirmed, the
                     // address goes into HiddenDevices, and its saved name stays in DeviceNames.
-                    await HideDevice(deviceIp);
                     e.Handled = true;
+                    await HideDevice(deviceIp);
                     break;
                 case Keys.F5:
                     // Rebuilds the list from saved config, which also brings back a row whose name
                     // was changed elsewhere.
-                    await LoadSavedDevices();
                     e.Handled = true;
+                    await LoadSavedDevices();
                     break;
                 case Keys.Space:
                     // One favourite at a time, as the star click and the menu; the row icons
