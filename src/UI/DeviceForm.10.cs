@@ -19,6 +19,7 @@ public partial class DeviceForm : Form
     private async Task LoadSavedDevices()
     {
         SetStatus("Loading saved devices…");
+        var generation = ++_loadGeneration;
 
         // Clear only our owned list (no pruning during refresh)
         if (InvokeRequired)
@@ -185,6 +186,9 @@ public partial class DeviceForm : Form
                 // Rows are built only after every probe has finished, so each row reads a final
                 // status.
                 await Task.WhenAll(statusTasks);
+                // A load started meanwhile has cleared the list again and builds it itself;
+                // adding these rows too would list every device twice.
+                if (generation != _loadGeneration) return;
                 
                 // Add items to the list view in natural order (by display name)
                 foreach (var (id, name) in visibleDevices.OrderBy(kvp => kvp.Value))

@@ -261,9 +261,9 @@ namespace ixteVia.UI {
                     this.Invoke(new System.Action(() => {
                         currentVol = _volumeSlider.Value;
                         newVol = Math.Min(100, (currentVol + increment));
-                        // _isSettingVolume is raised before the slider moves. While it is true
-                        // OnVolumeChangeThrottled returns at once, so the throttle ignores slider
-                        // changes during this update.
+                        // _isSettingVolume is raised before the slider moves, which keeps polls
+                        // off the slider until the send ends. A value set in code raises no
+                        // Scroll, so the throttle does not send it again.
                         _isSettingVolume = true;
                         _volumeSlider.Value = newVol;
                     }));

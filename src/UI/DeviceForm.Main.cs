@@ -36,6 +36,11 @@ namespace ixteVia.UI
 
         // Device list view and its favourite stars
         private ListView _deviceList;
+        /// <summary>
+        /// Counts the calls to LoadSavedDevices, so a load that a newer one overtook while it
+        /// awaited its status checks adds no rows.
+        /// </summary>
+        private int _loadGeneration;
         private ImageList _starIcons;
         private ToolTip? _deviceListToolTip;
         private ListViewItem? _lastHoveredItem;

@@ -546,6 +546,9 @@ namespace ixteVia.UI
             {
                 if (!_volumeUpdatePending || _ctrl == null || _volumeThrottleTimer == null)
                 {
+                    // A queued value that cannot be sent is dropped and ends the change it
+                    // started, so volume refreshes are not held back.
+                    if (_volumeUpdatePending) _isSettingVolume = _volumeUpdatePending = false;
                     return;
                 }
 

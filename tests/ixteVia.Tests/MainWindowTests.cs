@@ -179,6 +179,10 @@ namespace ixteVia.Tests
             // After the 🧠 mark once the status refresh of a window closed earlier has cached it as system leader.
             Assert.True(Wait.Until(() => Row(Speaker.Kitchen)?.SubItems[1].Text.EndsWith("Manual Device (127.0.0.3)") == true));
 
+            // Two reloads at once, as two quick F5 presses, end with one row per speaker.
+            UiThread.Run(() => Task.WhenAll((Task)_form.Call("LoadSavedDevices"), (Task)_form.Call("LoadSavedDevices")), 30000);
+            Assert.Equal(2, UiThread.Run(() => Get<ListView>("_deviceList").Items.Count));
+
             var confirmed = Dialog.Answer("Remove Device", DialogResult.Yes);
             _form.Await("RemoveDevice", Speaker.Kitchen);
             confirmed.Wait();
