@@ -736,7 +736,7 @@ namespace ixteVia.UI
                 
                 var deviceNameText = customName;
                 // Example: a device named Kitchen with a power rating gives "Kitchen (rating)".
-                // The status branches further down then set the first cell's text themselves.
+                // The status branches further down put their status mark before it.
                 if (!string.IsNullOrEmpty(deviceInfo?.PowerRating))
                 {
                     deviceNameText += $" ({deviceInfo.PowerRating})";
@@ -782,7 +782,7 @@ namespace ixteVia.UI
                         item.BackColor = Color.FromArgb(40, 40, 40); // Darker gray
                     else
                         item.BackColor = Color.FromArgb(250, 250, 250); // Very light gray
-                    item.SubItems[0].Text = "🚫 Hidden";
+                    item.SubItems[0].Text = "🚫 " + deviceNameText;
                 }
                 else if (deviceInfo?.IsOnline == false)
                 {
@@ -790,13 +790,13 @@ namespace ixteVia.UI
                     item.Font = new System.Drawing.Font(this.Font, System.Drawing.FontStyle.Bold);
                     // Offline rows take the theme's error color and a bold font, so they stand out
                     // from online rows in the foreground color.
-                    item.SubItems[0].Text = "⚠️ Offline";
+                    item.SubItems[0].Text = "⚠️ " + deviceNameText;
                 }
                 else
                 {
                     item.ForeColor = ThemeManager.CurrentColors.ForegroundColor;
                     item.Font = new System.Drawing.Font(this.Font, System.Drawing.FontStyle.Bold);
-                    item.SubItems[0].Text = "✅ Online";
+                    item.SubItems[0].Text = "✅ " + deviceNameText;
                 }
                 
                 _devicesList.Items.Add(item);
@@ -1133,7 +1133,7 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
             // Add header if multiple items selected
             if (_devicesList.SelectedItems.Count > 1)
             {
-                clipboardText.AppendLine("Status\tIP Address\tModel\tPower\tFirmware\tSerial\tRole\tLeader");
+                clipboardText.AppendLine("Device Name\tIP Address\tModel\tPower\tFirmware\tSerial\tRole\tLeader");
             }
             
             // Copy selected items

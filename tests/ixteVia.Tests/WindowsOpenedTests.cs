@@ -86,7 +86,7 @@ namespace ixteVia.Tests
             var form = OpenManager();
             try
             {
-                Assert.StartsWith("✅", UiThread.Run(() => Row(form, Speaker.Kitchen)));
+                Assert.Equal("✅ Kitchen (100W)", UiThread.Run(() => Row(form, Speaker.Kitchen))); // status mark, name and power rating
                 UiThread.Run(() => form.SwitchToPivotView());
                 Assert.True(UiThread.Run(() => form.Field<SplitContainer>("_pivotView").Visible));
                 Assert.Equal(2, UiThread.Run(() => form.Field<ListBox>("_deviceListBox").Items.Count));
@@ -137,7 +137,7 @@ namespace ixteVia.Tests
             try
             {
                 Act(form, Speaker.Kitchen, "OnToggleHidden");
-                Assert.True(Wait.Until(() => Row(form, Speaker.Kitchen) == "🚫 Hidden"));
+                Assert.True(Wait.Until(() => Row(form, Speaker.Kitchen) == "🚫 Kitchen (100W)"));
                 Assert.Contains(Speaker.Kitchen, ConfigManager.Config.HiddenDevices);
                 Act(form, Speaker.Kitchen, "OnToggleHidden");
                 Assert.True(Wait.Until(() => Row(form, Speaker.Kitchen).StartsWith("✅")));
@@ -298,7 +298,7 @@ namespace ixteVia.Tests
             {
                 press(Keys.Control | Keys.A);
                 press(Keys.Space);
-                Assert.True(Wait.Until(() => Rows(form).All(r => r.Text == "🚫 Hidden")));
+                Assert.True(Wait.Until(() => Rows(form).All(r => r.Text.StartsWith("🚫 "))));
                 press(Keys.Control | Keys.A); // the rebuilt table has no selection
                 press(Keys.Space);
                 Assert.True(Wait.Until(() => Rows(form).All(r => r.Text.StartsWith("✅"))));
