@@ -178,7 +178,8 @@ public sealed class AnimatedSplitLabel : Control
     public int Shyness
     {
         get => _shynessMs;
-        set { _shynessMs = Math.Max(0, value); }
+        // Floored at 1 ms, the least interval its dwell timer takes.
+        set { _shynessMs = Math.Max(1, value); }
     }
 
     private int _lingerMs = 5000; // linger after mouse leaves (configurable)
@@ -187,7 +188,8 @@ public sealed class AnimatedSplitLabel : Control
     public int LingeringDuration
     {
         get => _lingerMs;
-        set { _lingerMs = Math.Max(0, value); }
+        // Floored at 1 ms, the least interval its linger timer takes.
+        set { _lingerMs = Math.Max(1, value); }
     }
 
     // Raised when the pop animation starts

@@ -299,6 +299,11 @@ namespace ixteVia.Tests
                 Assert.Single(ConfigManager.Config.DiscoveredTaglines);
                 Assert.Contains(UiThread.Run(() => tagline.CenterText), UiThread.Run(Toast));
                 Assert.True(Wait.Until(() => Saved()?["DiscoveredTaglines"] is JArray { Count: 1 }));
+                // With no linger the pop relaxes as soon as the mouse leaves, and with no dwell it pops again as soon as it enters.
+                UiThread.Run(() => { tagline.Shyness = 0; tagline.LingeringDuration = 0; tagline.Call("OnMouseLeave", EventArgs.Empty); });
+                Assert.True(Wait.Until(() => tagline.Field<object>("_state").ToString() == "Idle"));
+                UiThread.Run(() => tagline.Call("OnMouseEnter", EventArgs.Empty));
+                Assert.True(Wait.Until(() => tagline.Field<object>("_state").ToString() == "Popped"));
             }
             finally { Close(form); }
         }
