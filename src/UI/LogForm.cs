@@ -272,8 +272,9 @@ namespace ixteVia.UI
                     // top and the log does not extend past the main form's bottom.
                     var desiredHeight = Math.Min(350, mainBounds.Height);
                     
-                    // Check if this fits on the screen
-                    if (desiredLeft + desiredWidth <= screen.WorkingArea.Right && 
+                    // Check if this fits on the screen: with the main form's right edge within
+                    // 20 px of the working area's, no width is left and the log is centred.
+                    if (desiredWidth > 0 && desiredLeft + desiredWidth <= screen.WorkingArea.Right && 
                         desiredTop + desiredHeight <= screen.WorkingArea.Bottom)
                     {
                         Location = new Point(desiredLeft, desiredTop);

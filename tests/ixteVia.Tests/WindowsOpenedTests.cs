@@ -424,6 +424,23 @@ namespace ixteVia.Tests
         }
 
         [Fact]
+        public void Log_BesideMainWindowAtScreenEdge_StaysOnScreen()
+        {
+            var main = Open(() => new DeviceForm());
+            var saved = ConfigManager.Config.LogWindow;
+            try
+            {
+                ConfigManager.Config.LogWindow = new Models.WindowState(); // no saved bounds: placed beside the main window
+                var area = UiThread.Run(() => Screen.FromControl(main).WorkingArea);
+                UiThread.Run(() => main.Location = new System.Drawing.Point(area.Right - main.Width - 5, area.Top));
+                var form = OpenLog();
+                try { Assert.True(UiThread.Run(() => area.Contains(form.Location))); }
+                finally { Close(form); }
+            }
+            finally { ConfigManager.Config.LogWindow = saved; Dialog.CloseMain(main); }
+        }
+
+        [Fact]
         public void Settings_RunAtLogon()
         {
             var was = StartupManager.IsSetToRunOnStartup();
