@@ -722,7 +722,10 @@ namespace ixteVia.UI
         /// </summary>
         private void UpdateDeviceList()
         {
+            // Every row below gets a Font of its own, so the discarded rows' fonts are released.
+            var oldFonts = _devicesList.Items.Cast<ListViewItem>().Select(i => i.Font).ToList();
             _devicesList.Items.Clear();
+            oldFonts.ForEach(f => f.Dispose());
             
             // The friendly name is looked up once for sorting and again for each row. OrderBy uses
             // the default string comparer.
@@ -1744,16 +1747,19 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
         {
             // Unsubscribe from theme changes
             ThemeManager.ThemeChanged -= OnThemeChanged;
+            base.OnFormClosing(e);
         }
         
         /// <summary>
         /// Runs before the focused control handles a key, so these shortcuts work from any child
         /// control. Returning true marks the key as handled and the focused control never sees it.
-        /// Enter and Space toggle visibility, Escape closes, and every other key goes to the base
-        /// implementation.
+        /// Enter and Space toggle visibility and Delete removes only while a device list has the
+        /// focus, so the polling input and the buttons keep them. Escape closes, and every other
+        /// key goes to the base implementation.
         /// </summary>
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
+            var onDeviceList = ActiveControl == _devicesList || ActiveControl == _deviceListBox;
             switch (keyData)
             {
                 case Keys.Control | Keys.C: // Ctrl+C - Copy to clipboard
@@ -1764,14 +1770,14 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
                     // the key counts as handled at once.
                     OnRefreshDevice(null, EventArgs.Empty);
                     return true;
-                case Keys.Enter: // Toggle hide/show for selected
-                case Keys.Space:
+                case Keys.Enter when onDeviceList: // Toggle hide/show for selected
+                case Keys.Space when onDeviceList:
                     OnToggleHidden(null, EventArgs.Empty);
                     return true;
                 case Keys.F2: // Rename
                     OnRenameDevice(null, EventArgs.Empty);
                     return true;
-                case Keys.Delete: // Remove device
+                case Keys.Delete when onDeviceList: // Remove device
                     OnRemoveDevice(null, EventArgs.Empty);
                     return true;
                 case Keys.Control | Keys.A: // Select all
