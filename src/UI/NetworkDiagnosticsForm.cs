@@ -305,7 +305,7 @@ namespace ixteVia.UI
                 ScrollBars = ScrollBars.Vertical,
                 ReadOnly = true,
                 Font = MonospaceEmojiFont, // Use monospace emoji font for better consistency
-                Text = "Click 'Full Device Test' to start network analysis...\n\nIndividual tests:\n📡 Ping Test - Basic connectivity check\n🔌 Port Test - Devialet API port availability\nℹ️ Network Info - Local network configuration\n\nResults will appear here..."
+                Text = "Click 'Full Device Test' to start network analysis...\r\n\r\nIndividual tests:\r\n📡 Ping Test - Basic connectivity check\r\n🔌 Port Test - Devialet API port availability\r\nℹ️ Network Info - Local network configuration\r\n\r\nResults will appear here..."
             };
 
             resultsPanel.Controls.Add(_resultsTextBox);
@@ -486,8 +486,8 @@ namespace ixteVia.UI
             try
             {
                 var result = await TestPingAsync();
-                // The section header and the result are joined by a bare newline.
-                UpdateResultsText($"=== PING TEST RESULTS ===\n{result}");
+                // The section header and the result are joined by a line break the text box shows.
+                UpdateResultsText($"=== PING TEST RESULTS ==={Environment.NewLine}{result}");
                 UpdateStatus("Ping test completed");
             }
             catch (Exception ex)
@@ -517,7 +517,7 @@ namespace ixteVia.UI
             {
                 // Runs only the port probes; the report replaces whatever the box showed before.
                 var result = await TestPortConnectivityAsync();
-                UpdateResultsText($"=== PORT CONNECTIVITY TEST ===\n{result}");
+                UpdateResultsText($"=== PORT CONNECTIVITY TEST ==={Environment.NewLine}{result}");
                 UpdateStatus("Port test completed");
             }
             catch (Exception ex)
@@ -547,7 +547,7 @@ namespace ixteVia.UI
             {
                 // Runs only the interface listing and the subnet check.
                 var result = await GetNetworkConfigurationAsync();
-                UpdateResultsText($"=== NETWORK INFORMATION ===\n{result}");
+                UpdateResultsText($"=== NETWORK INFORMATION ==={Environment.NewLine}{result}");
                 UpdateStatus("Network info gathered");
             }
             catch (Exception ex)
@@ -1832,6 +1832,8 @@ namespace ixteVia.UI
                 results.AppendLine($"⏱️ Total scan time: {totalTime.TotalSeconds:F1} seconds");
                 
                 _progressBar.Visible = false;
+                // The full test's stepped values need the bar's own style back.
+                _progressBar.Style = ProgressBarStyle.Continuous;
                 SetButtonsEnabled(true);
                 _isRunning = false;
                 
