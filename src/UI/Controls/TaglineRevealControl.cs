@@ -469,7 +469,7 @@ namespace ixteVia.UI.Controls
             // text itself. A throttled reveal returns an empty string, not null.
             var (tagline, isNew, _) = RevealRandomTagline();
             
-            if (tagline != null)
+            if (!string.IsNullOrEmpty(tagline))
             {
                 // The message is built after the reveal has updated discoveries, so the counts and
                 // the completion check include this pick.
