@@ -722,7 +722,10 @@ namespace ixteVia.UI
         /// </summary>
         private void UpdateDeviceList()
         {
+            // Every row below gets a Font of its own, so the discarded rows' fonts are released.
+            var oldFonts = _devicesList.Items.Cast<ListViewItem>().Select(i => i.Font).ToList();
             _devicesList.Items.Clear();
+            oldFonts.ForEach(f => f.Dispose());
             
             // The friendly name is looked up once for sorting and again for each row. OrderBy uses
             // the default string comparer.
@@ -736,7 +739,7 @@ namespace ixteVia.UI
                 
                 var deviceNameText = customName;
                 // Example: a device named Kitchen with a power rating gives "Kitchen (rating)".
-                // The status branches further down then set the first cell's text themselves.
+                // The status branches further down put their status mark before it.
                 if (!string.IsNullOrEmpty(deviceInfo?.PowerRating))
                 {
                     deviceNameText += $" ({deviceInfo.PowerRating})";
@@ -782,7 +785,7 @@ namespace ixteVia.UI
                         item.BackColor = Color.FromArgb(40, 40, 40); // Darker gray
                     else
                         item.BackColor = Color.FromArgb(250, 250, 250); // Very light gray
-                    item.SubItems[0].Text = "🚫 Hidden";
+                    item.SubItems[0].Text = "🚫 " + deviceNameText;
                 }
                 else if (deviceInfo?.IsOnline == false)
                 {
@@ -790,13 +793,13 @@ namespace ixteVia.UI
                     item.Font = new System.Drawing.Font(this.Font, System.Drawing.FontStyle.Bold);
                     // Offline rows take the theme's error color and a bold font, so they stand out
                     // from online rows in the foreground color.
-                    item.SubItems[0].Text = "⚠️ Offline";
+                    item.SubItems[0].Text = "⚠️ " + deviceNameText;
                 }
                 else
                 {
                     item.ForeColor = ThemeManager.CurrentColors.ForegroundColor;
                     item.Font = new System.Drawing.Font(this.Font, System.Drawing.FontStyle.Bold);
-                    item.SubItems[0].Text = "✅ Online";
+                    item.SubItems[0].Text = "✅ " + deviceNameText;
                 }
                 
                 _devicesList.Items.Add(item);
@@ -1133,7 +1136,7 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
             // Add header if multiple items selected
             if (_devicesList.SelectedItems.Count > 1)
             {
-                clipboardText.AppendLine("Status\tIP Address\tModel\tPower\tFirmware\tSerial\tRole\tLeader");
+                clipboardText.AppendLine("Device Name\tIP Address\tModel\tPower\tFirmware\tSerial\tRole\tLeader");
             }
             
             // Copy selected items
@@ -1744,16 +1747,19 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
         {
             // Unsubscribe from theme changes
             ThemeManager.ThemeChanged -= OnThemeChanged;
+            base.OnFormClosing(e);
         }
         
         /// <summary>
         /// Runs before the focused control handles a key, so these shortcuts work from any child
         /// control. Returning true marks the key as handled and the focused control never sees it.
-        /// Enter and Space toggle visibility, Escape closes, and every other key goes to the base
-        /// implementation.
+        /// Enter and Space toggle visibility and Delete removes only while a device list has the
+        /// focus, so the polling input and the buttons keep them. Escape closes, and every other
+        /// key goes to the base implementation.
         /// </summary>
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
+            var onDeviceList = ActiveControl == _devicesList || ActiveControl == _deviceListBox;
             switch (keyData)
             {
                 case Keys.Control | Keys.C: // Ctrl+C - Copy to clipboard
@@ -1764,14 +1770,14 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
                     // the key counts as handled at once.
                     OnRefreshDevice(null, EventArgs.Empty);
                     return true;
-                case Keys.Enter: // Toggle hide/show for selected
-                case Keys.Space:
+                case Keys.Enter when onDeviceList: // Toggle hide/show for selected
+                case Keys.Space when onDeviceList:
                     OnToggleHidden(null, EventArgs.Empty);
                     return true;
                 case Keys.F2: // Rename
                     OnRenameDevice(null, EventArgs.Empty);
                     return true;
-                case Keys.Delete: // Remove device
+                case Keys.Delete when onDeviceList: // Remove device
                     OnRemoveDevice(null, EventArgs.Empty);
                     return true;
                 case Keys.Control | Keys.A: // Select all
