@@ -332,14 +332,24 @@ namespace ixteVia.Services
                 {
                     // The services are rebuilt only when settings are loaded. During Initialize,
                     // where _config is still null, only the paths change, and Initialize builds
-                    // the services itself afterwards.
+                    // the services itself afterwards. The old watcher and persistence service are
+                    // released. The old auto-save service is disposed once the new one is in place:
+                    // its timer stops, and changes it still counts as unsaved are written at the
+                    // new folder.
+                    var oldAutoSaveService = _autoSaveService;
+                    _fileWatcherService?.Dispose();
+                    _persistenceService?.Dispose();
                     InitializeServices();
                     WireUpServices();
                     // Saved at the new folder too, so its config.json names the folder in use.
                     await SaveAsync();
+                    await (oldAutoSaveService?.DisposeAsync() ?? Task.CompletedTask);
                     
                     // Restart file watching
                     _fileWatcherService?.StartWatching();
+                    
+                    // Start auto-save timer
+                    _autoSaveService.StartAutoSaveTimer(_config);
                 }
 
                 LoggingService.Info("CONFIG", $"App data location updated to: {_configDirectory}");

@@ -178,6 +178,8 @@ namespace ixteVia.Tests
                     StartInNewDomain(moveTo);
                     Assert.Equal((expected, true), StartInNewDomain(null));
                 }
+                // A change made after a move is written by the auto-save timer alone.
+                Assert.True(StartInNewDomain(Path.Combine(home, "custom3"), autoSave: true).Item2);
             }
             finally
             {
@@ -185,14 +187,15 @@ namespace ixteVia.Tests
             }
         }
 
-        private static (string, bool) StartInNewDomain(string moveTo)
+        private static (string, bool) StartInNewDomain(string moveTo, bool autoSave = false)
         {
             var domain = AppDomain.CreateDomain("move", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 domain.SetData("moveTo", moveTo);
+                domain.SetData("autoSave", autoSave);
                 domain.DoCallBack(StartAndMove);
-                return ((string)domain.GetData("dir"), (bool)domain.GetData("logged"));
+                return ((string)domain.GetData("dir"), (bool)domain.GetData(autoSave ? "autoSaved" : "logged"));
             }
             finally
             {
@@ -205,6 +208,17 @@ namespace ixteVia.Tests
             ConfigManager.Initialize(); // as Program starts
             if (AppDomain.CurrentDomain.GetData("moveTo") is string moveTo)
                 ConfigManager.UpdateAppDataLocation(moveTo.Length == 0 ? null : moveTo).Wait();
+            if ((bool)AppDomain.CurrentDomain.GetData("autoSave"))
+            {
+                ConfigManager.UpdateConfig(c => c.VolumeStepSize = 3, "step 3");
+                var saved = false;
+                for (int i = 0; i < AppConstants.ConfigDefaults.AUTO_SAVE_INTERVAL_SECONDS + 10 && !saved; i++)
+                {
+                    Task.Delay(1000).Wait();
+                    saved = File.ReadAllText(ConfigManager.ConfigFilePath).Contains("\"VolumeStepSize\": 3,");
+                }
+                AppDomain.CurrentDomain.SetData("autoSaved", saved);
+            }
             AppDomain.CurrentDomain.SetData("dir", ConfigManager.AppDataDirectory);
             var marker = Guid.NewGuid().ToString("N");
             LoggingService.Warning("TEST", marker);
