@@ -777,9 +777,15 @@ namespace ixteVia.Services
             // Worked example: current IDs {A, B}, friendly names {A, C}, hidden [C, D],
             // identifiers {A, C}. The passes below remove C from the names (1), C and D from the
             // hidden list (2) and C from the identifiers (1), so cleanupCount is 4. B then gets a
-            // new identifier, and the dirty note reads "Cleaned up 4 invalid source entries".
+            // new identifier (or C's name, hidden flag and identifier, if C's identifier names B's
+            // device and type), and the dirty note reads "Cleaned up 4 invalid source entries".
             var currentSourceIds = currentSources.Select(s => s.SourceId).ToHashSet();
             var cleanupCount = 0;
+            // Copies taken before the passes below remove stale entries, so that the migration
+            // at the end can still move them to a source that came back with a new ID.
+            var oldFriendlyNames = new Dictionary<string, string>(Config.SourceFriendlyNames);
+            var oldHiddenSources = Config.HiddenSources.ToList();
+            var oldIdentifiers = new Dictionary<string, SourceIdentifier>(Config.SourceIdentifiers);
             
             // Find source IDs in config that don't exist in current sources
             
@@ -821,7 +827,7 @@ namespace ixteVia.Services
             foreach (var source in currentSources)
             {
                 // Find config entries with the same device/type but different ID
-                var oldIds = Config.SourceFriendlyNames.Keys
+                var oldIds = oldFriendlyNames.Keys
                     .Where(oldId => oldId != source.SourceId && !currentSourceIds.Contains(oldId))
                     .ToList();
                     
@@ -829,27 +835,28 @@ namespace ixteVia.Services
                 {
                     // An old entry moves to the current source's ID only if its identifier records
                     // the same DeviceId and SourceType. The friendly name, the hidden flag and the
-                    // identifier then all move, and the old keys are removed.
-                    if (Config.SourceIdentifiers.TryGetValue(oldId, out var oldIdentifier) &&
+                    // identifier then all move, and the old keys leave the copies, so an entry
+                    // moves once.
+                    if (oldIdentifiers.TryGetValue(oldId, out var oldIdentifier) &&
                         oldIdentifier.DeviceId == source.DeviceId &&
                         oldIdentifier.SourceType == source.Type)
                     {
                         // Transfer all config to the new ID
-                        if (Config.SourceFriendlyNames.TryGetValue(oldId, out var friendlyName))
+                        if (oldFriendlyNames.TryGetValue(oldId, out var friendlyName))
                         {
                             Config.SourceFriendlyNames[source.SourceId] = friendlyName;
-                            Config.SourceFriendlyNames.Remove(oldId);
+                            oldFriendlyNames.Remove(oldId);
                         }
                         
-                        if (Config.HiddenSources.Contains(oldId))
+                        if (oldHiddenSources.Contains(oldId))
                         {
                             Config.HiddenSources.Add(source.SourceId);
-                            Config.HiddenSources.Remove(oldId);
+                            oldHiddenSources.Remove(oldId);
                         }
                         
                         // Update the identifier with new ID
                         Config.SourceIdentifiers[source.SourceId] = oldIdentifier;
-                        Config.SourceIdentifiers.Remove(oldId);
+                        oldIdentifiers.Remove(oldId);
                     }
                 }
             

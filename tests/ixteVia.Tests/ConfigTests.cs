@@ -228,6 +228,18 @@ namespace ixteVia.Tests
         }
 
         [Fact]
+        public void SourceBackWithNewId_KeepsItsNameAndHiddenState()
+        {
+            var config = ConfigManager.Config;
+            config.SourceFriendlyNames["optical-1"] = "Television";
+            config.HiddenSources.Add("optical-1");
+            config.SourceIdentifiers["optical-1"] = new SourceIdentifier { SourceId = "optical-1", DeviceId = "device-a", SourceType = "optical" };
+            ConfigManager.CleanupInvalidSourceEntries(new[] { new Source { SourceId = "optical-2", DeviceId = "device-a", Type = "optical" } }.ToList());
+            Assert.Equal("Television", config.SourceFriendlyNames["optical-2"]);
+            Assert.True(config.IsSourceHidden("optical-2"));
+        }
+
+        [Fact]
         public void LogFile_ReceivesEntriesAtConfiguredLevel()
         {
             var marker = Guid.NewGuid().ToString("N");
