@@ -115,13 +115,19 @@ namespace ixteVia.Services
                     await _pipeServer.WaitForConnectionAsync(cancellationToken);
                     LoggingService.Debug("IPC", "IPC client connected");
 
-                    // Read the message
+                    // Read the message: the client closes its end once it has written, so the
+                    // reads go on until the end, however many chunks the message came in.
                     var buffer = new byte[4096];
-                    var bytesRead = await _pipeServer.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
-
-                    if (bytesRead > 0)
+                    var received = new System.IO.MemoryStream();
+                    int bytesRead;
+                    while ((bytesRead = await _pipeServer.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                     {
-                        var jsonMessage = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                        received.Write(buffer, 0, bytesRead);
+                    }
+
+                    if (received.Length > 0)
+                    {
+                        var jsonMessage = Encoding.UTF8.GetString(received.ToArray());
                         // DeserializeObject returns null for input such as "null"; malformed JSON
                         // throws into the general catch, which logs and waits a second before
                         // listening again.

@@ -366,6 +366,11 @@ namespace ixteVia.Tests
                 Assert.True(SingleInstanceManager.SendArgsToRunningInstanceAsync(new[] { "-connect:127.0.0.3" }).GetAwaiter().GetResult());
                 Assert.True(Wait.Until(() => Get<string>("_currentIp") == Speaker.Kitchen && Get<ListView>("_sourcesList").Items.Count > 0));
                 Assert.Equal(FormWindowState.Normal, UiThread.Run(() => _form.WindowState));
+
+                // Arguments longer than one read of the pipe arrive whole.
+                var many = Enumerable.Repeat("-minimized", 400).Append("-connect:127.0.0.2").ToArray();
+                Assert.True(SingleInstanceManager.SendArgsToRunningInstanceAsync(many).GetAwaiter().GetResult());
+                Assert.True(Wait.Until(() => Get<string>("_currentIp") == Speaker.LivingRoom && Get<ListView>("_sourcesList").Items.Count > 0));
             }
             finally
             {
