@@ -52,7 +52,8 @@ namespace ixteVia.Services
         public static void StopIpcServer()
         {
             // Cancelling ends a pending WaitForConnectionAsync or ReadAsync with
-            // OperationCanceledException, which breaks the server loop.
+            // OperationCanceledException, which breaks the server loop. Closing the pipe under a
+            // pass that is handling a client ends it with another error, which breaks it too.
             _cancellationTokenSource?.Cancel();
             _pipeServer?.Close();
             _pipeServer?.Dispose();
@@ -146,7 +147,7 @@ namespace ixteVia.Services
                     // a fresh server instance.
                     _pipeServer.Disconnect();
                 }
-                catch (OperationCanceledException)
+                catch (Exception ex) when (ex is OperationCanceledException || cancellationToken.IsCancellationRequested)
                 {
                     break;
                 }
