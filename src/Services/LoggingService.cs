@@ -544,9 +544,20 @@ namespace ixteVia.Services
                     
                     if (cachedLogs.Count > 0)
                     {
-                        // If this append throws, the dequeued lines are not put back, and the
-                        // catch blocks cache only the current entry.
-                        File.AppendAllText(_logFilePath, string.Join(Environment.NewLine, cachedLogs) + Environment.NewLine);
+                        // If this append throws, the dequeued lines are put back, and the catch
+                        // blocks cache the current entry after them.
+                        try
+                        {
+                            File.AppendAllText(_logFilePath, string.Join(Environment.NewLine, cachedLogs) + Environment.NewLine);
+                        }
+                        catch
+                        {
+                            lock (_lock)
+                            {
+                                cachedLogs.ForEach(_failedLogCache.Enqueue);
+                            }
+                            throw;
+                        }
                     }
                 }
 
@@ -720,9 +731,9 @@ namespace ixteVia.Services
                 // Unlike WriteToFile, this drain runs whatever the failure count is.
                 if (_failedLogCache.Count > 0)
                 {
+                    var cachedLogs = new List<string>();
                     try
                     {
-                        var cachedLogs = new List<string>();
                         while (_failedLogCache.Count > 0)
                         {
                             cachedLogs.Add(_failedLogCache.Dequeue());
@@ -731,13 +742,14 @@ namespace ixteVia.Services
                         if (cachedLogs.Count > 0)
                         {
                             // If this append throws, the error is swallowed and the drained lines
-                            // are not restored.
+                            // are put back.
                             File.AppendAllText(_logFilePath, string.Join(Environment.NewLine, cachedLogs) + Environment.NewLine);
                         }
                     }
                     catch
                     {
                         // Ignore recovery errors - don't crash the application
+                        cachedLogs.ForEach(_failedLogCache.Enqueue);
                     }
                 }
             }
