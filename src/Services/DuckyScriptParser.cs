@@ -138,7 +138,7 @@ namespace ixteVia.Services
             // stays one token, matches neither table and yields null, and a tab between names does
             // the same. Upper-casing makes lookups case-insensitive, so "ctrl alt m" parses like
             // "CTRL ALT M".
-            var parts = duckyScript.Trim().ToUpper().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var parts = duckyScript.Trim().ToUpperInvariant().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             
             if (parts.Length == 0)
                 return null;
