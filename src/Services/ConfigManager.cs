@@ -55,6 +55,11 @@ namespace ixteVia.Services
         /// reload never run at once.
         /// </summary>
         private static readonly object _lockObject = new object();
+        /// <summary>
+        /// Lets one save at a time run from its backup to its settled write: a backup copying
+        /// config.json while another save writes it fails that write, or never ends under Mono.
+        /// </summary>
+        private static readonly SemaphoreSlim _saveGate = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Gets the current configuration instance
@@ -144,6 +149,8 @@ namespace ixteVia.Services
                 // a message.
                 if (_config != null && _persistenceService != null && _backupService != null)
                 {
+                    // One save at a time (see _saveGate); released in the finally below.
+                    await _saveGate.WaitAsync();
                     // Create backup before saving
                     await _backupService.CreateBackupAsync();
                     
@@ -167,6 +174,7 @@ namespace ixteVia.Services
                     {
                         // Re-enable the watcher after a delay
                         _fileWatcherService?.RestoreWatcher(wasWatcherEnabled);
+                        _saveGate.Release();
                     }
                 }
             }
@@ -332,14 +340,24 @@ namespace ixteVia.Services
                 {
                     // The services are rebuilt only when settings are loaded. During Initialize,
                     // where _config is still null, only the paths change, and Initialize builds
-                    // the services itself afterwards.
+                    // the services itself afterwards. The old watcher and persistence service are
+                    // released. The old auto-save service is disposed once the new one is in place:
+                    // its timer stops, and changes it still counts as unsaved are written at the
+                    // new folder.
+                    var oldAutoSaveService = _autoSaveService;
+                    _fileWatcherService?.Dispose();
+                    _persistenceService?.Dispose();
                     InitializeServices();
                     WireUpServices();
                     // Saved at the new folder too, so its config.json names the folder in use.
                     await SaveAsync();
+                    await (oldAutoSaveService?.DisposeAsync() ?? Task.CompletedTask);
                     
                     // Restart file watching
                     _fileWatcherService?.StartWatching();
+                    
+                    // Start auto-save timer
+                    _autoSaveService.StartAutoSaveTimer(_config);
                 }
 
                 LoggingService.Info("CONFIG", $"App data location updated to: {_configDirectory}");
@@ -570,6 +588,9 @@ namespace ixteVia.Services
             LoggingService.Debug("SAVE_CONFIG", $"=== SaveAsync START - Thread: {Thread.CurrentThread.ManagedThreadId} ===");
             LoggingService.Debug("SAVE_CONFIG", "Preparing to save configuration");
 
+            // One save at a time (see _saveGate). The awaits up to the release resume on the pool,
+            // so a caller's thread that stops pumping messages cannot keep the gate.
+            await _saveGate.WaitAsync().ConfigureAwait(false);
             try
             {
                 // Start operation timer
@@ -581,7 +602,7 @@ namespace ixteVia.Services
                 // The backup gets 2 seconds. WhenAny does not cancel it, and a failed backup also
                 // counts as finished with its exception unobserved here, so the write goes ahead
                 // either way.
-                if (await Task.WhenAny(backupTask, Task.Delay(2000)) != backupTask)
+                if (await Task.WhenAny(backupTask, Task.Delay(2000)).ConfigureAwait(false) != backupTask)
                 {
                     LoggingService.Warning("SAVE_CONFIG", "Backup creation timed out, proceeding without backup");
                 }
@@ -596,7 +617,7 @@ namespace ixteVia.Services
                     // Add timeout to prevent freezing
                     using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(5)))
                     {
-                        await _persistenceService.SaveAsync(_config, cts.Token);
+                        await _persistenceService.SaveAsync(_config, cts.Token).ConfigureAwait(false);
                         
                         // Mark as clean in auto-save service
                         _autoSaveService?.MarkClean();
@@ -615,7 +636,7 @@ namespace ixteVia.Services
                         LoggingService.Debug("SAVE_CONFIG", "Configuration successfully written to disk");
                         
                         // Give time for file system to settle before re-enabling watcher
-                        await Task.Delay(100);
+                        await Task.Delay(100).ConfigureAwait(false);
                     }
                 }
                 finally
@@ -635,6 +656,7 @@ namespace ixteVia.Services
             {
                 // End operation timer
                 LoggingService.EndOperation("ConfigSave");
+                _saveGate.Release();
             }
         }
 
@@ -755,9 +777,15 @@ namespace ixteVia.Services
             // Worked example: current IDs {A, B}, friendly names {A, C}, hidden [C, D],
             // identifiers {A, C}. The passes below remove C from the names (1), C and D from the
             // hidden list (2) and C from the identifiers (1), so cleanupCount is 4. B then gets a
-            // new identifier, and the dirty note reads "Cleaned up 4 invalid source entries".
+            // new identifier (or C's name, hidden flag and identifier, if C's identifier names B's
+            // device and type), and the dirty note reads "Cleaned up 4 invalid source entries".
             var currentSourceIds = currentSources.Select(s => s.SourceId).ToHashSet();
             var cleanupCount = 0;
+            // Copies taken before the passes below remove stale entries, so that the migration
+            // at the end can still move them to a source that came back with a new ID.
+            var oldFriendlyNames = new Dictionary<string, string>(Config.SourceFriendlyNames);
+            var oldHiddenSources = Config.HiddenSources.ToList();
+            var oldIdentifiers = new Dictionary<string, SourceIdentifier>(Config.SourceIdentifiers);
             
             // Find source IDs in config that don't exist in current sources
             
@@ -799,7 +827,7 @@ namespace ixteVia.Services
             foreach (var source in currentSources)
             {
                 // Find config entries with the same device/type but different ID
-                var oldIds = Config.SourceFriendlyNames.Keys
+                var oldIds = oldFriendlyNames.Keys
                     .Where(oldId => oldId != source.SourceId && !currentSourceIds.Contains(oldId))
                     .ToList();
                     
@@ -807,27 +835,28 @@ namespace ixteVia.Services
                 {
                     // An old entry moves to the current source's ID only if its identifier records
                     // the same DeviceId and SourceType. The friendly name, the hidden flag and the
-                    // identifier then all move, and the old keys are removed.
-                    if (Config.SourceIdentifiers.TryGetValue(oldId, out var oldIdentifier) &&
+                    // identifier then all move, and the old keys leave the copies, so an entry
+                    // moves once.
+                    if (oldIdentifiers.TryGetValue(oldId, out var oldIdentifier) &&
                         oldIdentifier.DeviceId == source.DeviceId &&
                         oldIdentifier.SourceType == source.Type)
                     {
                         // Transfer all config to the new ID
-                        if (Config.SourceFriendlyNames.TryGetValue(oldId, out var friendlyName))
+                        if (oldFriendlyNames.TryGetValue(oldId, out var friendlyName))
                         {
                             Config.SourceFriendlyNames[source.SourceId] = friendlyName;
-                            Config.SourceFriendlyNames.Remove(oldId);
+                            oldFriendlyNames.Remove(oldId);
                         }
                         
-                        if (Config.HiddenSources.Contains(oldId))
+                        if (oldHiddenSources.Contains(oldId))
                         {
                             Config.HiddenSources.Add(source.SourceId);
-                            Config.HiddenSources.Remove(oldId);
+                            oldHiddenSources.Remove(oldId);
                         }
                         
                         // Update the identifier with new ID
                         Config.SourceIdentifiers[source.SourceId] = oldIdentifier;
-                        Config.SourceIdentifiers.Remove(oldId);
+                        oldIdentifiers.Remove(oldId);
                     }
                 }
             

@@ -52,7 +52,8 @@ namespace ixteVia.Services
         public static void StopIpcServer()
         {
             // Cancelling ends a pending WaitForConnectionAsync or ReadAsync with
-            // OperationCanceledException, which breaks the server loop.
+            // OperationCanceledException, which breaks the server loop. Closing the pipe under a
+            // pass that is handling a client ends it with another error, which breaks it too.
             _cancellationTokenSource?.Cancel();
             _pipeServer?.Close();
             _pipeServer?.Dispose();
@@ -115,13 +116,19 @@ namespace ixteVia.Services
                     await _pipeServer.WaitForConnectionAsync(cancellationToken);
                     LoggingService.Debug("IPC", "IPC client connected");
 
-                    // Read the message
+                    // Read the message: the client closes its end once it has written, so the
+                    // reads go on until the end, however many chunks the message came in.
                     var buffer = new byte[4096];
-                    var bytesRead = await _pipeServer.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
-
-                    if (bytesRead > 0)
+                    var received = new System.IO.MemoryStream();
+                    int bytesRead;
+                    while ((bytesRead = await _pipeServer.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                     {
-                        var jsonMessage = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                        received.Write(buffer, 0, bytesRead);
+                    }
+
+                    if (received.Length > 0)
+                    {
+                        var jsonMessage = Encoding.UTF8.GetString(received.ToArray());
                         // DeserializeObject returns null for input such as "null"; malformed JSON
                         // throws into the general catch, which logs and waits a second before
                         // listening again.
@@ -140,7 +147,7 @@ namespace ixteVia.Services
                     // a fresh server instance.
                     _pipeServer.Disconnect();
                 }
-                catch (OperationCanceledException)
+                catch (Exception ex) when (ex is OperationCanceledException || cancellationToken.IsCancellationRequested)
                 {
                     break;
                 }

@@ -210,6 +210,8 @@ namespace ixteVia.Tests
                     StartInNewDomain(moveTo);
                     Assert.Equal((expected, true), StartInNewDomain(null));
                 }
+                // A change made after a move is written by the auto-save timer alone.
+                Assert.True(StartInNewDomain(Path.Combine(home, "custom3"), autoSave: true).Item2);
             }
             finally
             {
@@ -217,14 +219,15 @@ namespace ixteVia.Tests
             }
         }
 
-        private static (string, bool) StartInNewDomain(string moveTo)
+        private static (string, bool) StartInNewDomain(string moveTo, bool autoSave = false)
         {
             var domain = AppDomain.CreateDomain("move", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 domain.SetData("moveTo", moveTo);
+                domain.SetData("autoSave", autoSave);
                 domain.DoCallBack(StartAndMove);
-                return ((string)domain.GetData("dir"), (bool)domain.GetData("logged"));
+                return ((string)domain.GetData("dir"), (bool)domain.GetData(autoSave ? "autoSaved" : "logged"));
             }
             finally
             {
@@ -237,12 +240,35 @@ namespace ixteVia.Tests
             ConfigManager.Initialize(); // as Program starts
             if (AppDomain.CurrentDomain.GetData("moveTo") is string moveTo)
                 ConfigManager.UpdateAppDataLocation(moveTo.Length == 0 ? null : moveTo).Wait();
+            if ((bool)AppDomain.CurrentDomain.GetData("autoSave"))
+            {
+                ConfigManager.UpdateConfig(c => c.VolumeStepSize = 3, "step 3");
+                var saved = false;
+                for (int i = 0; i < AppConstants.ConfigDefaults.AUTO_SAVE_INTERVAL_SECONDS + 10 && !saved; i++)
+                {
+                    Task.Delay(1000).Wait();
+                    saved = File.ReadAllText(ConfigManager.ConfigFilePath).Contains("\"VolumeStepSize\": 3,");
+                }
+                AppDomain.CurrentDomain.SetData("autoSaved", saved);
+            }
             AppDomain.CurrentDomain.SetData("dir", ConfigManager.AppDataDirectory);
             var marker = Guid.NewGuid().ToString("N");
             LoggingService.Warning("TEST", marker);
             var log = Path.Combine(ConfigManager.AppDataDirectory, $"app-{DateTime.Now:yyyy-MM-dd}.log");
             AppDomain.CurrentDomain.SetData("logged", File.Exists(log) && File.ReadAllText(log).Contains(marker));
             ConfigManager.Dispose();
+        }
+
+        [Fact]
+        public void SourceBackWithNewId_KeepsItsNameAndHiddenState()
+        {
+            var config = ConfigManager.Config;
+            config.SourceFriendlyNames["optical-1"] = "Television";
+            config.HiddenSources.Add("optical-1");
+            config.SourceIdentifiers["optical-1"] = new SourceIdentifier { SourceId = "optical-1", DeviceId = "device-a", SourceType = "optical" };
+            ConfigManager.CleanupInvalidSourceEntries(new[] { new Source { SourceId = "optical-2", DeviceId = "device-a", Type = "optical" } }.ToList());
+            Assert.Equal("Television", config.SourceFriendlyNames["optical-2"]);
+            Assert.True(config.IsSourceHidden("optical-2"));
         }
 
         [Fact]

@@ -123,7 +123,7 @@ namespace ixteVia.Tests
         public void G3_ListActions_FavouriteRenameHide()
         {
             // An awaited save (F2, Delete) comes only after the earlier saves have ended: a save that
-            // overlaps another fails, and then the row keeps its name and the list is not reloaded.
+            // overlaps another waits for it, so the row takes its name and the list reloads later.
             Open();
             Select(Speaker.Kitchen);
             var renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Galley");
@@ -378,6 +378,11 @@ namespace ixteVia.Tests
                 Assert.True(SingleInstanceManager.SendArgsToRunningInstanceAsync(new[] { "-connect:127.0.0.3" }).GetAwaiter().GetResult());
                 Assert.True(Wait.Until(() => Get<string>("_currentIp") == Speaker.Kitchen && Get<ListView>("_sourcesList").Items.Count > 0));
                 Assert.Equal(FormWindowState.Normal, UiThread.Run(() => _form.WindowState));
+
+                // Arguments longer than one read of the pipe arrive whole.
+                var many = Enumerable.Repeat("-minimized", 400).Append("-connect:127.0.0.2").ToArray();
+                Assert.True(SingleInstanceManager.SendArgsToRunningInstanceAsync(many).GetAwaiter().GetResult());
+                Assert.True(Wait.Until(() => Get<string>("_currentIp") == Speaker.LivingRoom && Get<ListView>("_sourcesList").Items.Count > 0));
             }
             finally
             {
