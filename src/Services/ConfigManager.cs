@@ -55,11 +55,6 @@ namespace ixteVia.Services
         /// reload never run at once.
         /// </summary>
         private static readonly object _lockObject = new object();
-        /// <summary>
-        /// Lets one save at a time run from its backup to its settled write: a backup copying
-        /// config.json while another save writes it fails that write, or never ends under Mono.
-        /// </summary>
-        private static readonly SemaphoreSlim _saveGate = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Gets the current configuration instance
@@ -149,8 +144,6 @@ namespace ixteVia.Services
                 // a message.
                 if (_config != null && _persistenceService != null && _backupService != null)
                 {
-                    // One save at a time (see _saveGate); released in the finally below.
-                    await _saveGate.WaitAsync();
                     // Create backup before saving
                     await _backupService.CreateBackupAsync();
                     
@@ -174,7 +167,6 @@ namespace ixteVia.Services
                     {
                         // Re-enable the watcher after a delay
                         _fileWatcherService?.RestoreWatcher(wasWatcherEnabled);
-                        _saveGate.Release();
                     }
                 }
             }
@@ -588,9 +580,6 @@ namespace ixteVia.Services
             LoggingService.Debug("SAVE_CONFIG", $"=== SaveAsync START - Thread: {Thread.CurrentThread.ManagedThreadId} ===");
             LoggingService.Debug("SAVE_CONFIG", "Preparing to save configuration");
 
-            // One save at a time (see _saveGate). The awaits up to the release resume on the pool,
-            // so a caller's thread that stops pumping messages cannot keep the gate.
-            await _saveGate.WaitAsync().ConfigureAwait(false);
             try
             {
                 // Start operation timer
@@ -602,7 +591,7 @@ namespace ixteVia.Services
                 // The backup gets 2 seconds. WhenAny does not cancel it, and a failed backup also
                 // counts as finished with its exception unobserved here, so the write goes ahead
                 // either way.
-                if (await Task.WhenAny(backupTask, Task.Delay(2000)).ConfigureAwait(false) != backupTask)
+                if (await Task.WhenAny(backupTask, Task.Delay(2000)) != backupTask)
                 {
                     LoggingService.Warning("SAVE_CONFIG", "Backup creation timed out, proceeding without backup");
                 }
@@ -617,7 +606,7 @@ namespace ixteVia.Services
                     // Add timeout to prevent freezing
                     using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(5)))
                     {
-                        await _persistenceService.SaveAsync(_config, cts.Token).ConfigureAwait(false);
+                        await _persistenceService.SaveAsync(_config, cts.Token);
                         
                         // Mark as clean in auto-save service
                         _autoSaveService?.MarkClean();
@@ -636,7 +625,7 @@ namespace ixteVia.Services
                         LoggingService.Debug("SAVE_CONFIG", "Configuration successfully written to disk");
                         
                         // Give time for file system to settle before re-enabling watcher
-                        await Task.Delay(100).ConfigureAwait(false);
+                        await Task.Delay(100);
                     }
                 }
                 finally
@@ -656,7 +645,6 @@ namespace ixteVia.Services
             {
                 // End operation timer
                 LoggingService.EndOperation("ConfigSave");
-                _saveGate.Release();
             }
         }
 
