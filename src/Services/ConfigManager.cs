@@ -55,6 +55,11 @@ namespace ixteVia.Services
         /// reload never run at once.
         /// </summary>
         private static readonly object _lockObject = new object();
+        /// <summary>
+        /// Lets one save at a time run from its backup to its settled write: a backup copying
+        /// config.json while another save writes it fails that write, or never ends under Mono.
+        /// </summary>
+        private static readonly SemaphoreSlim _saveGate = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Gets the current configuration instance
@@ -144,6 +149,8 @@ namespace ixteVia.Services
                 // a message.
                 if (_config != null && _persistenceService != null && _backupService != null)
                 {
+                    // One save at a time (see _saveGate); released in the finally below.
+                    await _saveGate.WaitAsync();
                     // Create backup before saving
                     await _backupService.CreateBackupAsync();
                     
@@ -167,6 +174,7 @@ namespace ixteVia.Services
                     {
                         // Re-enable the watcher after a delay
                         _fileWatcherService?.RestoreWatcher(wasWatcherEnabled);
+                        _saveGate.Release();
                     }
                 }
             }
@@ -580,6 +588,8 @@ namespace ixteVia.Services
             LoggingService.Debug("SAVE_CONFIG", $"=== SaveAsync START - Thread: {Thread.CurrentThread.ManagedThreadId} ===");
             LoggingService.Debug("SAVE_CONFIG", "Preparing to save configuration");
 
+            // One save at a time (see _saveGate); released in the finally below.
+            await _saveGate.WaitAsync();
             try
             {
                 // Start operation timer
@@ -645,6 +655,7 @@ namespace ixteVia.Services
             {
                 // End operation timer
                 LoggingService.EndOperation("ConfigSave");
+                _saveGate.Release();
             }
         }
 

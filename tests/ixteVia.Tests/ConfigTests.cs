@@ -87,6 +87,10 @@ namespace ixteVia.Tests
             var newest = Directory.GetFiles(backups, "config_2*.json").OrderBy(f => f).Last();
             Assert.Equal("Kitchen", (string)JObject.Parse(File.ReadAllText(newest))["DeviceNames"]["127.0.0.2"]);
             Assert.Equal("Lounge", (string)ReadConfigFile()["DeviceNames"]["127.0.0.2"]);
+
+            // Saves that overlap, as quick clicks make them, each succeed.
+            for (int round = 0; round < 10; round++)
+                await Task.WhenAll(Enumerable.Range(0, 6).Select(_ => Task.Run(ConfigManager.SaveAsync)));
         }
 
         [Fact]

@@ -123,7 +123,7 @@ namespace ixteVia.Tests
         public void G3_ListActions_FavouriteRenameHide()
         {
             // An awaited save (F2, Delete) comes only after the earlier saves have ended: a save that
-            // overlaps another fails, and then the row keeps its name and the list is not reloaded.
+            // overlaps another waits for it, so the row takes its name and the list reloads later.
             Open();
             Select(Speaker.Kitchen);
             var renamed = Dialog.Answer("Rename Device", DialogResult.OK, "Galley");
