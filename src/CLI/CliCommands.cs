@@ -1034,15 +1034,7 @@ public class CliCommands
                     // One controller per namespace; the using declaration disposes it at the end
                     // of its loop pass, so no connection from the dump outlives it.
                     using var controller = new DevialetController(device.ip, ns);
-                    bool connected = await controller.TestConnectivityAsync();
-                    // The namespace's own target must answer too; an API error still means it did.
-                    try
-                    {
-                        connected = connected && await controller.GetStatusAsync() != null;
-                    }
-                    catch (DevialetApiException)
-                    {
-                    }
+                    bool connected = await AnswersInNamespace(controller);
                     if (connected)
                     {
                         Console.WriteLine($"Namespace {ns}: ✓");
@@ -1159,17 +1151,25 @@ public class CliCommands
             // One controller per namespace, disposed at the end of each pass and separate from
             // the CLI's own controller.
             using var controller = new DevialetController(ip, ns);
-            bool connected = await controller.TestConnectivityAsync();
-            // Device info answers alike in every namespace, so the namespace's own target must
-            // answer too; an API error still means it did.
-            try
-            {
-                connected = connected && await controller.GetStatusAsync() != null;
-            }
-            catch (DevialetApiException)
-            {
-            }
+            bool connected = await AnswersInNamespace(controller);
             Console.WriteLine($"  {ns,-10} : {(connected ? "✓ Available" : "✗ Not available")}");
         }
+    }
+
+    /// <summary>
+    /// Device info answers alike in every namespace, so the namespace's own target must answer
+    /// too; an API error from it still means it did. Used by dump and test.
+    /// </summary>
+    private static async Task<bool> AnswersInNamespace(DevialetController controller)
+    {
+        bool connected = await controller.TestConnectivityAsync();
+        try
+        {
+            connected = connected && await controller.GetStatusAsync() != null;
+        }
+        catch (DevialetApiException)
+        {
+        }
+        return connected;
     }
 }
