@@ -917,7 +917,7 @@ public class CliCommands
             "device" or "devices" or "d" => DevialetNamespace.Devices,
             "system" or "systems" or "s" => DevialetNamespace.Systems,
             "groups" or "group" or "g" => DevialetNamespace.Groups,
-            _ => (DevialetNamespace?)null
+            _ => null
         };
 
         if (newNamespace == null)
