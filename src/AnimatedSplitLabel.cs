@@ -12,6 +12,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
+using ixteVia.Models;
 
 /// <summary>
 /// AnimatedSplitLabel: a self-contained Windows Forms user control that renders a tagline
@@ -150,7 +151,7 @@ public sealed class AnimatedSplitLabel : Control
         }
     }
 
-    private int _attractInterval = 15000; // average milliseconds between attracts (configurable)
+    private int _attractInterval = AppConstants.UI.ANIMATED_SPLIT_LABEL_ATTRACT_INTERVAL_MS; // average milliseconds between attracts (configurable)
     [System.ComponentModel.Category("AnimatedSplitLabel")]
     [Description("Average milliseconds between attract animations (± jitter).")]
     public int AttractInterval
@@ -161,7 +162,7 @@ public sealed class AnimatedSplitLabel : Control
         set { _attractInterval = Math.Max(1000, value); ScheduleNextAttract(); }
     }
 
-    private int _popDurationMs = 300;
+    private int _popDurationMs = AppConstants.UI.ANIMATED_SPLIT_LABEL_POP_DURATION_MS;
     [System.ComponentModel.Category("AnimatedSplitLabel")]
     [Description("Pop animation duration in milliseconds.")]
     public int PopAnimationDuration
@@ -172,7 +173,7 @@ public sealed class AnimatedSplitLabel : Control
         set { _popDurationMs = Math.Max(60, value); }
     }
 
-    private int _shynessMs = 1500; // hover dwell before pop (configurable)
+    private int _shynessMs = AppConstants.UI.ANIMATED_SPLIT_LABEL_SHYNESS_MS; // hover dwell before pop (configurable)
     [System.ComponentModel.Category("AnimatedSplitLabel")]
     [Description("Hover delay before pop animation starts (ms).")]
     public int Shyness
@@ -697,9 +698,9 @@ public sealed class AnimatedSplitLabel : Control
             SizeF rsize = g.MeasureString(_right, rightFont);
             SizeF csize = g.MeasureString(_center, centerFont);
 
-            // The 8f values are the gaps between the parts. This width is used only to find left0,
+            // The SplitSpacingPx values are the gaps between the parts. This width is used only to find left0,
             // the start of the centred three-part line.
-            float totalWidth = lsize.Width + 8f + csize.Width + 8f + rsize.Width;
+            float totalWidth = lsize.Width + SplitSpacingPx + csize.Width + SplitSpacingPx + rsize.Width;
             float left0 = (Width - totalWidth) / 2f;
             float y = (Height - Math.Max(Math.Max(lsize.Height, rsize.Height), csize.Height)) / 2f;
 
@@ -728,7 +729,7 @@ public sealed class AnimatedSplitLabel : Control
                     g.DrawString(_center, centerFont, bC, centerStart, y);
 
                     // right word positioned to the right of centered hashtag with same anchor as left
-                    float rightStart = centerStart + csize.Width + 8f + centerX;
+                    float rightStart = centerStart + csize.Width + SplitSpacingPx + centerX;
                     using (var bR = new SolidBrush(NormalTextColor))
                     {
                         g.DrawString(_right, rightFont, bR, rightStart, y);
@@ -756,7 +757,7 @@ public sealed class AnimatedSplitLabel : Control
             SizeF csize = g.MeasureString(_center, centerFont);
             SizeF rsize = g.MeasureString(_right, rightFont);
 
-            float totalWidth = lsize.Width + 8f + csize.Width + 8f + rsize.Width;
+            float totalWidth = lsize.Width + SplitSpacingPx + csize.Width + SplitSpacingPx + rsize.Width;
             float left0 = (Width - totalWidth) / 2f;
             float y = (Height - Math.Max(Math.Max(lsize.Height, rsize.Height), csize.Height)) / 2f;
 
@@ -777,7 +778,7 @@ public sealed class AnimatedSplitLabel : Control
                     g.DrawString(_center, centerFont, bC, centerStart, y);
 
                     // right word positioned to the right of centered hashtag with same anchor as left
-                    float rightStart = centerStart + csize.Width + 8f + centerX;
+                    float rightStart = centerStart + csize.Width + SplitSpacingPx + centerX;
                     using (var bR = new SolidBrush(NormalTextColor))
                     {
                         g.DrawString(_right, rightFont, bR, rightStart, y);
