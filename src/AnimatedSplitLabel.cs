@@ -396,8 +396,7 @@ public sealed class AnimatedSplitLabel : Control
         // The upper bound of Random.Next is exclusive, hence the +1, which makes the jitter -5000
         // to 5000 inclusive; for example, 15000 + 3200 gives 18200 ms.
         int jitter = _rng.Next(-AttractJitterMs, AttractJitterMs + 1);
-        int interval = Math.Max(500, _attractInterval + jitter);
-        _attractScheduleTimer.Interval = interval;
+        _attractScheduleTimer.Interval = Math.Max(500, _attractInterval + jitter);
         _attractScheduleTimer.Start();
     }
 
@@ -679,8 +678,8 @@ public sealed class AnimatedSplitLabel : Control
         // The spread uses only the first 40% of progress. For example, p = 0.2 gives t = 0.5 and
         // an ease of 1 - 0.5³ = 0.875, so the side words are offset by round(35 × 0.875) = 31 px
         // and the center text has alpha 223.
-        double move = EaseOutCubic(Math.Min(p / 0.4, 1.0));
-        double moveFactor = move; double fontSizeCenter;
+        double moveFactor = EaseOutCubic(Math.Min(p / 0.4, 1.0));
+        double fontSizeCenter;
         // The center size holds at 12 pt until p = 0.4, grows to 18 pt by 0.6, then returns to 12
         // pt at 1; both p = 0.5 and p = 0.8 give 15 pt.
         if (p <= 0.4)
@@ -706,15 +705,15 @@ public sealed class AnimatedSplitLabel : Control
 
             // The spread in whole pixels, 0 at rest and 35 when fully popped. It offsets the left
             // and right words, while the center text stays centred on the control.
-            int centerX = (int)Math.Round(SplitOffsetPx * moveFactor);
+            int spread = (int)Math.Round(SplitOffsetPx * moveFactor);
 
             // _tagline always begins with _left, so this is the remainder after the left text: a
             // space plus the right text, or empty when the right text is blank.
-            string prefix = _tagline.Substring(_left.Length);
-            SizeF pSize = g.MeasureString(prefix, leftFont);
+            string remainder = _tagline.Substring(_left.Length);
+            SizeF remainderSize = g.MeasureString(remainder, leftFont);
             // The left word is moved left of left0 by both the spread and the width of that
             // remainder.
-            float leftStart = left0 - centerX - pSize.Width;
+            float leftStart = left0 - spread - remainderSize.Width;
 
             using (var bL = new SolidBrush(NormalTextColor))
             {
@@ -729,7 +728,7 @@ public sealed class AnimatedSplitLabel : Control
                     g.DrawString(_center, centerFont, bC, centerStart, y);
 
                     // right word positioned to the right of centered hashtag with same anchor as left
-                    float rightStart = centerStart + csize.Width + SplitSpacingPx + centerX;
+                    float rightStart = centerStart + csize.Width + SplitSpacingPx + spread;
                     using (var bR = new SolidBrush(NormalTextColor))
                     {
                         g.DrawString(_right, rightFont, bR, rightStart, y);
@@ -761,11 +760,11 @@ public sealed class AnimatedSplitLabel : Control
             float left0 = (Width - totalWidth) / 2f;
             float y = (Height - Math.Max(Math.Max(lsize.Height, rsize.Height), csize.Height)) / 2f;
 
-            int centerX = (int)Math.Round(SplitOffsetPx * (1.0 - inverse));
+            int spread = (int)Math.Round(SplitOffsetPx * (1.0 - inverse));
 
-            string prefix = _tagline.Substring(_left.Length);
-            SizeF pSize = g.MeasureString(prefix, leftFont);
-            float leftStart = left0 - centerX - pSize.Width;
+            string remainder = _tagline.Substring(_left.Length);
+            SizeF remainderSize = g.MeasureString(remainder, leftFont);
+            float leftStart = left0 - spread - remainderSize.Width;
 
             using (var bL = new SolidBrush(NormalTextColor))
             {
@@ -778,7 +777,7 @@ public sealed class AnimatedSplitLabel : Control
                     g.DrawString(_center, centerFont, bC, centerStart, y);
 
                     // right word positioned to the right of centered hashtag with same anchor as left
-                    float rightStart = centerStart + csize.Width + SplitSpacingPx + centerX;
+                    float rightStart = centerStart + csize.Width + SplitSpacingPx + spread;
                     using (var bR = new SolidBrush(NormalTextColor))
                     {
                         g.DrawString(_right, rightFont, bR, rightStart, y);
