@@ -240,7 +240,7 @@ namespace ixteVia.UI.Controls
         private List<int> _discoveredTaglines = new();
         
         // Last revealed tagline info (initialize to random)
-        private int _lastRevealedIndex = _random.Next(151);
+        private int _lastRevealedIndex = _random.Next(TaglinePool.Count);
         /// <summary>
         /// MinValue puts the last reveal far in the past, so the first reveal and the first
         /// ShouldTriggerReveal check always pass the interval test.
