@@ -104,7 +104,7 @@ namespace ixteVia.UI
                 Dock = DockStyle.Top,
                 Height = 24
             };
-            btnOpenLogFile.Click += new System.EventHandler(OnOpenLogFile);
+            btnOpenLogFile.Click += OnOpenLogFile;
             
             // Open Settings Folder button
             btnOpenSettingsFolder = new Button 
@@ -113,7 +113,7 @@ namespace ixteVia.UI
                 Dock = DockStyle.Top, 
                 Height = 24
             };
-            btnOpenSettingsFolder.Click += new System.EventHandler(OnOpenSettingsFolder);
+            btnOpenSettingsFolder.Click += OnOpenSettingsFolder;
 
             // Create button panel - arrange buttons from top to bottom (visual order)
             var buttonPanel = new Panel 
