@@ -282,15 +282,15 @@ namespace ixteVia.UI
             
             // A local, not a field: once added to the panel it is reachable only through the
             // panel's Controls and its Click handler.
-            Button _changeTrayIconBtn = new Button
+            Button changeTrayIconBtn = new Button
             {
                 Text = "Tray Icon",
                 Location = new Point(815, 10),
                 Size = new Size(75, 26),
                 Font = new Font("Segoe UI", 9)
             };
-            _changeTrayIconBtn.Click += OnChangeTrayIcon;
-            _toolTip.SetToolTip(_changeTrayIconBtn, "Select custom system tray icon");
+            changeTrayIconBtn.Click += OnChangeTrayIcon;
+            _toolTip.SetToolTip(changeTrayIconBtn, "Select custom system tray icon");
             
             // With DialogResult.OK a click closes the form when it was opened with ShowDialog. It
             // is also assigned as both AcceptButton and CancelButton below.
@@ -412,7 +412,7 @@ namespace ixteVia.UI
             buttonPanel.Controls.Add(_openLogBtn);
             buttonPanel.Controls.Add(_openSettingsBtn);
             buttonPanel.Controls.Add(_toggleViewBtn);
-            buttonPanel.Controls.Add(_changeTrayIconBtn);
+            buttonPanel.Controls.Add(changeTrayIconBtn);
             buttonPanel.Controls.Add(_closeBtn);
             buttonPanel.Controls.Add(pollingLabel);
             buttonPanel.Controls.Add(pollingInput);
@@ -761,9 +761,9 @@ namespace ixteVia.UI
                     deviceInfo?.Role ?? "Unknown",
                     leaderStatus,
                     GetFeaturesText(deviceInfo?.AvailableFeatures) ?? "",
-                    TruncateId(deviceInfo?.DeviceId ?? "Unknown"),
-                    TruncateId(deviceInfo?.SystemId ?? "N/A"),
-                    TruncateId(deviceInfo?.GroupId ?? "N/A")
+                    IdOrEmpty(deviceInfo?.DeviceId ?? "Unknown"),
+                    IdOrEmpty(deviceInfo?.SystemId ?? "N/A"),
+                    IdOrEmpty(deviceInfo?.GroupId ?? "N/A")
                 })
                 {
                     // Tag carries the IP. Every handler that reads the table selection relies on
@@ -864,7 +864,7 @@ namespace ixteVia.UI
         /// Returns the input unchanged and only maps null to an empty string. The Unknown and N/A
         /// values take the same path as real IDs.
         /// </summary>
-        private static string TruncateId(string? id)
+        private static string IdOrEmpty(string? id)
         {
             if (string.IsNullOrEmpty(id) || id == "Unknown" || id == "N/A")
                 return id ?? "";
@@ -1201,19 +1201,19 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
                 return;
             }
 
-            // Despite its name, this list holds friendly names. They are gathered before any
+            // This list holds friendly names. They are gathered before any
             // removal, while DeviceNames still holds them, and reused in the final confirmation.
-            var deviceIPs = new List<string>();
+            var deviceNames = new List<string>();
             foreach (ListViewItem selectedItem in _devicesList.SelectedItems)
             {
                 if (selectedItem.Tag is string ip)
                 {
                     var deviceName = ConfigManager.Config.GetDeviceFriendlyName(ip);
-                    deviceIPs.Add(deviceName);
+                    deviceNames.Add(deviceName);
                 }
             }
 
-            var deviceList = string.Join(", ", deviceIPs);
+            var deviceList = string.Join(", ", deviceNames);
             var result = MessageBox.Show($"Are you sure you want to permanently remove these devices?\n\n{deviceList}\n\nThis will remove them from all configuration. They can be rediscovered later through network discovery.", 
                 "Remove Devices", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
 
@@ -2080,9 +2080,9 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
                 details.AppendLine();
                 
                 details.AppendLine("IDs:");
-                details.AppendLine($"  Device ID:     {TruncateGuid(deviceInfo.DeviceId)}");
-                details.AppendLine($"  System ID:     {TruncateGuid(deviceInfo.SystemId)}");
-                details.AppendLine($"  Group ID:      {TruncateGuid(deviceInfo.GroupId)}");
+                details.AppendLine($"  Device ID:     {IdOrNotAvailable(deviceInfo.DeviceId)}");
+                details.AppendLine($"  System ID:     {IdOrNotAvailable(deviceInfo.SystemId)}");
+                details.AppendLine($"  Group ID:      {IdOrNotAvailable(deviceInfo.GroupId)}");
                 
                 // Any() on a null list is skipped by ?., and the == true comparison turns that
                 // null into false, so the Features section appears only when there is at least one
@@ -2156,7 +2156,7 @@ Last Queried: {deviceInfo.LastQueried:yyyy-MM-dd HH:mm:ss}";
         /// Maps null or empty to N/A and returns any other value unchanged, so full IDs appear in
         /// the details pane.
         /// </summary>
-        private string TruncateGuid(string? guid)
+        private string IdOrNotAvailable(string? guid)
         {
             if (string.IsNullOrEmpty(guid))
                 return "N/A";
