@@ -23,6 +23,7 @@ using System.Windows.Forms;
 using ixteVia.Models;
 using ixteVia.Services;
 using Zeroconf;
+using Consts = ixteVia.Models.AppConstants.NetworkDiagnosticsForm;
 
 namespace ixteVia.UI
 {
@@ -164,10 +165,10 @@ namespace ixteVia.UI
         private void InitializeForm()
         {
             Text = $"Network Diagnostics - {_deviceIp}";
-            Size = new Size(600, 500);
+            Size = new Size(Consts.FORM_DEFAULT_WIDTH, Consts.FORM_DEFAULT_HEIGHT);
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.Sizable;
-            MinimumSize = new Size(500, 400);
+            MinimumSize = new Size(Consts.FORM_MIN_WIDTH, Consts.FORM_MIN_HEIGHT);
             Icon = SystemIcons.Information;
         }
 
@@ -314,7 +315,7 @@ namespace ixteVia.UI
             var statusPanel = new Panel
             {
                 Dock = DockStyle.Bottom,
-                Height = 60,
+                Height = Consts.FOOTER_PANEL_HEIGHT,
                 Padding = new Padding(10)
             };
 
