@@ -15,7 +15,7 @@ using ixteVia.Models;
 namespace ixteVia.Services
 {
     /// <summary>
-    /// Phase 6.7: Theme Manager - Handles Light/Dark theme switching
+    /// Theme Manager - Handles Light/Dark theme switching
     /// Integrates with ConfigManager for persistent theme preferences
     /// </summary>
     public static class ThemeManager
