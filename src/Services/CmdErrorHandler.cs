@@ -123,27 +123,27 @@ namespace ixteVia.Services
         public override string GetUserFriendlyMessage(Exception ex, string operation)
         {
             // CMD mode needs concise messages for scripting
-            var operation_msg = GetOperationMessage(operation);
+            var operationMessage = GetOperationMessage(operation);
 
             // Checks run in order and the first match wins. Example: a message containing both
             // "network" and "timeout" becomes "…: Network error". The type test catches HTTP
             // failures whatever their message says.
             if (ex is System.Net.Http.HttpRequestException || ex.Message.Contains("network", StringComparison.OrdinalIgnoreCase))
             {
-                return $"{operation_msg}: Network error";
+                return $"{operationMessage}: Network error";
             }
 
             // Matches a TimeoutException or any message containing "timeout" in any letter case.
             if (ex is TimeoutException || ex.Message.Contains("timeout", StringComparison.OrdinalIgnoreCase))
             {
-                return $"{operation_msg}: Timeout";
+                return $"{operationMessage}: Timeout";
             }
 
             // "404" is a plain substring match, so any message containing those digits, such as a
             // count or a port, is also reported as "Not supported".
             if (ex.Message.Contains("404") || ex.Message.Contains("not found", StringComparison.OrdinalIgnoreCase))
             {
-                return $"{operation_msg}: Not supported";
+                return $"{operationMessage}: Not supported";
             }
 
             // Either keyword, in any letter case, is reported as "Access denied".
@@ -151,11 +151,11 @@ namespace ixteVia.Services
                 ex.Message.Contains("forbidden", StringComparison.OrdinalIgnoreCase))
             {
                 // Each category is appended to GetOperationMessage's text after a colon.
-                return $"{operation_msg}: Access denied";
+                return $"{operationMessage}: Access denied";
             }
 
             // For CMD mode, keep it brief
-            return operation_msg;
+            return operationMessage;
         }
     }
 }
