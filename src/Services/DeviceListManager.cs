@@ -1069,7 +1069,7 @@ namespace ixteVia.Services
                 var client = HttpClientService.GetClient(ip);
                 // The 3-second token bounds each probe. When it fires, the request surfaces as
                 // TaskCanceledException and maps to "Timeout".
-                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(AppConstants.UI.API_TIMEOUT_SECONDS));
                 // Plain HTTP on the device's current-device endpoint is the only probe, so a
                 // device counts as online only if that path answers with success.
                 var res = await client.GetAsync($"http://{ip}/ipcontrol/v1/devices/current", cts.Token);

@@ -12,6 +12,7 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
+using ixteVia.Models;
 
 namespace ixteVia.Services
 {
@@ -64,7 +65,7 @@ namespace ixteVia.Services
                     // quickly as a TaskCanceledException in ExecuteAsync.
                     var httpClient = new HttpClient
                     {
-                        Timeout = TimeSpan.FromSeconds(3)
+                        Timeout = TimeSpan.FromSeconds(AppConstants.UI.API_TIMEOUT_SECONDS)
                     };
                     // Clearing before adding leaves exactly one Accept value, application/json, on
                     // every request sent from this client.
@@ -213,9 +214,9 @@ namespace ixteVia.Services
                     return null;
                 }
             }
-            catch (HttpRequestException hex)
+            catch (HttpRequestException httpEx)
             {
-                LoggingService.Error("HTTP", "Network error", hex, new System.Collections.Generic.Dictionary<string, object>
+                LoggingService.Error("HTTP", "Network error", httpEx, new System.Collections.Generic.Dictionary<string, object>
                 {
                     ["Duration"] = stopwatch.ElapsedMilliseconds,
                     ["Operation"] = operation ?? "Unknown"
@@ -223,11 +224,11 @@ namespace ixteVia.Services
                 // A bare throw keeps the original stack trace for the caller.
                 throw;
             }
-            catch (TaskCanceledException tex)
+            catch (TaskCanceledException canceledEx)
             {
                 // HttpClient reports an elapsed Timeout as a TaskCanceledException, so timeouts
                 // are logged as warnings rather than errors.
-                LoggingService.Warning("HTTP", "Request timeout", tex, new System.Collections.Generic.Dictionary<string, object>
+                LoggingService.Warning("HTTP", "Request timeout", canceledEx, new System.Collections.Generic.Dictionary<string, object>
                 {
                     ["Duration"] = stopwatch.ElapsedMilliseconds,
                     ["Operation"] = operation ?? "Unknown"
