@@ -171,7 +171,7 @@ namespace ixteVia.Services
                 }
 
                 // Small delay to allow device state to settle, then refresh state
-                await Task.Delay(150);
+                await Task.Delay(AppConstants.UI.PLAY_PAUSE_DELAY_MS);
 
                 // Raise state refresh event instead of direct UI update
                 StateRefreshRequested?.Invoke();
@@ -254,7 +254,7 @@ namespace ixteVia.Services
                 await _controller.ToggleMuteAsync();
 
                 // Small delay then refresh state
-                await Task.Delay(100);
+                await Task.Delay(AppConstants.UI.MUTE_OPERATION_DELAY_MS);
                 StateRefreshRequested?.Invoke();
             }
             catch (Exception ex)
@@ -278,14 +278,12 @@ namespace ixteVia.Services
                 // Smart volume increment detection
                 int increment = GetSmartVolumeIncrement();
 
-                int currentVolume = 0;
-                int newVolume = 0;
                 // The step is counted before the device read, so a click whose read then fails
                 // still counts toward the rapid-click threshold.
-                currentVolume = await _controller.GetVolumeAsync();
+                int currentVolume = await _controller.GetVolumeAsync();
                 // Clamped to 100: at 98 with a step of 5 the new value is 100, and at 100 it
                 // equals the current value, so nothing is sent and no refresh is raised.
-                newVolume = Math.Min(100, currentVolume + increment);
+                int newVolume = Math.Min(100, currentVolume + increment);
                 if (newVolume != currentVolume)
                 {
                     // Raised before the device call so the slider moves at once; the flag keeps
@@ -327,12 +325,10 @@ namespace ixteVia.Services
                 // Smart volume increment detection
                 int increment = GetSmartVolumeIncrement();
 
-                int currentVolume = 0;
-                int newVolume = 0;
-                currentVolume = await _controller.GetVolumeAsync();
+                int currentVolume = await _controller.GetVolumeAsync();
                 // Clamped at 0: at 3 with a step of 5 the new value is 0, and at 0 the values
                 // match, so nothing is sent.
-                newVolume = Math.Max(0, currentVolume - increment);
+                int newVolume = Math.Max(0, currentVolume - increment);
                 if (newVolume != currentVolume)
                 {
                     _isSettingVolume = true;
@@ -389,7 +385,7 @@ namespace ixteVia.Services
                 try
                 {
                     // Restart the throttle timer (100ms delay)
-                    _volumeThrottleTimer.Change(100, System.Threading.Timeout.Infinite);
+                    _volumeThrottleTimer.Change(AppConstants.UI.VOLUME_THROTTLE_MS, System.Threading.Timeout.Infinite);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -551,7 +547,7 @@ namespace ixteVia.Services
                     await _controller.SetSourceAsync(selectedSource.SourceId);
 
                     // Small delay then refresh state
-                    await Task.Delay(300);
+                    await Task.Delay(AppConstants.UI.SOURCE_SWITCH_DELAY_MS);
                     // The wait before this refresh is 300 ms, longer than the 100 to 150 ms used
                     // after other commands; the success message is posted after the refresh event
                     // returns.
