@@ -283,21 +283,21 @@ namespace ixteVia.Services
                 
                 // These variables hold bytes; the dictionary divides by 1024 twice and rounds to
                 // two places, so 157286400 bytes gives 150.
-                var workingSetMB = _currentProcess.WorkingSet64;
-                var privateMemoryMB = _currentProcess.PrivateMemorySize64;
+                var workingSetBytes = _currentProcess.WorkingSet64;
+                var privateMemoryBytes = _currentProcess.PrivateMemorySize64;
                 var handleCount = _currentProcess.HandleCount;
                 var threadCount = _currentProcess.Threads.Count;
                 
                 // Deltas are negative when memory or handles dropped since the previous metrics
                 // call.
-                var memoryDelta = workingSetMB - _lastMemoryUsage;
+                var memoryDelta = workingSetBytes - _lastMemoryUsage;
                 var handleDelta = handleCount - _lastHandleCount;
 
                 var properties = new Dictionary<string, object>
                 {
                     { "Operation", operation },
-                    { "WorkingSetMB", Math.Round((double)workingSetMB / 1024.0 / 1024.0, 2) },
-                    { "PrivateMemoryMB", Math.Round((double)privateMemoryMB / 1024.0 / 1024.0, 2) },
+                    { "WorkingSetMB", Math.Round((double)workingSetBytes / 1024.0 / 1024.0, 2) },
+                    { "PrivateMemoryMB", Math.Round((double)privateMemoryBytes / 1024.0 / 1024.0, 2) },
                     { "MemoryDeltaMB", Math.Round((double)memoryDelta / 1024.0 / 1024.0, 2) },
                     { "HandleCount", handleCount },
                     { "HandleDelta", handleDelta },
@@ -325,7 +325,7 @@ namespace ixteVia.Services
                 Debug($"PERF_{category.ToUpper()}", $"Performance metrics for {operation}", properties);
 
                 // Update tracking variables
-                _lastMemoryUsage = workingSetMB;
+                _lastMemoryUsage = workingSetBytes;
                 _lastHandleCount = handleCount;
                 _lastPerformanceLog = DateTime.Now;
             }
@@ -346,8 +346,8 @@ namespace ixteVia.Services
             {
                 _currentProcess.Refresh();
                 
-                var workingSetMB = _currentProcess.WorkingSet64;
-                var memoryDelta = workingSetMB - _lastMemoryUsage;
+                var workingSetBytes = _currentProcess.WorkingSet64;
+                var memoryDelta = workingSetBytes - _lastMemoryUsage;
                 // On the first metrics call _lastPerformanceLog is MinValue, so this span is very
                 // large and the trend comes out near zero.
                 var timeSinceLastLog = DateTime.Now - _lastPerformanceLog;
@@ -360,7 +360,7 @@ namespace ixteVia.Services
                     { "DeviceIP", deviceIp },
                     { "DeviceCount", deviceCount },
                     { "PollingIntervalSeconds", pollingInterval.TotalSeconds },
-                    { "WorkingSetMB", Math.Round((double)workingSetMB / 1024.0 / 1024.0, 2) },
+                    { "WorkingSetMB", Math.Round((double)workingSetBytes / 1024.0 / 1024.0, 2) },
                     { "MemoryDeltaMB", Math.Round((double)memoryDelta / 1024.0 / 1024.0, 2) },
                     { "MemoryTrendMBPerMin", timeSinceLastLog.TotalMinutes > 0 ? 
                         Math.Round((double)memoryDelta / 1024.0 / 1024.0 / timeSinceLastLog.TotalMinutes, 2) : 0 },
@@ -374,7 +374,7 @@ namespace ixteVia.Services
                 Info("POLLING_METRICS", $"Polling performance for {deviceCount} device(s)", properties);
 
                 // Update tracking variables
-                _lastMemoryUsage = workingSetMB;
+                _lastMemoryUsage = workingSetBytes;
                 // HandleCount is read again rather than reusing the dictionary value, so the
                 // baseline is the count after the entry was logged.
                 _lastHandleCount = _currentProcess.HandleCount;
