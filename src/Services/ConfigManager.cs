@@ -686,8 +686,7 @@ namespace ixteVia.Services
         {
             // Returns false when no auto-save service exists; otherwise it passes on what that
             // service reports.
-            var result = await (_autoSaveService?.SaveIfDirtyAsync() ?? Task.FromResult(false));
-            return result;
+            return await (_autoSaveService?.SaveIfDirtyAsync() ?? Task.FromResult(false));
         }
         
         /// <summary>

@@ -471,11 +471,9 @@ namespace ixteVia.Services
                 }
                 
                 // Position vertically so the bottom edge sits at the bottom of the working area
-                var bottomY = screenBounds.Bottom - formHeight;
-                var y = bottomY;
+                var y = screenBounds.Bottom - formHeight;
                 
-                var newLocation = new Point(x, y);
-                _parentForm.Location = newLocation;
+                _parentForm.Location = new Point(x, y);
                 
                 LoggingService.Info("TRAY", $"System tray mode - positioned over tray at {_parentForm.Location}");
             }
@@ -516,8 +514,7 @@ namespace ixteVia.Services
                             // With the cursor at (100, 50), a 400x300 form and a 0–1920 by 0–1040
                             // area: x = max(0, min(−100, 1520)) = 0 and y = max(0, min(−100, 740))
                             // = 0.
-                            var fallbackLocation = new Point(x, y);
-                            _parentForm.Location = fallbackLocation;
+                            _parentForm.Location = new Point(x, y);
                             LoggingService.Info("TRAY", $"Floating mode - positioned near cursor at {_parentForm.Location}");
                         }
                     }
@@ -529,8 +526,7 @@ namespace ixteVia.Services
                         
                         // Same cursor-centred placement as above, used when the saved width or
                         // height is not positive.
-                        var fallbackLocation = new Point(x, y);
-                        _parentForm.Location = fallbackLocation;
+                        _parentForm.Location = new Point(x, y);
                         LoggingService.Info("TRAY", $"Floating mode - positioned near cursor at {_parentForm.Location}");
                     }
                 }
@@ -541,8 +537,7 @@ namespace ixteVia.Services
                     var y = Math.Max(screenBounds.Top, Math.Min(mousePosition.Y - _parentForm.Height / 2, screenBounds.Bottom - _parentForm.Height));
                     
                     // Same cursor-centred placement, used when no window bounds were ever saved.
-                    var ultimateFallbackLocation = new Point(x, y);
-                    _parentForm.Location = ultimateFallbackLocation;
+                    _parentForm.Location = new Point(x, y);
                     LoggingService.Info("TRAY", $"Floating mode - positioned near cursor at {_parentForm.Location}");
                 }
             }
