@@ -110,8 +110,8 @@ namespace ixteVia.Services
                     screenBounds.Inflate(50, 50); // Add margin to capture menus that might extend beyond form
 
                     // Ensure we don't go outside screen bounds
-                    var workingArea = Screen.FromControl(form).Bounds;
-                    screenBounds.Intersect(workingArea);
+                    var screenArea = Screen.FromControl(form).Bounds;
+                    screenBounds.Intersect(screenArea);
 
                     using (var screenBitmap = new Bitmap(screenBounds.Width, screenBounds.Height))
                     {

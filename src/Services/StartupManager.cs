@@ -81,19 +81,19 @@ namespace ixteVia.Services
                     if (enable)
                     {
                         // Build the command line with proper quoting
-                        var exePath = $"\"{Application.ExecutablePath}\"";
+                        var commandLine = $"\"{Application.ExecutablePath}\"";
                         
                         // Add command line arguments based on configuration
                         if (ConfigManager.Config.MinimizeToTrayOnStartup)
                         {
                             // Add -minimized argument to start minimized to tray
-                            exePath += " -minimized";
+                            commandLine += " -minimized";
                         }
                         
                         // SetValue replaces any existing value of this name, so enabling twice
                         // leaves one entry carrying the latest arguments.
-                        key.SetValue(APP_NAME, exePath);
-                        LoggingService.Info("STARTUP", $"Added to user logon autostart: {exePath}");
+                        key.SetValue(APP_NAME, commandLine);
+                        LoggingService.Info("STARTUP", $"Added to user logon autostart: {commandLine}");
                     }
                     else
                     {

@@ -129,10 +129,10 @@ namespace ixteVia.Services
                 // attributes must be on for DWM to send the thumbnail and live preview requests
                 // instead of drawing its own preview. The results are only logged, so a failing
                 // HRESULT does not stop enabling.
-                int result1 = DwmSetWindowAttribute(_targetForm.Handle, DWMWA_HAS_ICONIC_BITMAP, ref iconicBitmap, sizeof(int));
-                int result2 = DwmSetWindowAttribute(_targetForm.Handle, DWMWA_FORCE_ICONIC_REPRESENTATION, ref forceIconic, sizeof(int));
+                int hasIconicResult = DwmSetWindowAttribute(_targetForm.Handle, DWMWA_HAS_ICONIC_BITMAP, ref iconicBitmap, sizeof(int));
+                int forceIconicResult = DwmSetWindowAttribute(_targetForm.Handle, DWMWA_FORCE_ICONIC_REPRESENTATION, ref forceIconic, sizeof(int));
                 
-                LoggingService.Debug("TASKBAR", $"DWM attributes set: HAS_ICONIC_BITMAP={result1}, FORCE_ICONIC={result2}");
+                LoggingService.Debug("TASKBAR", $"DWM attributes set: HAS_ICONIC_BITMAP={hasIconicResult}, FORCE_ICONIC={forceIconicResult}");
                 
                 // Subscribe to window events
                 _targetForm.Resize += OnFormResize;
