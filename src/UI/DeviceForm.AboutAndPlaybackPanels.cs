@@ -56,7 +56,6 @@ public partial class DeviceForm
         // icon data or an I/O error, is swallowed and leaves appIcon null.
         try
         {
-            var theme = ixteVia.Services.ThemeManager.CurrentTheme;
             var iconName = "appicon.ico";
             var possibleNames = new[]
             {
@@ -633,10 +632,6 @@ public partial class DeviceForm
             using (var font = new Font("Segoe UI Emoji", size * 0.6f, FontStyle.Regular))
             using (var brush = new SolidBrush(Color.Black))
             {
-                var textSize = TextRenderer.MeasureText(unicode, font);
-                var x = Math.Max(0, (size - textSize.Width) / 2);
-                var y = Math.Max(0, (size - textSize.Height) / 2);
-                
                 using (var stringFormat = new StringFormat())
                 {
                     stringFormat.Alignment = StringAlignment.Center;

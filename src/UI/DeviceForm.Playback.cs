@@ -119,8 +119,8 @@ namespace ixteVia.UI {
             _sourcesList.BeginUpdate();
             _sourcesList.Items.Clear(); _sourcesList.SmallImageList = null;
             if ((_sourceIconsList != null)) {
-                foreach (object img2Dispose in _sourceIconsList.Images) {
-                    ((Image)(img2Dispose))?.Dispose();
+                foreach (Image image in _sourceIconsList.Images) {
+                    image?.Dispose();
                 }
                 _sourceIconsList.Images.Clear();
             }
@@ -594,7 +594,6 @@ namespace ixteVia.UI {
                     {
                         "IsMainThread",
                         (this.InvokeRequired == false)}});
-                CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 Stopwatch apiCallsStopwatch = Stopwatch.StartNew();
                 // All four requests start before any of them is awaited, so they run concurrently.
                 // WhenAll throws if any request fails, and the whole load then falls to the catch

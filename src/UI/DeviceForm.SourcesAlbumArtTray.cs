@@ -282,12 +282,11 @@ namespace ixteVia.UI
 
             // Calculate required form height based on visible panels
             int baseHeight = 205; // Song info, track info and margins
-            int sourcesHeight = calculatedSourceHeight;
             int ctrlPanelHeight = 28; // Control panel height
             int totalPadding = 50; // Top, bottom, and spacing padding
 
             // Setting Height replaces any height the user dragged to; the width is left unchanged.
-            int calculatedFormHeight = baseHeight + sourcesHeight + ctrlPanelHeight + totalPadding;
+            int calculatedFormHeight = baseHeight + calculatedSourceHeight + ctrlPanelHeight + totalPadding;
 
             // Update form height based on visible panels
             Height = calculatedFormHeight;

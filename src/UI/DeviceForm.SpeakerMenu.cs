@@ -7,8 +7,6 @@
  * connected `_ctrl`. The settings icon's menu points to the same helpers and to the tray and log
  * features.
  */
-using KeyUpEventArgs=System.Windows.Forms.KeyEventArgs;
-using KeyPressEventArgs=System.Windows.Forms.KeyPressEventArgs;
 using ixteVia.Models;
 using ixteVia.Services;
 using System.Diagnostics;

@@ -311,15 +311,12 @@ namespace ixteVia.UI
                 }
             }
 
-            // Calculate the required content height from playback panel top edge
-            int contentHeight = bottomMostInPlayback;
-
             // Add margin for bottom padding that's less when collapsed
             // Using a negative value to drastically reduce space when collapsed
             int bottomMargin = _isSourcesPanelCollapsed ? -70 : 2;
 
             // Calculate the required height from the form's perspective
-            int requiredHeight = contentHeight + bottomMargin;
+            int requiredHeight = bottomMostInPlayback + bottomMargin;
 
             // Only add status panel height if we're expanded - it can overlap when collapsed
             int margin = _isSourcesPanelCollapsed ? 5 : 25;

@@ -28,7 +28,6 @@ namespace ixteVia.UI
             {
                 _isAnimationInProgress = false;
 
-                const int WM_SETREDRAW = 0x0B;
                 const int TRUE = 1;
 
                 // WM_SETREDRAW with a true value lets the window paint again, first for the form
