@@ -204,7 +204,7 @@ public partial class DeviceForm
         
         
  
-        var copyRightLabel = new Label
+        var versionLabel = new Label
         {
             Text = $"ixteVia {version} (RC)",
             Font = new Font("Segoe UI", 9, FontStyle.Bold),
@@ -220,10 +220,10 @@ public partial class DeviceForm
         
         // Registered on the form's _toolTip field, so the hover text lasts as long as the form,
         // unlike the balloon created on each icon click.
-        _toolTip.SetToolTip(copyRightLabel, versionInfo);
+        _toolTip.SetToolTip(versionLabel, versionInfo);
         
-        // Version label below the icon (positioned more conservatively)
-        var versionLabel = new Label
+        // Link label below the version label (positioned more conservatively)
+        var urlLinkLabel = new Label
         {
             Text = "remote-app.example/ixteVia",
             Font = new Font("Segoe UI", 8, FontStyle.Underline),
@@ -237,7 +237,7 @@ public partial class DeviceForm
         // A click opens the address returned by InstallLicenseService.FormatUrlWithTelemetry with
         // the shell's default handler; UseShellExecute is needed for a URL to open this way in
         // .NET. Any failure shows a warning box instead of escaping the event handler.
-        versionLabel.Click += (_, _) =>
+        urlLinkLabel.Click += (_, _) =>
         {
             try
             {
@@ -258,20 +258,20 @@ public partial class DeviceForm
         // ThemeManager.CurrentColors when the event fires, so a theme change takes effect on the
         // next hover. The name urlLinkLabel contains "Link", so UpdateAboutPanelControlColors
         // leaves this label's color to these handlers.
-        versionLabel.MouseEnter += (s, e) =>
+        urlLinkLabel.MouseEnter += (s, e) =>
         {
-            versionLabel.ForeColor = ThemeManager.CurrentColors.AccentLightColor;
+            urlLinkLabel.ForeColor = ThemeManager.CurrentColors.AccentLightColor;
         };
 
-        versionLabel.MouseLeave += (s, e) =>
+        urlLinkLabel.MouseLeave += (s, e) =>
         {
-            versionLabel.ForeColor = ThemeManager.CurrentColors.LinkColor;
+            urlLinkLabel.ForeColor = ThemeManager.CurrentColors.LinkColor;
         };
 
         // Store the URL info in tooltip
         var versionUrlInfo = "🌐 Get Updates: https://remote-app.example/ixteVia • Documentation";
         // Same shared tooltip as the bold label, with its own text for the link.
-        _toolTip.SetToolTip(versionLabel, versionUrlInfo);
+        _toolTip.SetToolTip(urlLinkLabel, versionUrlInfo);
         
         // Split animated taglines panel - separate from icon for dynamic tagline rotation
         var taglinePanel = new Panel
@@ -368,14 +368,14 @@ public partial class DeviceForm
         taglineLabel.SizeChanged += (s, e) => CenterTaglineInPanel(taglineLabel, taglinePanel);
         
         // Controls are added first and placed below.
-        centerContainer.Controls.AddRange(new Control[] { copyRightLabel, versionLabel, _aboutIconPictureBox, taglinePanel });
+        centerContainer.Controls.AddRange(new Control[] { versionLabel, urlLinkLabel, _aboutIconPictureBox, taglinePanel });
 
         // Position labels around the icon
-        copyRightLabel.Location = new Point(panelCenterX - copyRightLabel.PreferredSize.Width / 2 - 10, 10);
+        versionLabel.Location = new Point(panelCenterX - versionLabel.PreferredSize.Width / 2 - 10, 10);
         // Placed the same way as the bold label: X = panelCenterX - half the preferred width - 10.
         // For example, a label 160 pixels wide gets X = 130 - 80 - 10 = 40. Y 30 puts it under the
         // bold label at Y 10.
-        versionLabel.Location = new Point(panelCenterX - versionLabel.PreferredSize.Width / 2 - 10, 30);
+        urlLinkLabel.Location = new Point(panelCenterX - urlLinkLabel.PreferredSize.Width / 2 - 10, 30);
         // This replaces the Location given in the panel's initializer, so this value is the one
         // that applies.
         taglinePanel.Location = new Point(-10, 175); // Move left by 10px

@@ -403,14 +403,14 @@ namespace ixteVia.UI
                     // StreamInfo always produces text. 96000 and 24 give "96.0kHz/24bit", and the
                     // defaults give "44.1kHz/16bit". F1 formats with the current culture, so some
                     // locales show a decimal comma.
-                    var sr = status.StreamInfo.SampleRate ?? 44100;
-                    var bd = status.StreamInfo.BitDepth ?? 16;
-                    var c = status.StreamInfo.Codec;
-                    var kHz = sr / 1000.0;
-                    var text = $"{kHz:F1}kHz/{bd}bit";
-                    if (!string.IsNullOrEmpty(c))
+                    var sampleRate = status.StreamInfo.SampleRate ?? 44100;
+                    var bitDepth = status.StreamInfo.BitDepth ?? 16;
+                    var codec = status.StreamInfo.Codec;
+                    var kHz = sampleRate / 1000.0;
+                    var text = $"{kHz:F1}kHz/{bitDepth}bit";
+                    if (!string.IsNullOrEmpty(codec))
                     {
-                        text += $" | {c}";
+                        text += $" | {codec}";
                     }
                     return text;
                 }

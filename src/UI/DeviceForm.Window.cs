@@ -675,8 +675,8 @@ namespace ixteVia.UI
                         UpdateAboutPanelControlColors(control, colors);
                     }
 
-                    var homepageLabel1 = _aboutPanel.Controls.Find("homepageLinkLabel", true).FirstOrDefault() as Label;
-                    if (homepageLabel1 != null) homepageLabel1.ForeColor = colors.LinkColor;
+                    var homepageLabel = _aboutPanel.Controls.Find("homepageLinkLabel", true).FirstOrDefault() as Label;
+                    if (homepageLabel != null) homepageLabel.ForeColor = colors.LinkColor;
 
                     var urlLabel = _aboutPanel.Controls.Find("urlLinkLabel", true).FirstOrDefault() as Label;
                     if (urlLabel != null) urlLabel.ForeColor = colors.LinkColor;
