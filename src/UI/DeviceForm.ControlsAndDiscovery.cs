@@ -737,7 +737,7 @@ namespace ixteVia.UI
             try
             {
                 var client = HttpClientService.GetClient(ip);
-                using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3)))
+                using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(AppConstants.UI.API_TIMEOUT_SECONDS)))
                 {
                     // When the cancellation source times out, the request is cancelled and the
                     // exception it throws falls through to the outer catch, which returns

@@ -153,7 +153,7 @@ namespace ixteVia.UI {
                 else {
                     await _ctrl.PlayAsync();
                 }
-                await Task.Delay(150);
+                await Task.Delay(AppConstants.UI.PLAY_PAUSE_DELAY_MS);
                 await this.LoadStateAsync();
             }
             catch (Exception ex) {
@@ -172,7 +172,7 @@ namespace ixteVia.UI {
             try {
                 this.SetStatus("Toggling mute...");
                 await _ctrl.ToggleMuteAsync();
-                await Task.Delay(100);
+                await Task.Delay(AppConstants.UI.MUTE_OPERATION_DELAY_MS);
                 await this.LoadStateAsync();
             }
             catch (Exception ex) {
@@ -347,7 +347,7 @@ namespace ixteVia.UI {
                 _pendingVolumeValue = _volumeSlider.Value;
                 _volumeUpdatePending = true;
                 try {
-                    _volumeThrottleTimer.Change(100, Timeout.Infinite);
+                    _volumeThrottleTimer.Change(AppConstants.UI.VOLUME_CHANGE_THROTTLE_MS, Timeout.Infinite);
                 }
                 catch (ObjectDisposedException) {
                     return;

@@ -68,7 +68,7 @@ namespace ixteVia.UI
                 await _ctrl.SetSourceAsync(source.SourceId);
                 // A 300 ms pause between the switch command and the state reload gives the device
                 // a moment to act on the switch before its state is read back.
-                await Task.Delay(300);
+                await Task.Delay(AppConstants.UI.SOURCE_SWITCH_DELAY_MS);
                 await LoadStateAsync();
 
                 SetStatus($"Switched to {friendlyName}");

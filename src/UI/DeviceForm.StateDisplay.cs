@@ -896,7 +896,7 @@ namespace ixteVia.UI
                 await _ctrl.SetSourceAsync(source.SourceId);
                 // After the command completes, a fixed 300 ms pause comes before LoadStateAsync
                 // reads the state back.
-                await Task.Delay(300); // Give speaker time to switch
+                await Task.Delay(AppConstants.UI.SOURCE_SWITCH_DELAY_MS); // Give speaker time to switch
 
                 // Refresh state to confirm change
                 await LoadStateAsync();

@@ -82,7 +82,7 @@ namespace ixteVia.UI
             _pollTimer.Tick += PollDeviceStateAsync;
 
             // Initialize status timer
-            _statusTimer = new System.Windows.Forms.Timer { Interval = 2000 };
+            _statusTimer = new System.Windows.Forms.Timer { Interval = AppConstants.UI.STATUS_TIMER_INTERVAL_MS };
             // The status timer acts as a one-shot: its first tick stops it and puts back "Ready".
             // Each start therefore gives a message a single 2-second display before the text
             // reverts.
