@@ -596,7 +596,7 @@ public partial class DeviceForm
             AccessibleDescription = "The name of the currently selected audio source"
         };
         // Create a transparent control panel for transport buttons
-        _ctrlPanel = new Panel { Dock = DockStyle.Top, Height = 80, Padding = new Padding(0, 2, 0, 2) };
+        _ctrlPanel = new Panel { Dock = DockStyle.Top, Height = AppConstants.UI.CONTROL_PANEL_HEIGHT, Padding = new Padding(0, 2, 0, 2) };
         // Both setup calls must run before the Add calls below, which use _ctrlPanel's buttons and
         // _sourcesPanel.
         SetupControlButtons();

@@ -299,7 +299,7 @@ namespace ixteVia.UI
             // This list serves as SmallImageList, so every source row gets a 32×32 icon at 32-bit
             // depth.
             _sourceIconsList = new ImageList {
-                ImageSize = new Size(32, 32),
+                ImageSize = new Size(AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE),
                 ColorDepth = ColorDepth.Depth32Bit,
                 TransparentColor = Color.Transparent
             };

@@ -441,7 +441,7 @@ namespace ixteVia.UI {
         /// </summary>
         private static int CalculateMinimumDiscoveryHeight() {
             // Calculate the base height for discovery mode only
-            int baseHeight = 318; // Base calculation without configured minimum
+            int baseHeight = AppConstants.UI.MINIMUM_FORM_HEIGHT; // Base calculation without configured minimum
             // Use the GUI-configured minimum height if it's higher
             int configuredMinHeight = ConfigManager.Config.MinimumFormHeight;
             return Math.Max(baseHeight, configuredMinHeight);

@@ -273,7 +273,7 @@ namespace ixteVia.UI
             if (_isSourcesPanelCollapsed) return;
 
             // Calculate dynamic source panel height based on visible devices
-            int sourceItemHeight = 36; // Height per source item 
+            int sourceItemHeight = AppConstants.UI.SOURCE_ITEM_HEIGHT; // Height per source item 
             int sourcePanelPadding = 25; // Source panel padding and label space
             int calculatedSourceHeight = sourcePanelPadding + (visibleSourceCount * sourceItemHeight) + 10; // +10 for bottom margin
 

@@ -791,7 +791,7 @@ namespace ixteVia.UI
                 if (hitTest.Item != null && hitTest.Item.Tag as string != "placeholder")
                 {
                     // Check if click was on the device name/icon area (left 28px where icon is)
-                    if (e.X <= 28)
+                    if (e.X <= AppConstants.UI.STAR_ICON_CLICK_AREA_WIDTH)
                     {
                         // X is measured from the list's left edge, so only clicks in its first 28
                         // pixels toggle the favourite; other left clicks do nothing here.

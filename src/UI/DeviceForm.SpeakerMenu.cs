@@ -260,12 +260,12 @@ public partial class DeviceForm : Form
             return;
         }
 
-        using var form = new Form { Text = "Hide Device", Size = new Size(400, 180), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
+        using var form = new Form { Text = "Hide Device", Size = new Size(AppConstants.HideDeviceDialog.DIALOG_WIDTH, AppConstants.HideDeviceDialog.DIALOG_HEIGHT), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
 
-        var label = new Label { Text = $"Hide device '{deviceName}' from the device list?\n\nYou can restore it later via the context menu.", Location = new Point(12, 20), Size = new Size(360, 50), AutoSize = false };
-        var dontShowAgainCheckbox = new CheckBox { Text = "Don't show this confirmation next time", Location = new Point(12, 75), Size = new Size(250, 20), Checked = false };
-        var yesBtn = new Button { Text = "Yes", DialogResult = DialogResult.Yes, Location = new Point(220, 105), Size = new Size(75, 25) };
-        var noBtn = new Button { Text = "No", DialogResult = DialogResult.No, Location = new Point(305, 105), Size = new Size(75, 25) };
+        var label = new Label { Text = $"Hide device '{deviceName}' from the device list?\n\nYou can restore it later via the context menu.", Location = new Point(AppConstants.HideDeviceDialog.MESSAGE_LABEL_X, AppConstants.HideDeviceDialog.MESSAGE_LABEL_Y), Size = new Size(AppConstants.HideDeviceDialog.MESSAGE_LABEL_WIDTH, AppConstants.HideDeviceDialog.MESSAGE_LABEL_HEIGHT), AutoSize = false };
+        var dontShowAgainCheckbox = new CheckBox { Text = "Don't show this confirmation next time", Location = new Point(12, AppConstants.HideDeviceDialog.CHECKBOX_Y), Size = new Size(AppConstants.HideDeviceDialog.CHECKBOX_WIDTH, AppConstants.HideDeviceDialog.CHECKBOX_HEIGHT), Checked = false };
+        var yesBtn = new Button { Text = "Yes", DialogResult = DialogResult.Yes, Location = new Point(220, AppConstants.HideDeviceDialog.BUTTON_Y), Size = new Size(AppConstants.HideDeviceDialog.BUTTON_WIDTH, AppConstants.HideDeviceDialog.BUTTON_HEIGHT) };
+        var noBtn = new Button { Text = "No", DialogResult = DialogResult.No, Location = new Point(305, AppConstants.HideDeviceDialog.BUTTON_Y), Size = new Size(AppConstants.HideDeviceDialog.BUTTON_WIDTH, AppConstants.HideDeviceDialog.BUTTON_HEIGHT) };
 
         form.Controls.AddRange(new Control[] { label, dontShowAgainCheckbox, yesBtn, noBtn });
         // Enter answers Yes and Esc answers No.

@@ -667,7 +667,7 @@ namespace ixteVia.UI
                     // at 32-bit depth with transparency.
                     _sourceIconsList = new ImageList
                     {
-                        ImageSize = new Size(32, 32),  // Bigger icons for better visibility
+                        ImageSize = new Size(AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE),  // Bigger icons for better visibility
                         ColorDepth = ColorDepth.Depth32Bit,
                         TransparentColor = Color.Transparent
                     };
@@ -693,7 +693,7 @@ namespace ixteVia.UI
 
                         // Icons are keyed by SourceId, which lets rows find their icon by key
                         // instead of by position.
-                        var icon = SourceIconHelper.GetSourceIconScaled(source.Type, 32, 32, isDarkMode, source.SourceId);
+                        var icon = SourceIconHelper.GetSourceIconScaled(source.Type, AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE, isDarkMode, source.SourceId);
                         var imageKey = source.SourceId;
 
                         LoggingService.Debug("SOURCE_ICON_DEBUG", "Icon retrieval result",
@@ -725,7 +725,7 @@ namespace ixteVia.UI
                             // without an icon points to it.
                             if (!_sourceIconsList.Images.ContainsKey(imageKey))
                             {
-                                var defaultIcon = new Bitmap(32, 32);
+                                var defaultIcon = new Bitmap(AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE);
                                 using (var g = Graphics.FromImage(defaultIcon))
                                 {
                                     g.Clear(Color.Transparent);

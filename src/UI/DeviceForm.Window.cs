@@ -813,7 +813,7 @@ namespace ixteVia.UI
 
                             // Get the proper theme-appropriate icon using the unified helper
                             // Update icon - HIGH Detail 32x32 for consistency with buttons
-                            var icon = SourceIconHelper.GetSourceIconScaled(source.Type, 32, 32, isDarkTheme, source.SourceId);
+                            var icon = SourceIconHelper.GetSourceIconScaled(source.Type, AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE, isDarkTheme, source.SourceId);
 
                             // Use source-specific unique key for the icon
                             string iconKey = source.SourceId;
@@ -834,7 +834,7 @@ namespace ixteVia.UI
                                     // The default image is an empty 32x32 bitmap cleared to
                                     // transparent, which keeps rows without an icon aligned with
                                     // the others.
-                                    var defaultBitmap = new Bitmap(32, 32);
+                                    var defaultBitmap = new Bitmap(AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE);
                                     using (Graphics defaultGraphics = Graphics.FromImage(defaultBitmap))
                                     {
                                         defaultGraphics.Clear(Color.Transparent);

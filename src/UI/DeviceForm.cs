@@ -57,7 +57,7 @@ namespace ixteVia.UI
             _statusPanel = new Panel
             {
                 Dock = DockStyle.Bottom,
-                Height = 28
+                Height = AppConstants.UI.STATUS_PANEL_HEIGHT
             };
 
             // The left half of the status row holds the scrolling status bar; the right half stays
