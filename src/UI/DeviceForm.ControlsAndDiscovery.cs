@@ -350,7 +350,7 @@ namespace ixteVia.UI
             // items means updating those indexes.
             var sourcesContextMenu = CreateContextMenu();
             
-            var switchToSourceItem = new ToolStripMenuItem("Switch to Source", CreateMenuIcon("▶", 16), async (s, e) =>  
+            var switchToSourceItem = new ToolStripMenuItem("Switch to Source", CreateMenuIcon("▶", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) =>  
             {
                 await SwitchToSelectedSource();
             });
@@ -361,13 +361,13 @@ namespace ixteVia.UI
             
             sourcesContextMenu.Items.Add(new ToolStripSeparator());
 
-            var hideSourceItem = new ToolStripMenuItem("Hide Source", CreateMenuIcon("🚫", 16), async (s, e) => 
+            var hideSourceItem = new ToolStripMenuItem("Hide Source", CreateMenuIcon("🚫", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) => 
             {
                 await HideSelectedSource();
             });
             sourcesContextMenu.Items.Add(hideSourceItem);
             
-            var renameSourceItem = new ToolStripMenuItem("Rename Source", CreateMenuIcon("✏\uFE0F", 16), async (s, e) => 
+            var renameSourceItem = new ToolStripMenuItem("Rename Source", CreateMenuIcon("✏\uFE0F", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) => 
             {
                 // Rename does nothing unless the selected row is tagged with a Source. It passes
                 // that source's id together with true, while the Manage item below passes false.
@@ -381,14 +381,14 @@ namespace ixteVia.UI
             
             sourcesContextMenu.Items.Add(new ToolStripSeparator());
 
-            var bluetoothPairingItem = new ToolStripMenuItem("Enable Bluetooth Pairing", CreateMenuIcon("🪄", 16), async (s, e) => 
+            var bluetoothPairingItem = new ToolStripMenuItem("Enable Bluetooth Pairing", CreateMenuIcon("🪄", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) => 
             {
                 await OnBluetoothPairing();
             });
             bluetoothPairingItem.ShortcutKeyDisplayString = "Ctrl+B";
             sourcesContextMenu.Items.Add(bluetoothPairingItem);
             sourcesContextMenu.Items.Add(new ToolStripSeparator());
-            var manageSourcesItem = new ToolStripMenuItem("Manage Sources...", CreateMenuIcon("🎛", 16), async (s, e) =>  
+            var manageSourcesItem = new ToolStripMenuItem("Manage Sources...", CreateMenuIcon("🎛", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) =>  
             {
                 // Manage still opens with no selection and passes a null source id in that case.
                 string selectedSourceId = null;
@@ -401,7 +401,7 @@ namespace ixteVia.UI
             manageSourcesItem.ShortcutKeyDisplayString = "Ctrl+S";
             sourcesContextMenu.Items.Add(manageSourcesItem);
             
-            var refreshSourcesItem = new ToolStripMenuItem("Refresh Sources", CreateMenuIcon("🔄", 16), async (s, e) => 
+            var refreshSourcesItem = new ToolStripMenuItem("Refresh Sources", CreateMenuIcon("🔄", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) => 
             {
                 await OnRefreshSourcesClicked();
             });

@@ -826,7 +826,7 @@ namespace ixteVia.UI
             menu.Closed += (_, __) => BeginInvoke(new Action(menu.Dispose));
 
             // Discover Devices
-            var discoverItem = new ToolStripMenuItem("Discover Devices    [F5]", CreateMenuIcon("🔍", 16), async (_, __) =>
+            var discoverItem = new ToolStripMenuItem("Discover Devices    [F5]", CreateMenuIcon("🔍", AppConstants.UI.ICON_SIZE_SMALL), async (_, __) =>
             {
                 // The bracketed key names are label text only; these items set no ShortcutKeys.
                 await DiscoverDevices();
@@ -834,7 +834,7 @@ namespace ixteVia.UI
             menu.Items.Add(discoverItem);
 
             // Add Device Manually
-            var addManualItem = new ToolStripMenuItem("Add Device Manually    [Ctrl+A]", CreateMenuIcon("➕", 16), async (_, __) =>
+            var addManualItem = new ToolStripMenuItem("Add Device Manually    [Ctrl+A]", CreateMenuIcon("➕", AppConstants.UI.ICON_SIZE_SMALL), async (_, __) =>
             {
                 await AddManualDevice();
             });
@@ -844,7 +844,7 @@ namespace ixteVia.UI
             menu.Items.Add("-"); // Add separator
 
             // Manage Hidden Devices (always visible in placeholder context menu)
-            var hiddenDevicesItem = new ToolStripMenuItem("Manage Hidden Devices    [Ctrl+M]", CreateMenuIcon("🧿", 16), (_, __) =>
+            var hiddenDevicesItem = new ToolStripMenuItem("Manage Hidden Devices    [Ctrl+M]", CreateMenuIcon("🧿", AppConstants.UI.ICON_SIZE_SMALL), (_, __) =>
             {
                 ShowDeviceManagementForm(false);
             });

@@ -46,56 +46,56 @@ public partial class DeviceForm : Form
         contextMenu.Items.Add("-");
 
         // Connect to device
-        var connectItem = new ToolStripMenuItem("Connect to Device [Enter]", CreateMenuIcon("🔗", 16), async (_, _) =>
+        var connectItem = new ToolStripMenuItem("Connect to Device [Enter]", CreateMenuIcon("🔗", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) =>
             await ConnectToDevice(ip, ConfigManager.Config.PreferredNamespace));
         contextMenu.Items.Add(connectItem);
 
         // Manage Sources
-        var manageSourcesItem = new ToolStripMenuItem("Source Manager [Ctrl+S]", CreateMenuIcon("🎛", 16), async (_, _) => await ManageDeviceSources(ip));
+        var manageSourcesItem = new ToolStripMenuItem("Source Manager [Ctrl+S]", CreateMenuIcon("🎛", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) => await ManageDeviceSources(ip));
         contextMenu.Items.Add(manageSourcesItem);
 
         contextMenu.Items.Add("-");
 
         // Toggle favorite
-        var favoriteItem = new ToolStripMenuItem("Toggle Favorite [Ctrl+F]", CreateMenuIcon("⭐", 16), (_, _) => ToggleDeviceFavorite(item));
+        var favoriteItem = new ToolStripMenuItem("Toggle Favorite [Ctrl+F]", CreateMenuIcon("⭐", AppConstants.UI.ICON_SIZE_SMALL), (_, _) => ToggleDeviceFavorite(item));
         contextMenu.Items.Add(favoriteItem);
 
         // Rename device
-        var renameItem = new ToolStripMenuItem("Rename Device    [F2]", CreateMenuIcon("✏️", 16), (_, _) => RenameDevice(ip));
+        var renameItem = new ToolStripMenuItem("Rename Device    [F2]", CreateMenuIcon("✏️", AppConstants.UI.ICON_SIZE_SMALL), (_, _) => RenameDevice(ip));
         contextMenu.Items.Add(renameItem);
-        var hideItem = new ToolStripMenuItem("Hide Device", CreateMenuIcon("🚫", 16), async (_, _) => await HideDevice(ip));
+        var hideItem = new ToolStripMenuItem("Hide Device", CreateMenuIcon("🚫", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) => await HideDevice(ip));
         contextMenu.Items.Add(hideItem);
 
         contextMenu.Items.Add("-");
 
         // Shutdown device
         var shutdownItem = new ToolStripMenuItem("Shutdown Device", null, async (_, _) => await ShutdownDevice(ip));
-        shutdownItem.Image = CreateMenuIcon("⏻", 16);
+        shutdownItem.Image = CreateMenuIcon("⏻", AppConstants.UI.ICON_SIZE_SMALL);
         contextMenu.Items.Add(shutdownItem);
 
         // Restart device
         var restartItem = new ToolStripMenuItem("Restart Device", null, async (_, _) => await RestartDevice(ip));
-        restartItem.Image = CreateMenuIcon("🔄", 16);
+        restartItem.Image = CreateMenuIcon("🔄", AppConstants.UI.ICON_SIZE_SMALL);
         contextMenu.Items.Add(restartItem);
 
         contextMenu.Items.Add("-");
 
         // Add manual device
-        var addDeviceItem = new ToolStripMenuItem("Add Device    [Ctrl+A]", CreateMenuIcon("➕", 16), async (_, _) => await AddManualDevice());
+        var addDeviceItem = new ToolStripMenuItem("Add Device    [Ctrl+A]", CreateMenuIcon("➕", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) => await AddManualDevice());
         contextMenu.Items.Add(addDeviceItem);
 
         // Remove device (permanent deletion from saved devices)
-        var removeItem = new ToolStripMenuItem("Remove Device", CreateMenuIcon("🗑️", 16), async (_, _) => await RemoveDevice(ip));
+        var removeItem = new ToolStripMenuItem("Remove Device", CreateMenuIcon("🗑️", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) => await RemoveDevice(ip));
         contextMenu.Items.Add(removeItem);
 
         contextMenu.Items.Add("-");
 
         // Device management
-        var deviceManagerItem = new ToolStripMenuItem("Device Manager    [Ctrl+M]", CreateMenuIcon("🧿", 16), (_, _) => ShowDeviceManagementForm());
+        var deviceManagerItem = new ToolStripMenuItem("Device Manager    [Ctrl+M]", CreateMenuIcon("🧿", AppConstants.UI.ICON_SIZE_SMALL), (_, _) => ShowDeviceManagementForm());
         contextMenu.Items.Add(deviceManagerItem);
 
         // Network diagnostics
-        var networkDiagItem = new ToolStripMenuItem("Network Diagnostics    [Ctrl+D]", CreateMenuIcon("📊", 16), (_, _) => ShowNetworkDiagnosticsForm(ip));
+        var networkDiagItem = new ToolStripMenuItem("Network Diagnostics    [Ctrl+D]", CreateMenuIcon("📊", AppConstants.UI.ICON_SIZE_SMALL), (_, _) => ShowNetworkDiagnosticsForm(ip));
         contextMenu.Items.Add(networkDiagItem);
 
         // The location is relative to the device list control, not the screen.
@@ -472,29 +472,29 @@ public partial class DeviceForm : Form
         contextMenu.ForeColor = ThemeManager.CurrentColors.ForegroundColor;
 
         // Sources management
-        var sourcesItem = new ToolStripMenuItem("Manage Sources", CreateMenuIcon("🎛", 16), async (s, e) => await OnManageSourcesClicked(null));
+        var sourcesItem = new ToolStripMenuItem("Manage Sources", CreateMenuIcon("🎛", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) => await OnManageSourcesClicked(null));
         sourcesItem.ShortcutKeyDisplayString = "Ctrl+S";
         contextMenu.Items.Add(sourcesItem);
 
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // Device information
-        var deviceInfoItem = new ToolStripMenuItem("Device Information", CreateMenuIcon("🧿", 16), (s, e) => ShowDeviceManagementForm(startInPivotMode: true));
+        var deviceInfoItem = new ToolStripMenuItem("Device Information", CreateMenuIcon("🧿", AppConstants.UI.ICON_SIZE_SMALL), (s, e) => ShowDeviceManagementForm(startInPivotMode: true));
         deviceInfoItem.ShortcutKeyDisplayString = "Ctrl+I";
         contextMenu.Items.Add(deviceInfoItem);
 
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // API Explorer
-        var apiExplorerItem = new ToolStripMenuItem("API Explorer", CreateMenuIcon("🧭", 16), (s, e) => OnApiExplorerClicked(null, EventArgs.Empty));
+        var apiExplorerItem = new ToolStripMenuItem("API Explorer", CreateMenuIcon("🧭", AppConstants.UI.ICON_SIZE_SMALL), (s, e) => OnApiExplorerClicked(null, EventArgs.Empty));
         apiExplorerItem.ShortcutKeyDisplayString = "Ctrl+Shift+E";
         contextMenu.Items.Add(apiExplorerItem);
 
         // Screenshot of this window, reported by a toast
-        contextMenu.Items.Add(new ToolStripMenuItem("Screenshot", CreateMenuIcon("📸", 16), (s, e) => CaptureScreenshot()));
+        contextMenu.Items.Add(new ToolStripMenuItem("Screenshot", CreateMenuIcon("📸", AppConstants.UI.ICON_SIZE_SMALL), (s, e) => CaptureScreenshot()));
 
         // Network diagnostics
-        var networkDiagItem = new ToolStripMenuItem("Network Diagnostics", CreateMenuIcon("📡", 16), (s, e) =>
+        var networkDiagItem = new ToolStripMenuItem("Network Diagnostics", CreateMenuIcon("📡", AppConstants.UI.ICON_SIZE_SMALL), (s, e) =>
         {
             // Uses the current IP here instead of a list row, and without one it only shows a
             // notice.
@@ -507,11 +507,11 @@ public partial class DeviceForm : Form
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // Night mode toggle
-        var nightModeItem = new ToolStripMenuItem("Night Mode", CreateMenuIcon("🌙", 16), async (s, e) => await OnNightModeToggle());
+        var nightModeItem = new ToolStripMenuItem("Night Mode", CreateMenuIcon("🌙", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) => await OnNightModeToggle());
         nightModeItem.ShortcutKeyDisplayString = "Ctrl+N";
         contextMenu.Items.Add(nightModeItem);
 
-        var minimizeToTrayItem = new ToolStripMenuItem("Minimize to Tray", CreateMenuIcon("⬇", 16), (s, e) => MinimizeToTray());
+        var minimizeToTrayItem = new ToolStripMenuItem("Minimize to Tray", CreateMenuIcon("⬇", AppConstants.UI.ICON_SIZE_SMALL), (s, e) => MinimizeToTray());
         minimizeToTrayItem.ShortcutKeyDisplayString = "Ctrl+T";
         contextMenu.Items.Add(minimizeToTrayItem);
 
@@ -530,7 +530,7 @@ public partial class DeviceForm : Form
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // Settings
-        var settingsItem = new ToolStripMenuItem("Settings", CreateMenuIcon("🔧", 16), (s, e) =>
+        var settingsItem = new ToolStripMenuItem("Settings", CreateMenuIcon("🔧", AppConstants.UI.ICON_SIZE_SMALL), (s, e) =>
         {
             using var dlg = new SettingsForm();
             dlg.ShowDialog(this);
@@ -541,7 +541,7 @@ public partial class DeviceForm : Form
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // Refresh
-        var refreshItem = new ToolStripMenuItem("Refresh All", CreateMenuIcon("🔄", 16), async (s, e) =>
+        var refreshItem = new ToolStripMenuItem("Refresh All", CreateMenuIcon("🔄", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) =>
         {
             if (_ctrl != null) { await LoadStateAsync(); SetStatus("Refreshed"); }
             else if (!string.IsNullOrEmpty(_currentIp)) await ConnectToDevice(_currentIp);
