@@ -24,7 +24,6 @@ using ixteVia.Services;
 namespace ixteVia.UI
 {
     /// <summary>
-    /// Code Explanation:
     /// Partial class containing device management functionality including discovery, status, and connections.
     /// </summary>
     public partial class DeviceForm
