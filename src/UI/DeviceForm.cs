@@ -28,7 +28,6 @@ namespace ixteVia.UI
             {
                 _isAnimationInProgress = false;
 
-                const int WM_SETREDRAW = 0x0B;
                 const int TRUE = 1;
 
                 // WM_SETREDRAW with a true value lets the window paint again, first for the form
@@ -58,7 +57,7 @@ namespace ixteVia.UI
             _statusPanel = new Panel
             {
                 Dock = DockStyle.Bottom,
-                Height = 28
+                Height = AppConstants.UI.STATUS_PANEL_HEIGHT
             };
 
             // The left half of the status row holds the scrolling status bar; the right half stays

@@ -82,7 +82,7 @@ namespace ixteVia.UI
             _pollTimer.Tick += PollDeviceStateAsync;
 
             // Initialize status timer
-            _statusTimer = new System.Windows.Forms.Timer { Interval = 2000 };
+            _statusTimer = new System.Windows.Forms.Timer { Interval = AppConstants.UI.STATUS_TIMER_INTERVAL_MS };
             // The status timer acts as a one-shot: its first tick stops it and puts back "Ready".
             // Each start therefore gives a message a single 2-second display before the text
             // reverts.
@@ -311,15 +311,12 @@ namespace ixteVia.UI
                 }
             }
 
-            // Calculate the required content height from playback panel top edge
-            int contentHeight = bottomMostInPlayback;
-
             // Add margin for bottom padding that's less when collapsed
             // Using a negative value to drastically reduce space when collapsed
             int bottomMargin = _isSourcesPanelCollapsed ? -70 : 2;
 
             // Calculate the required height from the form's perspective
-            int requiredHeight = contentHeight + bottomMargin;
+            int requiredHeight = bottomMostInPlayback + bottomMargin;
 
             // Only add status panel height if we're expanded - it can overlap when collapsed
             int margin = _isSourcesPanelCollapsed ? 5 : 25;
@@ -678,8 +675,8 @@ namespace ixteVia.UI
                         UpdateAboutPanelControlColors(control, colors);
                     }
 
-                    var homepageLabel1 = _aboutPanel.Controls.Find("homepageLinkLabel", true).FirstOrDefault() as Label;
-                    if (homepageLabel1 != null) homepageLabel1.ForeColor = colors.LinkColor;
+                    var homepageLabel = _aboutPanel.Controls.Find("homepageLinkLabel", true).FirstOrDefault() as Label;
+                    if (homepageLabel != null) homepageLabel.ForeColor = colors.LinkColor;
 
                     var urlLabel = _aboutPanel.Controls.Find("urlLinkLabel", true).FirstOrDefault() as Label;
                     if (urlLabel != null) urlLabel.ForeColor = colors.LinkColor;
@@ -816,7 +813,7 @@ namespace ixteVia.UI
 
                             // Get the proper theme-appropriate icon using the unified helper
                             // Update icon - HIGH Detail 32x32 for consistency with buttons
-                            var icon = SourceIconHelper.GetSourceIconScaled(source.Type, 32, 32, isDarkTheme, source.SourceId);
+                            var icon = SourceIconHelper.GetSourceIconScaled(source.Type, AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE, isDarkTheme, source.SourceId);
 
                             // Use source-specific unique key for the icon
                             string iconKey = source.SourceId;
@@ -837,7 +834,7 @@ namespace ixteVia.UI
                                     // The default image is an empty 32x32 bitmap cleared to
                                     // transparent, which keeps rows without an icon aligned with
                                     // the others.
-                                    var defaultBitmap = new Bitmap(32, 32);
+                                    var defaultBitmap = new Bitmap(AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE);
                                     using (Graphics defaultGraphics = Graphics.FromImage(defaultBitmap))
                                     {
                                         defaultGraphics.Clear(Color.Transparent);

@@ -7,8 +7,6 @@
  * connected `_ctrl`. The settings icon's menu points to the same helpers and to the tray and log
  * features.
  */
-using KeyUpEventArgs=System.Windows.Forms.KeyEventArgs;
-using KeyPressEventArgs=System.Windows.Forms.KeyPressEventArgs;
 using ixteVia.Models;
 using ixteVia.Services;
 using System.Diagnostics;
@@ -48,56 +46,56 @@ public partial class DeviceForm : Form
         contextMenu.Items.Add("-");
 
         // Connect to device
-        var connectItem = new ToolStripMenuItem("Connect to Device [Enter]", CreateMenuIcon("🔗", 16), async (_, _) =>
+        var connectItem = new ToolStripMenuItem("Connect to Device [Enter]", CreateMenuIcon("🔗", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) =>
             await ConnectToDevice(ip, ConfigManager.Config.PreferredNamespace));
         contextMenu.Items.Add(connectItem);
 
         // Manage Sources
-        var manageSourcesItem = new ToolStripMenuItem("Source Manager [Ctrl+S]", CreateMenuIcon("🎛", 16), async (_, _) => await ManageDeviceSources(ip));
+        var manageSourcesItem = new ToolStripMenuItem("Source Manager [Ctrl+S]", CreateMenuIcon("🎛", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) => await ManageDeviceSources(ip));
         contextMenu.Items.Add(manageSourcesItem);
 
         contextMenu.Items.Add("-");
 
         // Toggle favorite
-        var favoriteItem = new ToolStripMenuItem("Toggle Favorite [Ctrl+F]", CreateMenuIcon("⭐", 16), (_, _) => ToggleDeviceFavorite(item));
+        var favoriteItem = new ToolStripMenuItem("Toggle Favorite [Ctrl+F]", CreateMenuIcon("⭐", AppConstants.UI.ICON_SIZE_SMALL), (_, _) => ToggleDeviceFavorite(item));
         contextMenu.Items.Add(favoriteItem);
 
         // Rename device
-        var renameItem = new ToolStripMenuItem("Rename Device    [F2]", CreateMenuIcon("✏️", 16), (_, _) => RenameDevice(ip));
+        var renameItem = new ToolStripMenuItem("Rename Device    [F2]", CreateMenuIcon("✏️", AppConstants.UI.ICON_SIZE_SMALL), (_, _) => RenameDevice(ip));
         contextMenu.Items.Add(renameItem);
-        var hideItem = new ToolStripMenuItem("Hide Device", CreateMenuIcon("🚫", 16), async (_, _) => await HideDevice(ip));
+        var hideItem = new ToolStripMenuItem("Hide Device", CreateMenuIcon("🚫", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) => await HideDevice(ip));
         contextMenu.Items.Add(hideItem);
 
         contextMenu.Items.Add("-");
 
         // Shutdown device
         var shutdownItem = new ToolStripMenuItem("Shutdown Device", null, async (_, _) => await ShutdownDevice(ip));
-        shutdownItem.Image = CreateMenuIcon("⏻", 16);
+        shutdownItem.Image = CreateMenuIcon("⏻", AppConstants.UI.ICON_SIZE_SMALL);
         contextMenu.Items.Add(shutdownItem);
 
         // Restart device
         var restartItem = new ToolStripMenuItem("Restart Device", null, async (_, _) => await RestartDevice(ip));
-        restartItem.Image = CreateMenuIcon("🔄", 16);
+        restartItem.Image = CreateMenuIcon("🔄", AppConstants.UI.ICON_SIZE_SMALL);
         contextMenu.Items.Add(restartItem);
 
         contextMenu.Items.Add("-");
 
         // Add manual device
-        var addDeviceItem = new ToolStripMenuItem("Add Device    [Ctrl+A]", CreateMenuIcon("➕", 16), async (_, _) => await AddManualDevice());
+        var addDeviceItem = new ToolStripMenuItem("Add Device    [Ctrl+A]", CreateMenuIcon("➕", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) => await AddManualDevice());
         contextMenu.Items.Add(addDeviceItem);
 
         // Remove device (permanent deletion from saved devices)
-        var removeItem = new ToolStripMenuItem("Remove Device", CreateMenuIcon("🗑️", 16), async (_, _) => await RemoveDevice(ip));
+        var removeItem = new ToolStripMenuItem("Remove Device", CreateMenuIcon("🗑️", AppConstants.UI.ICON_SIZE_SMALL), async (_, _) => await RemoveDevice(ip));
         contextMenu.Items.Add(removeItem);
 
         contextMenu.Items.Add("-");
 
         // Device management
-        var deviceManagerItem = new ToolStripMenuItem("Device Manager    [Ctrl+M]", CreateMenuIcon("🧿", 16), (_, _) => ShowDeviceManagementForm());
+        var deviceManagerItem = new ToolStripMenuItem("Device Manager    [Ctrl+M]", CreateMenuIcon("🧿", AppConstants.UI.ICON_SIZE_SMALL), (_, _) => ShowDeviceManagementForm());
         contextMenu.Items.Add(deviceManagerItem);
 
         // Network diagnostics
-        var networkDiagItem = new ToolStripMenuItem("Network Diagnostics    [Ctrl+D]", CreateMenuIcon("📊", 16), (_, _) => ShowNetworkDiagnosticsForm(ip));
+        var networkDiagItem = new ToolStripMenuItem("Network Diagnostics    [Ctrl+D]", CreateMenuIcon("📊", AppConstants.UI.ICON_SIZE_SMALL), (_, _) => ShowNetworkDiagnosticsForm(ip));
         contextMenu.Items.Add(networkDiagItem);
 
         // The location is relative to the device list control, not the screen.
@@ -262,12 +260,12 @@ public partial class DeviceForm : Form
             return;
         }
 
-        using var form = new Form { Text = "Hide Device", Size = new Size(400, 180), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
+        using var form = new Form { Text = "Hide Device", Size = new Size(AppConstants.HideDeviceDialog.DIALOG_WIDTH, AppConstants.HideDeviceDialog.DIALOG_HEIGHT), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
 
-        var label = new Label { Text = $"Hide device '{deviceName}' from the device list?\n\nYou can restore it later via the context menu.", Location = new Point(12, 20), Size = new Size(360, 50), AutoSize = false };
-        var dontShowAgainCheckbox = new CheckBox { Text = "Don't show this confirmation next time", Location = new Point(12, 75), Size = new Size(250, 20), Checked = false };
-        var yesBtn = new Button { Text = "Yes", DialogResult = DialogResult.Yes, Location = new Point(220, 105), Size = new Size(75, 25) };
-        var noBtn = new Button { Text = "No", DialogResult = DialogResult.No, Location = new Point(305, 105), Size = new Size(75, 25) };
+        var label = new Label { Text = $"Hide device '{deviceName}' from the device list?\n\nYou can restore it later via the context menu.", Location = new Point(AppConstants.HideDeviceDialog.MESSAGE_LABEL_X, AppConstants.HideDeviceDialog.MESSAGE_LABEL_Y), Size = new Size(AppConstants.HideDeviceDialog.MESSAGE_LABEL_WIDTH, AppConstants.HideDeviceDialog.MESSAGE_LABEL_HEIGHT), AutoSize = false };
+        var dontShowAgainCheckbox = new CheckBox { Text = "Don't show this confirmation next time", Location = new Point(12, AppConstants.HideDeviceDialog.CHECKBOX_Y), Size = new Size(AppConstants.HideDeviceDialog.CHECKBOX_WIDTH, AppConstants.HideDeviceDialog.CHECKBOX_HEIGHT), Checked = false };
+        var yesBtn = new Button { Text = "Yes", DialogResult = DialogResult.Yes, Location = new Point(220, AppConstants.HideDeviceDialog.BUTTON_Y), Size = new Size(AppConstants.HideDeviceDialog.BUTTON_WIDTH, AppConstants.HideDeviceDialog.BUTTON_HEIGHT) };
+        var noBtn = new Button { Text = "No", DialogResult = DialogResult.No, Location = new Point(305, AppConstants.HideDeviceDialog.BUTTON_Y), Size = new Size(AppConstants.HideDeviceDialog.BUTTON_WIDTH, AppConstants.HideDeviceDialog.BUTTON_HEIGHT) };
 
         form.Controls.AddRange(new Control[] { label, dontShowAgainCheckbox, yesBtn, noBtn });
         // Enter answers Yes and Esc answers No.
@@ -474,29 +472,29 @@ public partial class DeviceForm : Form
         contextMenu.ForeColor = ThemeManager.CurrentColors.ForegroundColor;
 
         // Sources management
-        var sourcesItem = new ToolStripMenuItem("Manage Sources", CreateMenuIcon("🎛", 16), async (s, e) => await OnManageSourcesClicked(null));
+        var sourcesItem = new ToolStripMenuItem("Manage Sources", CreateMenuIcon("🎛", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) => await OnManageSourcesClicked(null));
         sourcesItem.ShortcutKeyDisplayString = "Ctrl+S";
         contextMenu.Items.Add(sourcesItem);
 
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // Device information
-        var deviceInfoItem = new ToolStripMenuItem("Device Information", CreateMenuIcon("🧿", 16), (s, e) => ShowDeviceManagementForm(startInPivotMode: true));
+        var deviceInfoItem = new ToolStripMenuItem("Device Information", CreateMenuIcon("🧿", AppConstants.UI.ICON_SIZE_SMALL), (s, e) => ShowDeviceManagementForm(startInPivotMode: true));
         deviceInfoItem.ShortcutKeyDisplayString = "Ctrl+I";
         contextMenu.Items.Add(deviceInfoItem);
 
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // API Explorer
-        var apiExplorerItem = new ToolStripMenuItem("API Explorer", CreateMenuIcon("🧭", 16), (s, e) => OnApiExplorerClicked(null, EventArgs.Empty));
+        var apiExplorerItem = new ToolStripMenuItem("API Explorer", CreateMenuIcon("🧭", AppConstants.UI.ICON_SIZE_SMALL), (s, e) => OnApiExplorerClicked(null, EventArgs.Empty));
         apiExplorerItem.ShortcutKeyDisplayString = "Ctrl+Shift+E";
         contextMenu.Items.Add(apiExplorerItem);
 
         // Screenshot of this window, reported by a toast
-        contextMenu.Items.Add(new ToolStripMenuItem("Screenshot", CreateMenuIcon("📸", 16), (s, e) => CaptureScreenshot()));
+        contextMenu.Items.Add(new ToolStripMenuItem("Screenshot", CreateMenuIcon("📸", AppConstants.UI.ICON_SIZE_SMALL), (s, e) => CaptureScreenshot()));
 
         // Network diagnostics
-        var networkDiagItem = new ToolStripMenuItem("Network Diagnostics", CreateMenuIcon("📡", 16), (s, e) =>
+        var networkDiagItem = new ToolStripMenuItem("Network Diagnostics", CreateMenuIcon("📡", AppConstants.UI.ICON_SIZE_SMALL), (s, e) =>
         {
             // Uses the current IP here instead of a list row, and without one it only shows a
             // notice.
@@ -509,11 +507,11 @@ public partial class DeviceForm : Form
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // Night mode toggle
-        var nightModeItem = new ToolStripMenuItem("Night Mode", CreateMenuIcon("🌙", 16), async (s, e) => await OnNightModeToggle());
+        var nightModeItem = new ToolStripMenuItem("Night Mode", CreateMenuIcon("🌙", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) => await OnNightModeToggle());
         nightModeItem.ShortcutKeyDisplayString = "Ctrl+N";
         contextMenu.Items.Add(nightModeItem);
 
-        var minimizeToTrayItem = new ToolStripMenuItem("Minimize to Tray", CreateMenuIcon("⬇", 16), (s, e) => MinimizeToTray());
+        var minimizeToTrayItem = new ToolStripMenuItem("Minimize to Tray", CreateMenuIcon("⬇", AppConstants.UI.ICON_SIZE_SMALL), (s, e) => MinimizeToTray());
         minimizeToTrayItem.ShortcutKeyDisplayString = "Ctrl+T";
         contextMenu.Items.Add(minimizeToTrayItem);
 
@@ -532,7 +530,7 @@ public partial class DeviceForm : Form
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // Settings
-        var settingsItem = new ToolStripMenuItem("Settings", CreateMenuIcon("🔧", 16), (s, e) =>
+        var settingsItem = new ToolStripMenuItem("Settings", CreateMenuIcon("🔧", AppConstants.UI.ICON_SIZE_SMALL), (s, e) =>
         {
             using var dlg = new SettingsForm();
             dlg.ShowDialog(this);
@@ -543,7 +541,7 @@ public partial class DeviceForm : Form
         contextMenu.Items.Add(new ToolStripSeparator());
 
         // Refresh
-        var refreshItem = new ToolStripMenuItem("Refresh All", CreateMenuIcon("🔄", 16), async (s, e) =>
+        var refreshItem = new ToolStripMenuItem("Refresh All", CreateMenuIcon("🔄", AppConstants.UI.ICON_SIZE_SMALL), async (s, e) =>
         {
             if (_ctrl != null) { await LoadStateAsync(); SetStatus("Refreshed"); }
             else if (!string.IsNullOrEmpty(_currentIp)) await ConnectToDevice(_currentIp);

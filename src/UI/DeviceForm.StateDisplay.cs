@@ -403,14 +403,14 @@ namespace ixteVia.UI
                     // StreamInfo always produces text. 96000 and 24 give "96.0kHz/24bit", and the
                     // defaults give "44.1kHz/16bit". F1 formats with the current culture, so some
                     // locales show a decimal comma.
-                    var sr = status.StreamInfo.SampleRate ?? 44100;
-                    var bd = status.StreamInfo.BitDepth ?? 16;
-                    var c = status.StreamInfo.Codec;
-                    var kHz = sr / 1000.0;
-                    var text = $"{kHz:F1}kHz/{bd}bit";
-                    if (!string.IsNullOrEmpty(c))
+                    var sampleRate = status.StreamInfo.SampleRate ?? 44100;
+                    var bitDepth = status.StreamInfo.BitDepth ?? 16;
+                    var codec = status.StreamInfo.Codec;
+                    var kHz = sampleRate / 1000.0;
+                    var text = $"{kHz:F1}kHz/{bitDepth}bit";
+                    if (!string.IsNullOrEmpty(codec))
                     {
-                        text += $" | {c}";
+                        text += $" | {codec}";
                     }
                     return text;
                 }
@@ -667,7 +667,7 @@ namespace ixteVia.UI
                     // at 32-bit depth with transparency.
                     _sourceIconsList = new ImageList
                     {
-                        ImageSize = new Size(32, 32),  // Bigger icons for better visibility
+                        ImageSize = new Size(AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE),  // Bigger icons for better visibility
                         ColorDepth = ColorDepth.Depth32Bit,
                         TransparentColor = Color.Transparent
                     };
@@ -693,7 +693,7 @@ namespace ixteVia.UI
 
                         // Icons are keyed by SourceId, which lets rows find their icon by key
                         // instead of by position.
-                        var icon = SourceIconHelper.GetSourceIconScaled(source.Type, 32, 32, isDarkMode, source.SourceId);
+                        var icon = SourceIconHelper.GetSourceIconScaled(source.Type, AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE, isDarkMode, source.SourceId);
                         var imageKey = source.SourceId;
 
                         LoggingService.Debug("SOURCE_ICON_DEBUG", "Icon retrieval result",
@@ -725,7 +725,7 @@ namespace ixteVia.UI
                             // without an icon points to it.
                             if (!_sourceIconsList.Images.ContainsKey(imageKey))
                             {
-                                var defaultIcon = new Bitmap(32, 32);
+                                var defaultIcon = new Bitmap(AppConstants.UI.SOURCE_ICON_SIZE, AppConstants.UI.SOURCE_ICON_SIZE);
                                 using (var g = Graphics.FromImage(defaultIcon))
                                 {
                                     g.Clear(Color.Transparent);
@@ -896,7 +896,7 @@ namespace ixteVia.UI
                 await _ctrl.SetSourceAsync(source.SourceId);
                 // After the command completes, a fixed 300 ms pause comes before LoadStateAsync
                 // reads the state back.
-                await Task.Delay(300); // Give speaker time to switch
+                await Task.Delay(AppConstants.UI.SOURCE_SWITCH_DELAY_MS); // Give speaker time to switch
 
                 // Refresh state to confirm change
                 await LoadStateAsync();

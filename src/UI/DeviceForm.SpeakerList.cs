@@ -24,7 +24,6 @@ using ixteVia.Services;
 namespace ixteVia.UI
 {
     /// <summary>
-    /// Code Explanation:
     /// Partial class containing device management functionality including discovery, status, and connections.
     /// </summary>
     public partial class DeviceForm
@@ -791,7 +790,7 @@ namespace ixteVia.UI
                 if (hitTest.Item != null && hitTest.Item.Tag as string != "placeholder")
                 {
                     // Check if click was on the device name/icon area (left 28px where icon is)
-                    if (e.X <= 28)
+                    if (e.X <= AppConstants.UI.STAR_ICON_CLICK_AREA_WIDTH)
                     {
                         // X is measured from the list's left edge, so only clicks in its first 28
                         // pixels toggle the favourite; other left clicks do nothing here.
@@ -826,7 +825,7 @@ namespace ixteVia.UI
             menu.Closed += (_, __) => BeginInvoke(new Action(menu.Dispose));
 
             // Discover Devices
-            var discoverItem = new ToolStripMenuItem("Discover Devices    [F5]", CreateMenuIcon("🔍", 16), async (_, __) =>
+            var discoverItem = new ToolStripMenuItem("Discover Devices    [F5]", CreateMenuIcon("🔍", AppConstants.UI.ICON_SIZE_SMALL), async (_, __) =>
             {
                 // The bracketed key names are label text only; these items set no ShortcutKeys.
                 await DiscoverDevices();
@@ -834,7 +833,7 @@ namespace ixteVia.UI
             menu.Items.Add(discoverItem);
 
             // Add Device Manually
-            var addManualItem = new ToolStripMenuItem("Add Device Manually    [Ctrl+A]", CreateMenuIcon("➕", 16), async (_, __) =>
+            var addManualItem = new ToolStripMenuItem("Add Device Manually    [Ctrl+A]", CreateMenuIcon("➕", AppConstants.UI.ICON_SIZE_SMALL), async (_, __) =>
             {
                 await AddManualDevice();
             });
@@ -844,7 +843,7 @@ namespace ixteVia.UI
             menu.Items.Add("-"); // Add separator
 
             // Manage Hidden Devices (always visible in placeholder context menu)
-            var hiddenDevicesItem = new ToolStripMenuItem("Manage Hidden Devices    [Ctrl+M]", CreateMenuIcon("🧿", 16), (_, __) =>
+            var hiddenDevicesItem = new ToolStripMenuItem("Manage Hidden Devices    [Ctrl+M]", CreateMenuIcon("🧿", AppConstants.UI.ICON_SIZE_SMALL), (_, __) =>
             {
                 ShowDeviceManagementForm(false);
             });

@@ -119,8 +119,8 @@ namespace ixteVia.UI {
             _sourcesList.BeginUpdate();
             _sourcesList.Items.Clear(); _sourcesList.SmallImageList = null;
             if ((_sourceIconsList != null)) {
-                foreach (object img2Dispose in _sourceIconsList.Images) {
-                    ((Image)(img2Dispose))?.Dispose();
+                foreach (Image image in _sourceIconsList.Images) {
+                    image?.Dispose();
                 }
                 _sourceIconsList.Images.Clear();
             }
@@ -153,7 +153,7 @@ namespace ixteVia.UI {
                 else {
                     await _ctrl.PlayAsync();
                 }
-                await Task.Delay(150);
+                await Task.Delay(AppConstants.UI.PLAY_PAUSE_DELAY_MS);
                 await this.LoadStateAsync();
             }
             catch (Exception ex) {
@@ -172,7 +172,7 @@ namespace ixteVia.UI {
             try {
                 this.SetStatus("Toggling mute...");
                 await _ctrl.ToggleMuteAsync();
-                await Task.Delay(100);
+                await Task.Delay(AppConstants.UI.MUTE_OPERATION_DELAY_MS);
                 await this.LoadStateAsync();
             }
             catch (Exception ex) {
@@ -347,7 +347,7 @@ namespace ixteVia.UI {
                 _pendingVolumeValue = _volumeSlider.Value;
                 _volumeUpdatePending = true;
                 try {
-                    _volumeThrottleTimer.Change(100, Timeout.Infinite);
+                    _volumeThrottleTimer.Change(AppConstants.UI.VOLUME_CHANGE_THROTTLE_MS, Timeout.Infinite);
                 }
                 catch (ObjectDisposedException) {
                     return;
@@ -441,7 +441,7 @@ namespace ixteVia.UI {
         /// </summary>
         private static int CalculateMinimumDiscoveryHeight() {
             // Calculate the base height for discovery mode only
-            int baseHeight = 318; // Base calculation without configured minimum
+            int baseHeight = AppConstants.UI.MINIMUM_FORM_HEIGHT; // Base calculation without configured minimum
             // Use the GUI-configured minimum height if it's higher
             int configuredMinHeight = ConfigManager.Config.MinimumFormHeight;
             return Math.Max(baseHeight, configuredMinHeight);
@@ -594,7 +594,6 @@ namespace ixteVia.UI {
                     {
                         "IsMainThread",
                         (this.InvokeRequired == false)}});
-                CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 Stopwatch apiCallsStopwatch = Stopwatch.StartNew();
                 // All four requests start before any of them is awaited, so they run concurrently.
                 // WhenAll throws if any request fails, and the whole load then falls to the catch

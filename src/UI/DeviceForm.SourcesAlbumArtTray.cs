@@ -68,7 +68,7 @@ namespace ixteVia.UI
                 await _ctrl.SetSourceAsync(source.SourceId);
                 // A 300 ms pause between the switch command and the state reload gives the device
                 // a moment to act on the switch before its state is read back.
-                await Task.Delay(300);
+                await Task.Delay(AppConstants.UI.SOURCE_SWITCH_DELAY_MS);
                 await LoadStateAsync();
 
                 SetStatus($"Switched to {friendlyName}");
@@ -273,7 +273,7 @@ namespace ixteVia.UI
             if (_isSourcesPanelCollapsed) return;
 
             // Calculate dynamic source panel height based on visible devices
-            int sourceItemHeight = 36; // Height per source item 
+            int sourceItemHeight = AppConstants.UI.SOURCE_ITEM_HEIGHT; // Height per source item 
             int sourcePanelPadding = 25; // Source panel padding and label space
             int calculatedSourceHeight = sourcePanelPadding + (visibleSourceCount * sourceItemHeight) + 10; // +10 for bottom margin
 
@@ -282,12 +282,11 @@ namespace ixteVia.UI
 
             // Calculate required form height based on visible panels
             int baseHeight = 205; // Song info, track info and margins
-            int sourcesHeight = calculatedSourceHeight;
             int ctrlPanelHeight = 28; // Control panel height
             int totalPadding = 50; // Top, bottom, and spacing padding
 
             // Setting Height replaces any height the user dragged to; the width is left unchanged.
-            int calculatedFormHeight = baseHeight + sourcesHeight + ctrlPanelHeight + totalPadding;
+            int calculatedFormHeight = baseHeight + calculatedSourceHeight + ctrlPanelHeight + totalPadding;
 
             // Update form height based on visible panels
             Height = calculatedFormHeight;
