@@ -635,7 +635,8 @@ namespace ixteVia {
             // Looks for other processes with the same executable name and restores and foregrounds
             // the first one with a main window. When a process has no main window handle, it
             // refreshes the process and falls back to exact-title FindWindow lookups. If the
-            // refresh reveals a handle, that window is raised. Any exception is swallowed because the second copy is about to exit anyway.
+            // refresh reveals a handle, that window is raised. Any exception is swallowed because the
+            // second copy is about to exit anyway.
             try {
                 // Find all processes with the same name
                 Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Application.ExecutablePath));
@@ -644,6 +645,12 @@ namespace ixteVia {
                     // Skip the current process
                     if (process.Id == Process.GetCurrentProcess().Id)
                         continue;
+
+                    if (process.MainWindowHandle == IntPtr.Zero) {
+                        // If main window is hidden, try to find it another way
+                        // This handles cases where the app is minimized to tray
+                        process.Refresh();
+                    }
 
                     // Try to bring the main window to front
                     if (process.MainWindowHandle != IntPtr.Zero) {
@@ -654,32 +661,22 @@ namespace ixteVia {
                         return; // Only bring the first one to the front
                     }
 
-                    // If main window is hidden, try to find it another way
-                    // This handles cases where the app is minimized to tray
-                    process.Refresh();
+                    // Try to find window by title
+                    string[] possibleTitles = {
+                        "ixteVia",
+                        "ixteVia - ",
+                        "ixteVia 1.0.0.813"
+                    };
 
-                    if (process.MainWindowHandle != IntPtr.Zero) {
-                        ShowWindow(process.MainWindowHandle, SW_RESTORE);
-                        SetForegroundWindow(process.MainWindowHandle);
-                        return;
-                    } else {
-                        // Try to find window by title
-                        string[] possibleTitles = {
-                            "ixteVia",
-                            "ixteVia - ",
-                            "ixteVia 1.0.0.813"
-                        };
-
-                        foreach (string title in possibleTitles) {
-                            // FindWindow with a null class matches the exact full window title
-                            // only. A title that merely starts with one of these strings does not
-                            // match.
-                            IntPtr hWnd = FindWindow(null, title);
-                            if (hWnd != IntPtr.Zero) {
-                                ShowWindow(hWnd, SW_RESTORE);
-                                SetForegroundWindow(hWnd);
-                                return;
-                            }
+                    foreach (string title in possibleTitles) {
+                        // FindWindow with a null class matches the exact full window title
+                        // only. A title that merely starts with one of these strings does not
+                        // match.
+                        IntPtr hWnd = FindWindow(null, title);
+                        if (hWnd != IntPtr.Zero) {
+                            ShowWindow(hWnd, SW_RESTORE);
+                            SetForegroundWindow(hWnd);
+                            return;
                         }
                     }
                 }
